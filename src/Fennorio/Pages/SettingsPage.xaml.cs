@@ -1,0 +1,9 @@
+namespace Fennorio.Pages;
+
+public partial class CurrentOnCallPage : ContentPage
+{
+	public CurrentOnCallPage()
+	{
+		InitializeComponent();
+    }
+}

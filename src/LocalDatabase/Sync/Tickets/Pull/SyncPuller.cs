@@ -1,0 +1,37 @@
+using ApiClient;
+using Microsoft.Data.Sqlite;
+using Fennorio.Models;
+using Fennorio.Services.Admin;
+using Fennorio.Services.Work.Notes;
+using Fennorio.Services.Work.Tickets;
+using System.Text.Json;
+
+namespace Fennorio.Services.Sync.Tickets.Pull;
+
+public static class SyncPuller
+{
+    public static async Task<int> PullTicketsAsync(CancellationToken ct)
+    {
+        try
+        {
+            await App.Log.InfoAsync("SyncPuller: PullTickets started.").ConfigureAwait(false);
+
+            var remoteTickets = await App.Api.GetTicketsAsync(
+                includeDeleted: true,
+                updatedAfter: null,
+                ct).ConfigureAwait(false);
+
+            await App.Db.UpsertTicketsAsync(remoteTickets).ConfigureAwait(false);
+
+            await App.Log.InfoAsync(
+                $"SyncPuller: PullTickets finished. Count={remoteTickets.Count}").ConfigureAwait(false);
+
+            return remoteTickets.Count;
+        }
+        catch (Exception ex)
+        {
+            await App.Log.ErrorAsync(ex, "SyncPuller: PullTickets failed.").ConfigureAwait(false);
+            throw;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using SQLite;
+
+namespace Fennorio.Models
+{
+    public enum TicketSyncState
+    {
+        Synced,
+        Pending,
+        Sending,
+        Failed
+    }
+}

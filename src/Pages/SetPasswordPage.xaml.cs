@@ -1,0 +1,65 @@
+using System;
+using Microsoft.Maui.Controls;
+using System.Threading.Tasks;
+using Fennorio.Resources.Strings;
+
+namespace Fennorio.Pages;
+
+public partial class SetPasswordPage : ContentPage
+{
+    private readonly TaskCompletionSource<string?> _tcs = new();
+
+    /// <summary>Trattiene il risultato fino alla chiusura della pagina.</summary>
+    public Task<string?> Completion => _tcs.Task;
+
+    public SetPasswordPage(string username)
+    {
+        InitializeComponent();
+        LabelTitle.Text = string.Format(AppResources.SetPasswordPageForUserFormat, username);
+
+        ButtonCancel.Clicked += OnCancelClicked;
+        ButtonSave.Clicked += OnSaveClicked;
+    }
+
+    private async void OnCancelClicked(object? sender, EventArgs e)
+    {
+        try
+        {
+            await Navigation.PopModalAsync();
+            _tcs.TrySetResult(null);
+        }
+        catch (Exception ex)
+        {
+            await App.Log.ErrorAsync(ex, "SetPasswordPage.OnCancelClicked failed.");
+        }
+    }
+
+    private async void OnSaveClicked(object? sender, EventArgs e)
+    {
+        try
+        {
+            var password = EntryPassword.Text?.Trim() ?? "";
+            var confirm = EntryConfirm.Text?.Trim() ?? "";
+
+            if (string.IsNullOrWhiteSpace(password) || string.IsNullOrWhiteSpace(confirm))
+            {
+                await DisplayAlertAsync(AppResources.CommonError, AppResources.SetPasswordPageBothFieldsRequired, AppResources.CommonOk);
+                return;
+            }
+
+            if (!string.Equals(password, confirm, StringComparison.Ordinal))
+            {
+                await DisplayAlertAsync(AppResources.CommonError, AppResources.SetPasswordPagePasswordsDoNotMatch, AppResources.CommonOk);
+                return;
+            }
+
+            await Navigation.PopModalAsync();
+            _tcs.TrySetResult(password);
+        }
+        catch (Exception ex)
+        {
+            await App.Log.ErrorAsync(ex, "SetPasswordPage.OnSaveClicked failed.");
+            await DisplayAlertAsync(AppResources.CommonError, ex.Message, AppResources.CommonOk);
+        }
+    }
+}

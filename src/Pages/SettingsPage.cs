@@ -1,0 +1,5 @@
+namespace Fennorio.Pages;
+
+public partial class SettingsPage : ContentPage
+{
+}

@@ -1,0 +1,7 @@
+using Microsoft.Maui.Controls;
+
+namespace Fennorio.Pages;
+
+public partial class TicketDetailsPage : ContentPage
+{
+}

@@ -1,0 +1,6 @@
+namespace Fennorio.Services.Notifications;
+
+public interface IFcmTokenService
+{
+    Task<string> GetTokenAsync(CancellationToken cancellationToken = default);
+}
