@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using Fennorio.Services;
-using Fennorio.Services.ApiClient;
 using Fennorio.Services.Attachments;
 using Fennorio.Resources.Strings;
 

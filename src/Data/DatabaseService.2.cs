@@ -1,7 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Fennorio.Models;
 using Fennorio.Services;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 using System.Text.Json;
 
 namespace Fennorio.Data;

@@ -1,11 +1,8 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Fennorio.Models;
-using Fennorio.Models.Document;
-using Fennorio.Models.Ekr;
 using Fennorio.Models.Transport;
 using Fennorio.Services;
-using DocumentModel = Fennorio.Models.Document.Document;
 
 namespace Fennorio.Data;
 public partial class DatabaseService

@@ -6,11 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-using Fennorio.Models.DTO;
-using Fennorio.Models.DTO.Companies;
-using Fennorio.Models.Entities.Chat;
 using Fennorio.Models.Transport;
-using Fennorio.Models.Warehouse.Items;
 
 
 namespace Fennorio.Data

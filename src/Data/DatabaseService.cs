@@ -1,14 +1,11 @@
 using Microsoft.Data.Sqlite;
 using ClosedXML.Excel;
 using System.Text;
-using Synaps.Helpers;
 using SkiaSharp;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Fennorio.Models;
-using Fennorio.Models.Tickets;
 using Fennorio.Services.Attachments;
-using Fennorio.Services.Catalog;
 
 namespace Fennorio.Data
 {

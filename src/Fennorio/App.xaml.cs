@@ -27,6 +27,7 @@ public partial class App : Microsoft.Maui.Controls.Application
     public static SyncService Sync { get; private set; } = null!;
     public static SyncOrchestrator Orchestrator { get; private set; } = null!;
     public static AppLogger Log { get; private set; } = null!;
+    public static string UpdateFeedUrl { get; private set; } = string.Empty;
 
     private const string LatestAndroidVersionUrl = "https://updates.example/downloads/android/latest.json";
 
@@ -66,6 +67,8 @@ public partial class App : Microsoft.Maui.Controls.Application
         Db = new DatabaseService();
 
         string environment = "production";
+        string? apiBaseUrl = null;
+        string? updateFeedUrl = null;
 
         try
         {
@@ -76,6 +79,12 @@ public partial class App : Microsoft.Maui.Controls.Application
             {
                 environment = envNode.GetString() ?? "production";
             }
+
+            if (doc.RootElement.TryGetProperty("apiBaseUrl", out var apiBaseNode))
+                apiBaseUrl = apiBaseNode.GetString();
+
+            if (doc.RootElement.TryGetProperty("updateFeedUrl", out var updateFeedNode))
+                updateFeedUrl = updateFeedNode.GetString();
         }
         catch (Exception ex)
         {
@@ -83,9 +92,12 @@ public partial class App : Microsoft.Maui.Controls.Application
             _ = Log.ErrorAsync(ex, "App: failed to read environment.json. Falling back to production.");
         }
 
-        var apiBase = string.Equals(environment, "development", StringComparison.OrdinalIgnoreCase)
+        var apiBase = !string.IsNullOrWhiteSpace(apiBaseUrl)
+            ? apiBaseUrl
+            : string.Equals(environment, "development", StringComparison.OrdinalIgnoreCase)
             ? "https://dev.api.example"
             : "https://api.example";
+        UpdateFeedUrl = !string.IsNullOrWhiteSpace(updateFeedUrl) ? updateFeedUrl : apiBase.TrimEnd('/') + "/updates/latest.json";
 
         Api = new ApiClient(apiBase);
         _ = Log.InfoAsync($"App: environment={environment}; API={apiBase}");
@@ -324,7 +336,7 @@ public partial class App : Microsoft.Maui.Controls.Application
                         var bkt = await Db.GetActiveAccessTokenAsync();
 
                         await SyncBootstrapper.TryRunOnceOnAppStartAsync(
-                            appIsOnline: true,
+                            hasSession: true,
                             token: bkt,
                             ct: CancellationToken.None);
                     }

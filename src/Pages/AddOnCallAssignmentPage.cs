@@ -56,7 +56,7 @@ public partial class AddOnCallAssignmentPage : ContentPage
 
     private async Task LoadPickersAsync()
     {
-        _users = await App.Db.GetUsersForPickerAsync(includeInactive: false).ConfigureAwait(false);
+        _users = await App.Db.GetUsersForPickerAsync(includeDeleted: false).ConfigureAwait(false);
         _factories = await App.Db.GetFactoriesAsync().ConfigureAwait(false);
 
         await MainThread.InvokeOnMainThreadAsync(() =>
@@ -195,7 +195,7 @@ public partial class AddOnCallAssignmentPage : ContentPage
 
         var startUtc = localStart.ToUniversalTime();
         var endUtc = localEnd?.ToUniversalTime();
-        if (await App.Db.HasOnCallOverlapAsync(selectedRole, selectedFactory?.Item1, startUtc, endUtc, _editRow?.AssignmentId))
+        if (await App.Db.OnCallRangeConflictExistsAsync(selectedRole, selectedFactory?.Item1, startUtc, endUtc, _editRow?.AssignmentId))
         {
             await DisplayAlertAsync(AppResources.AddOnCallAssignmentConflictTitle, AppResources.AddOnCallAssignmentConflictMessage, AppResources.CommonOk);
             return;

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Maui.Controls;
 using System.Collections.Generic;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 using Fennorio.Services.Sync;
 using Fennorio.Resources.Strings;
 

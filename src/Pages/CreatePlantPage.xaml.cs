@@ -1,7 +1,7 @@
 using Microsoft.Maui.Controls;
 using Fennorio.Models;
 using Fennorio.Resources.Strings;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,6 @@ using Microsoft.Maui.Controls;
 using Fennorio.Models;
 using Fennorio.Services.Sync;
 using Fennorio.Services.Tickets;
-using Fennorio.Services.ApiClient;
 using System.Threading;
 using Microsoft.Maui.ApplicationModel;
 using System.Linq;
@@ -96,7 +95,7 @@ public partial class MainPage : ContentPage
             var entityType = "Ticket";
             var entityId = "1da49a04-387b-4190-8118-7d8a8cef3f63";
 
-            var remote = await App.Api.GetNotesByEntityAsync(entityType, entityId, onlyActive: true, updatedAfter: null);
+            var remote = await App.Api.GetNotesByEntityAsync(entityType, entityId, includeDeleted: false, sinceUtc: null, ct: CancellationToken.None);
 
             await App.Db.UpsertNotesAsync(remote);
 
@@ -117,16 +116,16 @@ public partial class MainPage : ContentPage
             var id = await App.Db.CreateTicketLocalAsync(
                 factoryId: null,
                 lineId: null,
-                isSolid: null,
-                priorityId: null,
-                typeId: null,
+                teamId: null,
+                plantId: null,
+                issueTypeId: null,
                 moduleId: null,
-                subject: "TEST OFFLINE TICKET",
+                title: "TEST OFFLINE TICKET",
                 description: "Created from Test Button",
-                unitTypeId: 0,
-                assignedUserId: 0,
-                assignedDepartmentId: null,
-                scheduledForAt: null
+                status: 0,
+                priority: 0,
+                createdByUserId: null,
+                assignedToUserId: null
             ).ConfigureAwait(false);
 
             await DisplayAlertAsync("OK", $"Local ticket created:\n{id}", "OK").ConfigureAwait(false);
@@ -155,7 +154,7 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            await Shell.Current.GoToAsync(nameof(Pages.SubmitTickets.SubmitTicketPage));
+            await Shell.Current.GoToAsync(nameof(Pages.SubmitTicketPage));
         }
         catch (Exception ex)
         {

@@ -145,9 +145,9 @@ public partial class PlantsPage : ContentPage
                 .Select(x => new FactoryFilterItem
                 {
                     Id = x.Id,
-                    Name = string.IsNullOrWhiteSpace(x.NameLocal)
+                    Name = string.IsNullOrWhiteSpace(x.Code)
                         ? x.Name
-                        : $"{x.Name} ({x.NameLocal})"
+                        : $"{x.Name} ({x.Code})"
                 }));
 
             var selected = PickerFactoryFilter.SelectedItem as FactoryFilterItem;

@@ -423,17 +423,17 @@ public partial class SubmitTicketPage : ContentPage
 
             var localId = await App.Db.CreateTicketLocalAsync(
                 factoryId: _selectedFactoryId,
-                departmentId: null,
+                teamId: null,
                 plantId: _selectedPlantId,
                 lineId: _selectedLineId,
                 moduleId: _selectedModuleId,
-                locationText: null,
-                type: contractType,
+                issueTypeId: null,
+                title: contractType,
                 description: description,
-                shift: 0,
+                status: 0,
                 priority: 0,
                 createdByUserId: userId,
-                note: null).ConfigureAwait(false);
+                assignedToUserId: null).ConfigureAwait(false);
 
             if (_photoRequired && !string.IsNullOrWhiteSpace(_selectedPhotoPath))
             {
@@ -459,13 +459,13 @@ public partial class SubmitTicketPage : ContentPage
 				try
 				{
 					await App.Db.CreateAttachmentLocalAsync(
-						ticketLocalId: localId,
-						filePath: pendingPhysicalFilePath,
+						recordId: localId,
+						localPath: pendingPhysicalFilePath,
 						fileName: fileName,
-						contentType: _selectedPhotoContentType,
-						fileSizeBytes: _selectedPhotoSizeBytes,
-						syncStatus: null,
-						attachmentGlobalId: attachmentGlobalId).ConfigureAwait(false);
+						mimeType: _selectedPhotoContentType,
+						fileSize: _selectedPhotoSizeBytes,
+						uploadedByUserId: null,
+						attachmentLocalId: attachmentGlobalId).ConfigureAwait(false);
 				}
 				catch
 				{

@@ -1,4 +1,4 @@
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 using Fennorio.Services.Sync;
 using Fennorio.Models;
 using Fennorio.Resources.Strings;

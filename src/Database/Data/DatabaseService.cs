@@ -1,7 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Maui.Storage;
 using Fennorio.Models;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 
 namespace Fennorio.Data;
 

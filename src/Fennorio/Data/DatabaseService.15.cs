@@ -1,7 +1,7 @@
 using System.Runtime.ExceptionServices;
 using Microsoft.Data.Sqlite;
 using Fennorio.Models;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 
 namespace Fennorio.Data;
 

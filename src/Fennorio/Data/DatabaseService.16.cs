@@ -1,6 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Maui.Storage;
-using Synaps.Remote.Models;
+using TransportRequestDto = Fennorio.Services.ApiClient.TransportRequestApiDto;
 
 namespace Fennorio.Data
 {

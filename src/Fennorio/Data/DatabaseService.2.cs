@@ -478,10 +478,10 @@ VALUES (
         };
 
         await EnqueueSyncOperationAsync(
-            syncEntityType: "ticket",
-            entityId: id,
-            operation: "create",
-            payload: payload);
+            entityType: "ticket",
+            entityServerId: id,
+            operationType: "create",
+            request: payload);
 
         return id;
     }

@@ -158,6 +158,8 @@ SELECT
     p.name AS plant_name,
     l.name AS line_name,
     m.name AS module_name,
+    t.assigned_to_user_id,
+    COALESCE(NULLIF(u.display_name, ''), u.username) AS assigned_to_user_name,
 
     t.sync_state,
     t.version,
@@ -170,6 +172,7 @@ LEFT JOIN factories f ON f.id = t.factory_id
 LEFT JOIN plants   p ON p.id = t.plant_id
 LEFT JOIN lines    l ON l.id = t.line_id
 LEFT JOIN modules  m ON m.id = t.module_id
+LEFT JOIN users    u ON u.id = t.assigned_to_user_id
 WHERE t.company_id = @company_id
   AND t.deleted_at_utc IS NULL
   AND t.id = @ticket_id
@@ -205,6 +208,8 @@ LIMIT 1;";
                     PlantName = r.IsDBNull(r.GetOrdinal("plant_name")) ? null : r.GetString(r.GetOrdinal("plant_name")),
                     LineName = r.IsDBNull(r.GetOrdinal("line_name")) ? null : r.GetString(r.GetOrdinal("line_name")),
                     ModuleName = r.IsDBNull(r.GetOrdinal("module_name")) ? null : r.GetString(r.GetOrdinal("module_name")),
+                    AssignedToUserId = r.IsDBNull(r.GetOrdinal("assigned_to_user_id")) ? null : r.GetString(r.GetOrdinal("assigned_to_user_id")),
+                    AssignedToUserName = r.IsDBNull(r.GetOrdinal("assigned_to_user_name")) ? null : r.GetString(r.GetOrdinal("assigned_to_user_name")),
 
                     SyncState = r.GetInt32(r.GetOrdinal("sync_state")),
                     Version = r.GetInt32(r.GetOrdinal("version")),
@@ -551,11 +556,11 @@ VALUES
 
                 var payloadObj = new
                 {
-                    id = noteId,
-                    entity_type = "ticket",
-                    entity_id = ticketId,
-                    created_by_user_id = userId,
-                    content = text
+                    ClientLocalId = noteId,
+                    EntityType = "ticket",
+                    EntityId = ticketId,
+                    UserId = userId,
+                    Content = text
                 };
 
                 var payloadJson = System.Text.Json.JsonSerializer.Serialize(payloadObj);

@@ -1,19 +1,13 @@
-using Fennorio.Abstractions.Database;
 using Fennorio.Services.Attachments;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-using Fennorio.Models.User;
 using System.IO;
 using Fennorio.Services;
 using System;
-using Fennorio.Services.Session;
 using System.Collections.Generic;
 using System.Text.Json;
-using Fennorio.Data.Migrations;
 using System.Linq;
-using Fennorio.Models.Default;
 using Microsoft.Maui.Storage;
-using Fennorio.Models.Database;
 using System.Text;
 
 namespace Fennorio.Data;
@@ -420,7 +414,7 @@ ORDER BY
                                 Text(reader, "client"),
 
                             FreightPrice =
-                                Text(reader, "freight_price"),
+                                Decimal(reader, "freight_price"),
 
                             Material =
                                 Text(reader, "material"),
@@ -957,44 +951,6 @@ required_by_utc = requiredByUtc,
         }
     }
 
-    /// <summary>
-    /// Возвращает серверный id ТН по локальному id.
-    /// </summary>
-    public async Task<string>
-    GetTransportRequestServerIdAsync(
-        string transportRequestLocalId)
-    {
-        var conn =
-            new SqliteConnection($"Data Source={DbPath}");
-
-        try
-        {
-            await conn.OpenAsync();
-
-            var cmd =
-                conn.CreateCommand();
-
-            cmd.CommandText = @"
-SELECT server_id
-FROM transport_requests
-WHERE id = @id
-LIMIT 1;";
-
-            cmd.Parameters.AddWithValue(
-                "@id",
-                transportRequestLocalId);
-
-            var result =
-                await cmd.ExecuteScalarAsync();
-
-            return result as string ?? "";
-        }
-        finally
-        {
-            await conn.DisposeAsync();
-        }
-    }
-
     public async Task<string>
     GetTransportRequestLocalIdByServerIdAsync(
         string transportRequestServerId)
@@ -1126,7 +1082,7 @@ CarrierName =
                                 Text(reader, "unloading_address"),
 
                             FreightPrice =
-                                Text(reader, "freight_price"),
+                                Decimal(reader, "freight_price"),
 
                             DriverName =
                                 Text(reader, "driver_name"),
@@ -1271,7 +1227,7 @@ CarrierName =
                                 Text(reader, "unloading_address"),
 
                             FreightPrice =
-                                Text(reader, "freight_price"),
+                                Decimal(reader, "freight_price"),
 
                             DriverName =
                                 Text(reader, "driver_name"),
@@ -1327,134 +1283,4 @@ RequiredByUtc =
         return result.ToArray();
     }
 
-    public async Task<Models.Transport.TransportRequestRow?>
-    GetTransportRequestByIdAsync(string id)
-    {
-        var conn =
-            new SqliteConnection($"Data Source={DbPath}");
-
-        try
-        {
-            await conn.OpenAsync();
-
-            var cmd =
-                conn.CreateCommand();
-
-            cmd.CommandText = @"
-SELECT
-    id,
-    request_no,
-
-    client,
-carrier_name,
-    loading_address,
-loading_at_utc,
-required_by_utc,
-unloading_address,
-
-    freight_price,
-    driver_name,
-    truck_text,
-
-    material,
-    quantity_kg,
-
-    status,
-    deferred_until_utc,
-
-    requested_at_utc,
-    ordered_at_utc,
-    loaded_at_utc,
-
-    note,
-    version
-FROM transport_requests
-WHERE id = @id
-LIMIT 1;";
-
-            cmd.Parameters.AddWithValue("@id", id);
-
-            var reader =
-                await cmd.ExecuteReaderAsync();
-
-            try
-            {
-                if (!await reader.ReadAsync())
-                {
-                    return null;
-                }
-
-                return
-                    new Models.Transport.TransportRequestRow
-                    {
-                        Id =
-                            Text(reader, "id"),
-
-                        RequestNo =
-                            Text(reader, "request_no"),
-
-                        Client =
-                            Text(reader, "client"),
-CarrierName =
-                                Text(reader, "carrier_name"),
-
-                        LoadingAddress =
-                            Text(reader, "loading_address"),
-
-                        UnloadingAddress =
-                            Text(reader, "unloading_address"),
-
-                        FreightPrice =
-                            Text(reader, "freight_price"),
-
-                        DriverName =
-                            Text(reader, "driver_name"),
-
-                        TruckText =
-                            Text(reader, "truck_text"),
-
-                        Material =
-                            Text(reader, "material"),
-
-                        QuantityKg =
-                            Decimal(reader, "quantity_kg"),
-
-                        Status =
-                            Text(reader, "status"),
-
-                        DeferredUntilUtc =
-                            UtcDate(reader, "deferred_until_utc"),
-
-                        RequestedAtUtc =
-                            UtcDate(reader, "requested_at_utc"),
-
-                        OrderedAtUtc =
-                            UtcDate(reader, "ordered_at_utc"),
-
-                        LoadedAtUtc =
-                            UtcDate(reader, "loaded_at_utc"),
-LoadingAtUtc =
-    UtcDate(reader, "loading_at_utc"),
-
-RequiredByUtc =
-    UtcDate(reader, "required_by_utc"),
-
-                        Note =
-                            Text(reader, "note"),
-
-                        Version =
-                            reader.GetInt32(
-                                reader.GetOrdinal("version"))
-                    };
-            }
-            finally
-            {
-                await reader.DisposeAsync();
-            }
-        }
-        finally
-        {
-            await conn.DisposeAsync();
-        }
-    }
 }

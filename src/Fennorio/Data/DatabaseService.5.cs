@@ -1,13 +1,8 @@
 using Microsoft.Data.Sqlite;
 using Fennorio.Models;
-using Fennorio.Models.Common;
-using Fennorio.Models.Customers;
-using Fennorio.Models.Dashboard;
-using Fennorio.Models.Demand;
 using Fennorio.Models.Transport;
-using Fennorio.Models.Workers;
 using Fennorio.Services;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -482,7 +477,7 @@ VALUES (
             insertCmd.Parameters.AddWithValue("@updated_by_user_id", (object?)r.UpdatedByUserId ?? DBNull.Value);
 
             insertCmd.Parameters.AddWithValue("@requested_at_utc",
-                string.IsNullOrWhiteSpace(r.RequestedAtUtc) ? syncedAtUtc : r.RequestedAtUtc);
+                r.RequestedAtUtc == default ? syncedAtUtc : r.RequestedAtUtc.ToString("o"));
 
             insertCmd.Parameters.AddWithValue("@accepted_at_utc", (object?)r.AcceptedAtUtc ?? DBNull.Value);
             insertCmd.Parameters.AddWithValue("@ordered_at_utc", (object?)r.OrderedAtUtc ?? DBNull.Value);
@@ -492,10 +487,10 @@ VALUES (
             insertCmd.Parameters.AddWithValue("@deferred_until_utc", (object?)r.DeferredUntilUtc ?? DBNull.Value);
 
             insertCmd.Parameters.AddWithValue("@created_at_utc",
-                string.IsNullOrWhiteSpace(r.CreatedAtUtc) ? syncedAtUtc : r.CreatedAtUtc);
+                r.CreatedAtUtc == default ? syncedAtUtc : r.CreatedAtUtc.ToString("o"));
 
             insertCmd.Parameters.AddWithValue("@updated_at_utc",
-                string.IsNullOrWhiteSpace(r.UpdatedAtUtc) ? syncedAtUtc : r.UpdatedAtUtc);
+                r.UpdatedAtUtc == default ? syncedAtUtc : r.UpdatedAtUtc.ToString("o"));
 
             insertCmd.Parameters.AddWithValue("@deleted_at_utc", (object?)r.DeletedAtUtc ?? DBNull.Value);
             insertCmd.Parameters.AddWithValue("@version", r.Version > 0 ? r.Version : 1);
@@ -589,7 +584,7 @@ WHERE client_local_id = @client_local_id
             updateCmd.Parameters.AddWithValue("@updated_by_user_id", (object?)r.UpdatedByUserId ?? DBNull.Value);
 
             updateCmd.Parameters.AddWithValue("@requested_at_utc",
-                string.IsNullOrWhiteSpace(r.RequestedAtUtc) ? syncedAtUtc : r.RequestedAtUtc);
+                r.RequestedAtUtc == default ? syncedAtUtc : r.RequestedAtUtc.ToString("o"));
 
             updateCmd.Parameters.AddWithValue("@accepted_at_utc", (object?)r.AcceptedAtUtc ?? DBNull.Value);
             updateCmd.Parameters.AddWithValue("@ordered_at_utc", (object?)r.OrderedAtUtc ?? DBNull.Value);
@@ -599,10 +594,10 @@ WHERE client_local_id = @client_local_id
             updateCmd.Parameters.AddWithValue("@deferred_until_utc", (object?)r.DeferredUntilUtc ?? DBNull.Value);
 
             updateCmd.Parameters.AddWithValue("@created_at_utc",
-                string.IsNullOrWhiteSpace(r.CreatedAtUtc) ? syncedAtUtc : r.CreatedAtUtc);
+                r.CreatedAtUtc == default ? syncedAtUtc : r.CreatedAtUtc.ToString("o"));
 
             updateCmd.Parameters.AddWithValue("@updated_at_utc",
-                string.IsNullOrWhiteSpace(r.UpdatedAtUtc) ? syncedAtUtc : r.UpdatedAtUtc);
+                r.UpdatedAtUtc == default ? syncedAtUtc : r.UpdatedAtUtc.ToString("o"));
 
             updateCmd.Parameters.AddWithValue("@deleted_at_utc", (object?)r.DeletedAtUtc ?? DBNull.Value);
             updateCmd.Parameters.AddWithValue("@version", r.Version > 0 ? r.Version : 1);
@@ -915,7 +910,7 @@ LIMIT @limit;";
 
                     LoadingAtUtc = reader.IsDBNull(reader.GetOrdinal("loading_at_utc"))
                         ? null
-                        : reader.GetString(reader.GetOrdinal("loading_at_utc")),
+                        : ToNullableDateTime(reader.GetString(reader.GetOrdinal("loading_at_utc"))),
 
                     UnloadingAddress = reader.IsDBNull(reader.GetOrdinal("unloading_address"))
                         ? ""

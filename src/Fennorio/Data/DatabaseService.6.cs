@@ -177,9 +177,9 @@ VALUES
 
             await EnqueueSyncOperationAsync(
                 entityType: "transport_attachment",
-                localEntityId: id,
+                entityServerId: id,
                 operationType: "create",
-                payload: payload);
+                request: payload);
 
             transportAttachmentId = id;
         }

@@ -1,61 +1,13 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Fennorio.Models.Transport;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 using Fennorio.Services.Attachments;
 
 namespace Fennorio.Data;
 
 public partial class DatabaseService
 {
-    public async Task<TransportAttachmentRow[]> GetTransportAttachmentsForCommentAsync(
-        string transportCommentId)
-    {
-        var rows = new List<TransportAttachmentRow>();
-        await using var conn = new SqliteConnection($"Data Source={DbPath}");
-        await conn.OpenAsync();
-
-        await using var cmd = conn.CreateCommand();
-        cmd.CommandText = @"
-SELECT
-    id,
-    transport_comment_id,
-    original_file_name,
-    stored_file_name,
-    local_path,
-    content_type,
-    size_bytes,
-    sha256,
-    created_at_utc
-FROM transport_attachments
-WHERE transport_comment_id = @transport_comment_id
-  AND deleted_at_utc IS NULL
-ORDER BY created_at_utc, id;";
-        cmd.Parameters.AddWithValue("@transport_comment_id", transportCommentId);
-
-        await using var reader = await cmd.ExecuteReaderAsync();
-        while (await reader.ReadAsync())
-        {
-            string localPath = reader.IsDBNull(4) ? "" : reader.GetString(4);
-            if (!string.IsNullOrWhiteSpace(localPath))
-                localPath = await AttachmentStoragePath.EnsureLocalFileAsync(localPath);
-
-            rows.Add(new TransportAttachmentRow
-            {
-                Id = reader.GetString(0),
-                TransportCommentId = reader.GetString(1),
-                OriginalFileName = reader.GetString(2),
-                StoredFileName = reader.GetString(3),
-                LocalPath = localPath,
-                ContentType = reader.IsDBNull(5) ? null : reader.GetString(5),
-                SizeBytes = reader.IsDBNull(6) ? 0 : reader.GetInt64(6),
-                Sha256 = reader.IsDBNull(7) ? null : reader.GetString(7),
-                CreatedAtUtc = ParseUtcDateTime(reader.GetString(8)),
-            });
-        }
-
-        return rows.ToArray();
-    }
 
     public async Task<string> CreateTransportAttachmentLocalAsync(
         string transportCommentId,
@@ -91,6 +43,7 @@ ORDER BY created_at_utc, id;";
 INSERT INTO transport_attachments
 (
     id,
+    company_id,
     server_id,
     client_local_id,
 
@@ -114,6 +67,7 @@ INSERT INTO transport_attachments
 VALUES
 (
     @id,
+    @company_id,
     NULL,
     @client_local_id,
 
@@ -136,6 +90,7 @@ VALUES
 );";
 
         cmd.Parameters.AddWithValue("@id", id);
+        cmd.Parameters.AddWithValue("@company_id", (object?)await GetActiveCompanyIdAsync() ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@client_local_id", id);
         cmd.Parameters.AddWithValue("@transport_comment_id", transportCommentId);
         cmd.Parameters.AddWithValue("@original_file_name", originalFileName);
@@ -154,7 +109,8 @@ VALUES
             clientLocalId = id,
             serverId = (string?)null,
 
-            transportCommentLocalId = transportCommentId,
+            AttachmentId = id,
+            TransportCommentId = transportCommentId,
             transportCommentServerId = serverTransportCommentId,
 
             originalFileName,
@@ -257,6 +213,7 @@ WHERE id = @id;";
         IEnumerable<TransportAttachmentApiDto> remoteAttachments)
     {
         ArgumentNullException.ThrowIfNull(remoteAttachments);
+        var companyId = await GetActiveCompanyIdAsync();
 
         await using var conn = new SqliteConnection($"Data Source={DbPath}");
         await conn.OpenAsync();
@@ -272,6 +229,7 @@ WHERE id = @id;";
 INSERT INTO transport_attachments
 (
     id,
+    company_id,
     server_id,
     client_local_id,
 
@@ -295,6 +253,7 @@ INSERT INTO transport_attachments
 VALUES
 (
     @id,
+    @company_id,
     @server_id,
     @client_local_id,
 
@@ -316,6 +275,7 @@ VALUES
     @version
 )
 ON CONFLICT(id) DO UPDATE SET
+    company_id = excluded.company_id,
     server_id = excluded.server_id,
     client_local_id = excluded.client_local_id,
 
@@ -339,6 +299,7 @@ ON CONFLICT(id) DO UPDATE SET
             var localId = remote.ClientLocalId ?? remote.Id;
 
             cmd.Parameters.AddWithValue("@id", localId);
+            cmd.Parameters.AddWithValue("@company_id", (object?)companyId ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@server_id", remote.Id);
             cmd.Parameters.AddWithValue("@client_local_id", localId);
 
@@ -586,7 +547,7 @@ VALUES
         var payload = new
         {
             clientLocalId = id,
-            transportRequestServerId = serverTransportRequestId,
+            TransportRequestId = serverTransportRequestId,
             authorUserId = userId,
             content,
         };

@@ -1,5 +1,5 @@
 using Microsoft.Data.Sqlite;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 
 namespace Fennorio.Data;
 

@@ -122,7 +122,7 @@ LIMIT 1;";
 
                         CreatedAtUtc = ParseUtc(createdAtRaw),
                         UpdatedAtUtc = ParseUtc(updatedAtRaw),
-                        DeletedAtUtc = ParseNullableUtc(deletedAtRaw)
+                        DeletedAtUtc = ParseUtcNullable(deletedAtRaw)
                     };
                 }
 

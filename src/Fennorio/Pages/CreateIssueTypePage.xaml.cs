@@ -1,9 +1,8 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
-using Fennorio.Helpers;
 using Fennorio.Models;
 using Fennorio.Resources.Strings;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 
 namespace Fennorio.Pages;
 

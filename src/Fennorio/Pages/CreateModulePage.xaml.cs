@@ -1,5 +1,5 @@
 using Fennorio.Models;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 
 namespace Fennorio.Pages;
 

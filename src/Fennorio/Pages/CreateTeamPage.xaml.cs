@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 using Fennorio.Resources.Strings;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 
 namespace Fennorio.Pages;
 
@@ -74,8 +74,8 @@ public partial class CreateTeamPage : ContentPage
         };
         _factories.AddRange(factories.Select(f => new FactoryPickerItem
         {
-            Id = f.FactoryId,
-            Name = string.IsNullOrWhiteSpace(f.FactoryName) ? f.FactoryCode : $"{f.FactoryCode} ({f.FactoryName})"
+            Id = f.Id,
+            Name = string.IsNullOrWhiteSpace(f.Name) ? f.Code : $"{f.Code} ({f.Name})"
         }));
 
         PickerFactory.ItemsSource = _factories;

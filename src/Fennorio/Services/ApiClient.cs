@@ -294,6 +294,87 @@ public sealed partial class ApiClient
         }
     }
 
+    private async Task<string?> EnsureValidAccessTokenAsync(CancellationToken ct)
+    {
+        var accessToken = await App.Db.GetActiveAccessTokenAsync().ConfigureAwait(false);
+        if (string.IsNullOrWhiteSpace(accessToken))
+            return null;
+
+        if (!NeedsRefresh(await App.Db.GetActiveSessionExpiresAtUtcAsync().ConfigureAwait(false)))
+        {
+            LastRefreshFailure = RefreshFailureKind.None;
+            return accessToken;
+        }
+
+        await _refreshGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            // another caller may have refreshed while this one waited
+            if (!NeedsRefresh(await App.Db.GetActiveSessionExpiresAtUtcAsync().ConfigureAwait(false)))
+                return await App.Db.GetActiveAccessTokenAsync().ConfigureAwait(false);
+
+            var companyId = await App.Db.GetActiveCompanyIdAsync().ConfigureAwait(false);
+            var refreshToken = await App.Db.GetActiveRefreshTokenAsync().ConfigureAwait(false);
+            if (string.IsNullOrWhiteSpace(companyId) || string.IsNullOrWhiteSpace(refreshToken))
+            {
+                LastRefreshFailure = RefreshFailureKind.Unauthorized;
+                return null;
+            }
+
+            try
+            {
+                var refreshed = await RefreshAsync(
+                    new RefreshRequest { CompanyId = companyId, RefreshToken = refreshToken }, ct).ConfigureAwait(false);
+
+                if (string.IsNullOrWhiteSpace(refreshed.Token))
+                {
+                    LastRefreshFailure = RefreshFailureKind.Unauthorized;
+                    return null;
+                }
+
+                await App.Db.SetActiveSessionFromApiAsync(
+                    string.IsNullOrWhiteSpace(refreshed.CompanyId) ? companyId : refreshed.CompanyId,
+                    refreshed.UserId,
+                    refreshed.Token,
+                    refreshed.RefreshToken,
+                    refreshed.ExpiresAtUtc,
+                    refreshed.Username,
+                    refreshed.Role,
+                    refreshed.DisplayName ?? refreshed.Username).ConfigureAwait(false);
+
+                LastRefreshFailure = RefreshFailureKind.None;
+                await App.Log.InfoAsync("EnsureValidAccessTokenAsync: access token refreshed.").ConfigureAwait(false);
+                return refreshed.Token;
+            }
+            catch (HttpRequestException ex) when (ex.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
+                LastRefreshFailure = RefreshFailureKind.Unauthorized;
+                await App.Log.ErrorAsync(ex, "EnsureValidAccessTokenAsync: refresh rejected.").ConfigureAwait(false);
+            }
+            catch (HttpRequestException ex)
+            {
+                LastRefreshFailure = ex.StatusCode is null ? RefreshFailureKind.NetworkError : RefreshFailureKind.HttpError;
+                await App.Log.ErrorAsync(ex, "EnsureValidAccessTokenAsync: refresh failed.").ConfigureAwait(false);
+            }
+            catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
+            {
+                LastRefreshFailure = RefreshFailureKind.Timeout;
+                await App.Log.ErrorAsync(ex, "EnsureValidAccessTokenAsync: refresh timed out.").ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                LastRefreshFailure = RefreshFailureKind.UnexpectedError;
+                await App.Log.ErrorAsync(ex, "EnsureValidAccessTokenAsync: refresh failed unexpectedly.").ConfigureAwait(false);
+            }
+
+            return null;
+        }
+        finally
+        {
+            _refreshGate.Release();
+        }
+    }
+
     private static bool NeedsRefresh(string? expiresAtUtcText)
     {
         if (string.IsNullOrWhiteSpace(expiresAtUtcText))
@@ -327,7 +408,7 @@ public sealed partial class ApiClient
 
     public async Task<StartCompanyRegistrationResponse> StartCompanyRegistrationAsync(
     StartCompanyRegistrationRequest req,
-    CancellationToken ct)
+    CancellationToken ct = default)
     {
         var resp = await _http.PostAsJsonAsync("api/companies/start-registration", req, ct);
         if (!resp.IsSuccessStatusCode)
@@ -339,7 +420,7 @@ public sealed partial class ApiClient
 
     public async Task<ConfirmCompanyRegistrationResponse> ConfirmCompanyRegistrationAsync(
         ConfirmCompanyRegistrationRequest req,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var resp = await _http.PostAsJsonAsync("api/companies/confirm-registration", req, ct);
         if (!resp.IsSuccessStatusCode)
@@ -722,7 +803,7 @@ public sealed partial class ApiClient
         public int Version { get; set; }
     }
 
-    public async Task<LineApiDto> CreateLineAsync(CreateLineRequest req, CancellationToken ct)
+    public async Task<LineApiDto> CreateLineAsync(CreateLineRequest req, CancellationToken ct = default)
     {
         var resp = await _http.PostAsJsonAsync("api/Lines", req, ct);
         resp.EnsureSuccessStatusCode();
@@ -730,7 +811,7 @@ public sealed partial class ApiClient
                ?? new LineApiDto();
     }
 
-    public async Task<LineApiDto> UpdateLineAsync(string lineId, CreateLineRequest req, CancellationToken ct)
+    public async Task<LineApiDto> UpdateLineAsync(string lineId, CreateLineRequest req, CancellationToken ct = default)
     {
         try
         {
@@ -758,7 +839,7 @@ public sealed partial class ApiClient
         }
     }
 
-    public async Task DeleteLineAsync(string lineId, CancellationToken ct)
+    public async Task DeleteLineAsync(string lineId, CancellationToken ct = default)
     {
         try
         {
@@ -991,7 +1072,7 @@ public sealed partial class ApiClient
 
     public async Task<OnCallAssignmentApiDto> CreateOnCallAssignmentAsync(
     CreateOnCallAssignmentRequest req,
-    CancellationToken ct)
+    CancellationToken ct = default)
     {
         try
         {
@@ -1018,7 +1099,7 @@ public sealed partial class ApiClient
     public async Task<OnCallAssignmentApiDto> UpdateOnCallAssignmentAsync(
         string assignmentId,
         UpdateOnCallAssignmentRequest req,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         try
         {
@@ -1045,7 +1126,7 @@ public sealed partial class ApiClient
         }
     }
 
-    public async Task DeleteOnCallAssignmentAsync(string assignmentId, CancellationToken ct)
+    public async Task DeleteOnCallAssignmentAsync(string assignmentId, CancellationToken ct = default)
     {
         try
         {
@@ -1408,7 +1489,7 @@ public sealed partial class ApiClient
         public int Version { get; set; }
     }
 
-    public async Task<TeamMemberApiDto> CreateTeamMemberAsync(CreateTeamMemberRequest req, CancellationToken ct)
+    public async Task<TeamMemberApiDto> CreateTeamMemberAsync(CreateTeamMemberRequest req, CancellationToken ct = default)
     {
         var resp = await _http.PostAsJsonAsync("api/TeamMembers", req, ct);
         resp.EnsureSuccessStatusCode();
@@ -1418,7 +1499,7 @@ public sealed partial class ApiClient
     }
 
     // DELETE api/TeamMembers?teamId=...&userId=...
-    public async Task DeleteTeamMemberAsync(string teamId, string userId, CancellationToken ct)
+    public async Task DeleteTeamMemberAsync(string teamId, string userId, CancellationToken ct = default)
     {
         var url = $"api/TeamMembers?teamId={Uri.EscapeDataString(teamId)}&userId={Uri.EscapeDataString(userId)}";
         var resp = await _http.DeleteAsync(url, ct);
@@ -1445,7 +1526,7 @@ public sealed partial class ApiClient
         return items ?? new List<TeamApiDto>();
     }
 
-    public async Task<TeamApiDto> CreateTeamAsync(CreateTeamRequest req, CancellationToken ct)
+    public async Task<TeamApiDto> CreateTeamAsync(CreateTeamRequest req, CancellationToken ct = default)
     {
         var resp = await _http.PostAsJsonAsync("api/Teams", req, ct);
         resp.EnsureSuccessStatusCode();
@@ -1454,7 +1535,7 @@ public sealed partial class ApiClient
                ?? throw new InvalidOperationException("CreateTeamAsync: empty response body.");
     }
 
-    public async Task<TeamApiDto> UpdateTeamAsync(string teamId, CreateTeamRequest req, CancellationToken ct)
+    public async Task<TeamApiDto> UpdateTeamAsync(string teamId, CreateTeamRequest req, CancellationToken ct = default)
     {
         var resp = await _http.PutAsJsonAsync($"api/Teams/{Uri.EscapeDataString(teamId)}", req, ct);
         resp.EnsureSuccessStatusCode();
@@ -1462,7 +1543,7 @@ public sealed partial class ApiClient
         return await resp.Content.ReadFromJsonAsync<TeamApiDto>(cancellationToken: ct)
                ?? throw new InvalidOperationException("UpdateTeamAsync: empty response body.");
     }
-    public async Task DeleteTeamAsync(string teamId, CancellationToken ct)
+    public async Task DeleteTeamAsync(string teamId, CancellationToken ct = default)
     {
         var resp = await _http.DeleteAsync($"api/Teams/{Uri.EscapeDataString(teamId)}", ct);
         resp.EnsureSuccessStatusCode();
@@ -1500,8 +1581,8 @@ public sealed partial class ApiClient
     public async Task<IReadOnlyList<TicketActivityApiDto>> GetTicketActivityByTicketAsync(
     string ticketId,
     bool includeDeleted,
-    DateTime? sinceUtc,
-    CancellationToken ct)
+    DateTime? sinceUtc = null,
+    CancellationToken ct = default)
     {
         var url =
             $"api/TicketActivity/by-ticket/{Uri.EscapeDataString(ticketId)}" +
@@ -1713,7 +1794,7 @@ public sealed partial class ApiClient
         public int Version { get; set; }
     }
 
-    public async Task<TicketApiDto?> GetTicketByIdAsync(string ticketId, CancellationToken ct)
+    public async Task<TicketApiDto?> GetTicketByIdAsync(string ticketId, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(ticketId))
             throw new ArgumentException("ticketId is required.", nameof(ticketId));
@@ -1729,7 +1810,7 @@ public sealed partial class ApiClient
 
     public async Task<TicketConversationMarkerDto?> GetTicketConversationMarkerAsync(
     string ticketId,
-    CancellationToken ct)
+    CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(ticketId))
             throw new ArgumentException("ticketId is required.", nameof(ticketId));
@@ -1843,8 +1924,8 @@ public sealed partial class ApiClient
     // ---------------------------
     public async Task<IReadOnlyList<UserAppModuleApiDto>> GetUserAppModulesAsync(
         bool includeDeleted,
-        DateTime? sinceUtc,
-        CancellationToken ct)
+        DateTime? sinceUtc = null,
+        CancellationToken ct = default)
     {
         var url = "api/UserAppModules?includeDeleted=" + (includeDeleted ? "true" : "false");
 
@@ -2558,6 +2639,7 @@ public sealed partial class ApiClient
     public sealed class TransportCommentApiDto
     {
         public string Id { get; set; } = default!;
+        public string? CompanyId { get; set; }
         public string TransportRequestId { get; set; } = default!;
 
         public string? ClientLocalId { get; set; }
@@ -2776,6 +2858,7 @@ public sealed partial class ApiClient
     public sealed class TransportRequestApiDto
     {
         public string Id { get; set; } = default!;
+        public string? CompanyId { get; set; }
         public string? ClientLocalId { get; set; }
 
         public string RequestNo { get; set; } = default!;

@@ -1,7 +1,6 @@
 using Microsoft.Maui.Devices;
 using Fennorio.Models;
 using Fennorio.Resources.Strings;
-using Fennorio.Services.ApiClient;
 
 namespace Fennorio.Pages;
 
@@ -84,7 +83,7 @@ public partial class UserAppModulesPage : ContentPage
         SetBusy(true);
         try
         {
-            var currentRows = await App.Api.GetUserAppModulesAsync(includeDeleted: true);
+            var currentRows = await App.Api.GetUserAppModulesAsync(includeDeleted: true, sinceUtc: null, ct: CancellationToken.None);
             var activeByModuleId = currentRows
                 .Where(x => x.UserId == _user.Id && x.DeletedAtUtc is null && x.CanView)
                 .GroupBy(x => x.AppModuleId)
@@ -95,7 +94,7 @@ public partial class UserAppModulesPage : ContentPage
                 var hasExisting = activeByModuleId.ContainsKey(item.AppModuleId);
                 if (item.HasAccess && !hasExisting)
                 {
-                    await App.Api.CreateUserAppModuleAsync(_user.Id, item.AppModuleId, canView: true, isMandatory: false);
+                    await App.Api.CreateUserAppModuleAsync(_user.Id, item.AppModuleId, canView: true, canAdmin: false);
                 }
                 else if (!item.HasAccess && hasExisting)
                 {

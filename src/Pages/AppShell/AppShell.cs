@@ -3,7 +3,7 @@ using Fennorio.Pages;
 using Fennorio.Pages.EmTicketPages;
 using Fennorio.Pages.Transport;
 using Fennorio.Services;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 using Fennorio.Services.Sync;
 
 namespace Fennorio;

@@ -109,13 +109,13 @@ public partial class EmTicketPage
                 factoryId: null,
                 lineId: null,
                 moduleId: null,
-                equipmentForProduction: null,
-                equipmentCode: null,
-                equipmentGccId: null,
+                teamId: null,
+                plantId: null,
+                issueTypeId: null,
                 title: "TEST OFFLINE TICKET",
                 description: "Created from Test Button",
-                equipmentType: 0,
-                category: 0).ConfigureAwait(false);
+                status: 0,
+                priority: 0).ConfigureAwait(false);
 
             await DisplayAlertAsync("OK", $"Local ticket created:\n{localId}", "OK")
                 .ConfigureAwait(false);

@@ -18,7 +18,7 @@ namespace Fennorio.Pages;
 public partial class TicketDetailsPage : ContentPage
 {
     private string _ticketId;
-    private readonly ObservableCollection<TicketTimelineItem> _timelineItems;
+    private readonly ObservableCollection<TicketTimelineItem> _timelineItems = new();
     private double _lastPageHeight;
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
 
@@ -74,7 +74,7 @@ public partial class TicketDetailsPage : ContentPage
 
             bool localUpdateRecorded = await App.Db.UpdateTicketHeaderLocalAndEnqueueAsync(
                 ticketId: this.TicketId,
-                assignToUserId: activeUserId,
+                assignedToUserId: activeUserId,
                 status: (int)TicketStatusLocal.Assigned).ConfigureAwait(false);
 
             if (!localUpdateRecorded)
@@ -96,8 +96,8 @@ public partial class TicketDetailsPage : ContentPage
             await App.Db.AddTicketActivityLocalAsync(
                 ticketId: this.TicketId,
                 activityType: (int)TicketActivityTypeLocal.TicketTaken,
-                note: "Поето от " + assignedToUserName,
-                performedByUserId: activeUserId).ConfigureAwait(false);
+                message: "Поето от " + assignedToUserName,
+                userId: activeUserId).ConfigureAwait(false);
 
             await this.LoadPageAsync().ConfigureAwait(false);
 
@@ -153,7 +153,7 @@ public partial class TicketDetailsPage : ContentPage
 
             bool localUpdateRecorded = await App.Db.UpdateTicketHeaderLocalAndEnqueueAsync(
                 ticketId: this.TicketId,
-                assignToUserId: null,
+                assignedToUserId: null,
                 status: (int)TicketStatusLocal.Closed).ConfigureAwait(false);
 
             if (!localUpdateRecorded)
@@ -170,8 +170,8 @@ public partial class TicketDetailsPage : ContentPage
             await App.Db.AddTicketActivityLocalAsync(
                 ticketId: this.TicketId,
                 activityType: (int)TicketActivityTypeLocal.TicketClosed,
-                note: "Статусът е сменен на Closed",
-                performedByUserId: activeUserId).ConfigureAwait(false);
+                message: "Статусът е сменен на Closed",
+                userId: activeUserId).ConfigureAwait(false);
 
             await this.LoadPageAsync().ConfigureAwait(false);
 
@@ -548,7 +548,7 @@ public partial class TicketDetailsPage : ContentPage
             entityType: "ticket",
             entityId: this.TicketId,
             includeDeleted: true,
-            changedSinceUtc: null).ConfigureAwait(false);
+            sinceUtc: null, ct: CancellationToken.None).ConfigureAwait(false);
 
         await App.Db.UpsertNotesAsync(items).ConfigureAwait(false);
     }
@@ -764,7 +764,7 @@ public partial class TicketDetailsPage : ContentPage
         {
             case ScrollRequestReason.MyCommentSent:
             case ScrollRequestReason.MyAttachmentAdded:
-            case ScrollRequestReason.InitialOpen:
+            case ScrollRequestReason.PageOpened:
                 await ScrollTimelineToBottomAsync();
                 break;
 

@@ -8,6 +8,7 @@ public partial class TransportReportsPage : ContentPage
 	public TransportReportsPage()
 	{
 		InitializeComponent();
+		ReportResultsCollection.ItemTemplate = CreateReportRowTemplate();
 
 		FilterValuePicker.ItemsSource = new List<string>
 		{
@@ -59,7 +60,7 @@ public partial class TransportReportsPage : ContentPage
 				_ => null
 			};
 
-			var rows = await App.Db.GetTransportReportAsync(
+			var rows = await App.Db.LoadTransportRequestsReportAsync(
 				startDate,
 				endDate,
 				statusFilter,
@@ -69,7 +70,7 @@ public partial class TransportReportsPage : ContentPage
 			using var workbook = CreateExcelWorkbook(rows, startDate, endDate);
 
 			var fileName = $"{AppResources.TransportReport}_{startDate:yyyyMMdd}_{endDate:yyyyMMdd}_{selectedFilter}.xlsx";
-			var path = await Fennorio.Services.File.ExportAsync(fileName, stream => workbook.SaveAs(stream));
+			var path = await TransportReportExport.ExportAsync(fileName, stream => workbook.SaveAs(stream));
 
 			await Launcher.Default.OpenAsync(new OpenFileRequest
 			{
@@ -254,7 +255,7 @@ public partial class TransportReportsPage : ContentPage
 				_ => null
 			};
 
-			var rows = await App.Db.GetTransportReportAsync(
+			var rows = await App.Db.LoadTransportRequestsReportAsync(
 				startDate,
 				endDate,
 				statusFilter,

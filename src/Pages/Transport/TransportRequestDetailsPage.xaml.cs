@@ -408,12 +408,12 @@ public partial class TransportRequestDetailsPage : ContentPage
                 try
                 {
                     await App.Db.CreateTransportAttachmentLocalAsync(
-                        transportCommentLocalId: commentId,
+                        transportCommentId: commentId,
                         localPath: savedPhoto.LocalPath,
                         originalFileName: savedPhoto.OriginalFileName,
                         contentType: savedPhoto.ContentType,
                         sizeBytes: savedPhoto.SizeBytes,
-                        thumbnailLocalPath: null,
+                        sha256: null,
                         attachmentLocalId: attachmentLocalId);
                 }
                 catch

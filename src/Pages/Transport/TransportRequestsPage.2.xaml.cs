@@ -252,7 +252,7 @@ public partial class TransportRequestsPage : ContentPage
                 HorizontalItemSpacing = 10,
                 VerticalItemSpacing = 10
             },
-            ItemTemplate = new DataTemplate(LoadTransportRequestTemplate)
+            ItemTemplate = CreateRequestItemTemplate()
         };
         TransportRequestsCollection.SelectionChanged += OnTransportRequestSelectionChanged;
 

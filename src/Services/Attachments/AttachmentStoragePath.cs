@@ -79,6 +79,17 @@ public static class AttachmentStoragePath
         return Path.Combine(FileSystem.AppDataDirectory, relativePath);
     }
 
+    public static string ToStoredPath(string localPath)
+    {
+        ValidateRequired(localPath, nameof(localPath));
+
+        if (!Path.IsPathRooted(localPath))
+            return localPath;
+
+        var relative = Path.GetRelativePath(FileSystem.AppDataDirectory, localPath);
+        return relative.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(relative) ? localPath : relative;
+    }
+
     private static void ValidateRequired(string value, string parameterName)
     {
         if (string.IsNullOrWhiteSpace(value))

@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using Fennorio.Services.ApiClient;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

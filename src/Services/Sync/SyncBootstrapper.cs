@@ -349,19 +349,19 @@ namespace Fennorio.Services.Sync
             await RunOnceGuardedAsync(ct).ConfigureAwait(false);
         }
 
-        public static async Task RunOnceAsync(CancellationToken ct)
+        public static async Task RunOnceAsync(CancellationToken ct = default)
         {
             EnsureWorkerCreated();
             await RunOnceGuardedAsync(ct).ConfigureAwait(false);
         }
 
-        public static async Task RunTicketRelatedSyncAsync(CancellationToken ct)
+        public static async Task RunTicketRelatedSyncAsync(CancellationToken ct = default)
         {
             EnsureWorkerCreated();
             await RunTicketRelatedGuardedAsync(ct).ConfigureAwait(false);
         }
 
-        public static async Task RunNoteRelatedSyncAsync(CancellationToken ct)
+        public static async Task RunNoteRelatedSyncAsync(CancellationToken ct = default)
         {
             EnsureWorkerCreated();
             await RunNoteRelatedGuardedAsync(ct).ConfigureAwait(false);

@@ -44,9 +44,9 @@ public partial class LinesPage : ContentPage
             if (role != "Supervisor" && role != "Admin")
             {
                 await DisplayAlertAsync(
-                    Resources.Strings.AppResources.AccessDenied,
-                    Resources.Strings.AppResources.LinesAccessDeniedMessage,
-                    Resources.Strings.AppResources.CommonOk);
+                    Fennorio.Resources.Strings.AppResources.AccessDenied,
+                    Fennorio.Resources.Strings.AppResources.LinesAccessDeniedMessage,
+                    Fennorio.Resources.Strings.AppResources.CommonOk);
                 await Shell.Current.Navigation.PopAsync();
                 return;
             }
@@ -67,7 +67,7 @@ public partial class LinesPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "LinesPage.OnAppearing access check failed.");
-            await DisplayAlertAsync(Resources.Strings.AppResources.CommonError, ex.Message, Resources.Strings.AppResources.CommonOk);
+            await DisplayAlertAsync(Fennorio.Resources.Strings.AppResources.CommonError, ex.Message, Fennorio.Resources.Strings.AppResources.CommonOk);
         }
     }
 
@@ -111,20 +111,20 @@ public partial class LinesPage : ContentPage
             ButtonSortName.IsEnabled = false;
             PickerPlantFilter.IsEnabled = false;
             ButtonClearPlantFilter.IsEnabled = false;
-            SetStatus(Resources.Strings.AppResources.LinesSyncing);
+            SetStatus(Fennorio.Resources.Strings.AppResources.LinesSyncing);
 
             var cancellationToken = CancellationToken.None;
 
             var rows = await _sync.SyncLinesAsync(cancellationToken);
-            SetStatus(string.Format(Resources.Strings.AppResources.LinesSyncedLoadingFormat, rows));
+            SetStatus(string.Format(Fennorio.Resources.Strings.AppResources.LinesSyncedLoadingFormat, rows));
 
             await LoadLinesAsync();
         }
         catch (Exception ex)
         {
-            SetStatus(Resources.Strings.AppResources.LinesSyncFailed);
+            SetStatus(Fennorio.Resources.Strings.AppResources.LinesSyncFailed);
             await App.Log.ErrorAsync(ex, "LinesPage.RefreshAsync failed.");
-            await DisplayAlertAsync(Resources.Strings.AppResources.Lines, ex.ToString(), Resources.Strings.AppResources.CommonOk);
+            await DisplayAlertAsync(Fennorio.Resources.Strings.AppResources.Lines, ex.ToString(), Fennorio.Resources.Strings.AppResources.CommonOk);
         }
         finally
         {
@@ -157,7 +157,7 @@ public partial class LinesPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "LinesPage.LoadLinesAsync failed.");
-            await DisplayAlertAsync(Resources.Strings.AppResources.CommonError, ex.Message, Resources.Strings.AppResources.CommonOk);
+            await DisplayAlertAsync(Fennorio.Resources.Strings.AppResources.CommonError, ex.Message, Fennorio.Resources.Strings.AppResources.CommonOk);
         }
     }
 
@@ -169,7 +169,7 @@ public partial class LinesPage : ContentPage
             var plants = await App.Db.GetPlantsAsync();
             var items = new List<PlantFilterItem>
             {
-                new PlantFilterItem { Id = string.Empty, Name = Resources.Strings.AppResources.AllPlants }
+                new PlantFilterItem { Id = string.Empty, Name = Fennorio.Resources.Strings.AppResources.AllPlants }
             };
 
             items.AddRange(plants.OrderBy(x => x.Name).Select(x => new PlantFilterItem
@@ -190,7 +190,7 @@ public partial class LinesPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "LinesPage.LoadPlantFilterAsync failed.");
-            await DisplayAlertAsync(Resources.Strings.AppResources.CommonError, ex.Message, Resources.Strings.AppResources.CommonOk);
+            await DisplayAlertAsync(Fennorio.Resources.Strings.AppResources.CommonError, ex.Message, Fennorio.Resources.Strings.AppResources.CommonOk);
         }
         finally
         {
@@ -214,7 +214,7 @@ public partial class LinesPage : ContentPage
 
         var filtered = query.ToList();
         LinesList.ItemsSource = filtered;
-        SetStatus(string.Format(Resources.Strings.AppResources.LinesCountFormat, filtered.Count));
+        SetStatus(string.Format(Fennorio.Resources.Strings.AppResources.LinesCountFormat, filtered.Count));
     }
 
     private void OnPlantFilterChanged(object? sender, EventArgs e)
@@ -231,7 +231,7 @@ public partial class LinesPage : ContentPage
             MainThread.BeginInvokeOnMainThread(async () =>
             {
                 await App.Log.ErrorAsync(ex, "LinesPage.OnPlantFilterChanged failed.");
-                await DisplayAlertAsync(Resources.Strings.AppResources.CommonError, ex.Message, Resources.Strings.AppResources.CommonOk);
+                await DisplayAlertAsync(Fennorio.Resources.Strings.AppResources.CommonError, ex.Message, Fennorio.Resources.Strings.AppResources.CommonOk);
             });
         }
     }
@@ -250,7 +250,7 @@ public partial class LinesPage : ContentPage
             MainThread.BeginInvokeOnMainThread(async () =>
             {
                 await App.Log.ErrorAsync(ex, "LinesPage.OnClearPlantFilterClicked failed.");
-                await DisplayAlertAsync(Resources.Strings.AppResources.CommonError, ex.Message, Resources.Strings.AppResources.CommonOk);
+                await DisplayAlertAsync(Fennorio.Resources.Strings.AppResources.CommonError, ex.Message, Fennorio.Resources.Strings.AppResources.CommonOk);
             });
         }
     }
@@ -264,7 +264,7 @@ public partial class LinesPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "LinesPage.OnAddLineClicked failed.");
-            await DisplayAlertAsync(Resources.Strings.AppResources.Lines, ex.Message, Resources.Strings.AppResources.CommonOk);
+            await DisplayAlertAsync(Fennorio.Resources.Strings.AppResources.Lines, ex.Message, Fennorio.Resources.Strings.AppResources.CommonOk);
         }
     }
 
@@ -280,7 +280,7 @@ public partial class LinesPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "LinesPage.LinesList_SelectionChanged failed.");
-            await DisplayAlertAsync(Resources.Strings.AppResources.Lines, ex.Message, Resources.Strings.AppResources.CommonOk);
+            await DisplayAlertAsync(Fennorio.Resources.Strings.AppResources.Lines, ex.Message, Fennorio.Resources.Strings.AppResources.CommonOk);
         }
     }
 }

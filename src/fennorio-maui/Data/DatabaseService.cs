@@ -1,8 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Fennorio.Models;
-using Fennorio.Models.Inventory;
 using Fennorio.Models.Transport;
-using Fennorio.Models.Home;
 using System.Text.Json;
 
 namespace Fennorio.Data;
@@ -128,95 +126,4 @@ ORDER BY tc.created_at_utc ASC, tc.id ASC;";
         return rows.ToArray();
     }
 
-    public async Task<Models.Transport.TransportReportRow[]> SearchTransportReportAsync(
-        DateTime startDateLocal,
-        DateTime endDateLocal,
-        string status,
-        string searchText,
-        bool deletedOnly)
-    {
-        await using var conn = new SqliteConnection($"Data Source={DbPath}");
-        await conn.OpenAsync();
-
-        var rows = new List<Models.Transport.TransportReportRow>();
-
-        string sql = @"
-SELECT
-    tr.id,
-    tr.status,
-    tr.scheduling_type,
-    tr.schedule_at,
-    tr.client_name,
-    tr.client_phone,
-    tr.notes,
-    tr.route_summary,
-    tr.route_total_distance_meters,
-    tr.route_total_duration_seconds,
-    tr.updated_at_utc
-FROM transport_requests tr
-WHERE tr.deleted_at_utc IS NULL
-";
-        if (startDateLocal.Date != DateTime.MinValue.Date || endDateLocal.Date != DateTime.MaxValue.Date)
-        {
-            sql += @"
-  AND datetime(tr.schedule_at) >= datetime(@startDateLocal)
-  AND datetime(tr.schedule_at) <= datetime(@endDateLocal, '+1 day')
-";
-        }
-
-        if (!string.IsNullOrWhiteSpace(status) &&
-            !string.Equals(status, "Todos", StringComparison.OrdinalIgnoreCase))
-        {
-            sql += @"
-  AND tr.status = @status
-";
-        }
-
-        if (!string.IsNullOrWhiteSpace(searchText))
-        {
-            sql += @"
-  AND (
-        tr.id LIKE @searchText
-     OR tr.client_name LIKE @searchText
-     OR tr.client_phone LIKE @searchText
-     OR tr.notes LIKE @searchText
-     OR tr.route_summary LIKE @searchText
-  )
-";
-        }
-
-        sql += @"
-ORDER BY datetime(tr.schedule_at) DESC, tr.id DESC;
-";
-
-        await using var cmd = conn.CreateCommand();
-        cmd.CommandText = sql;
-
-        cmd.Parameters.AddWithValue("@startDateLocal", startDateLocal.ToString("yyyy-MM-dd"));
-        cmd.Parameters.AddWithValue("@endDateLocal", endDateLocal.ToString("yyyy-MM-dd"));
-        cmd.Parameters.AddWithValue("@status", string.IsNullOrWhiteSpace(status) ? "Todos" : status.Trim());
-        cmd.Parameters.AddWithValue("@searchText", $"%{searchText?.Trim()}%");
-
-        await using var reader = await cmd.ExecuteReaderAsync();
-
-        while (await reader.ReadAsync())
-        {
-            rows.Add(new Models.Transport.TransportReportRow
-            {
-                Id = reader.IsDBNull(reader.GetOrdinal("id")) ? "" : reader.GetString(reader.GetOrdinal("id")),
-                Status = reader.IsDBNull(reader.GetOrdinal("status")) ? "" : reader.GetString(reader.GetOrdinal("status")),
-                SchedulingType = reader.IsDBNull(reader.GetOrdinal("scheduling_type")) ? "" : reader.GetString(reader.GetOrdinal("scheduling_type")),
-                ScheduleAt = reader.IsDBNull(reader.GetOrdinal("schedule_at")) ? "" : reader.GetString(reader.GetOrdinal("schedule_at")),
-                ClientName = reader.IsDBNull(reader.GetOrdinal("client_name")) ? null : reader.GetString(reader.GetOrdinal("client_name")),
-                ClientPhone = reader.IsDBNull(reader.GetOrdinal("client_phone")) ? null : reader.GetString(reader.GetOrdinal("client_phone")),
-                Notes = reader.IsDBNull(reader.GetOrdinal("notes")) ? null : reader.GetString(reader.GetOrdinal("notes")),
-                RouteSummary = reader.IsDBNull(reader.GetOrdinal("route_summary")) ? null : reader.GetString(reader.GetOrdinal("route_summary")),
-                TotalDistanceMeters = reader.IsDBNull(reader.GetOrdinal("route_total_distance_meters")) ? null : reader.GetInt32(reader.GetOrdinal("route_total_distance_meters")),
-                TotalDurationSeconds = reader.IsDBNull(reader.GetOrdinal("route_total_duration_seconds")) ? null : reader.GetInt32(reader.GetOrdinal("route_total_duration_seconds")),
-                UpdatedAtUtc = reader.IsDBNull(reader.GetOrdinal("updated_at_utc")) ? "" : reader.GetString(reader.GetOrdinal("updated_at_utc")),
-            });
-        }
-
-        return rows.ToArray();
-    }
 }

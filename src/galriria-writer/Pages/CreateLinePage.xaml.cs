@@ -1,6 +1,6 @@
 using Fennorio.Models;
 using Fennorio.Resources.Strings;
-using Fennorio.Services.ApiClient;
+using static Fennorio.Services.ApiClient;
 
 namespace Fennorio.Pages;
 

@@ -5,12 +5,9 @@ using System.Text.Json;
 using System.Collections.Generic;
 using Microsoft.Data.Sqlite;
 using Fennorio;
-using Fennorio.Device;
-using Fennorio.Factories;
 using Fennorio.Models;
 using Fennorio.Services;
-using Fennorio.Services.ApiClient;
-using Fennorio.Session;
+using static Fennorio.Services.ApiClient;
 
 
 namespace Fennorio.Data;

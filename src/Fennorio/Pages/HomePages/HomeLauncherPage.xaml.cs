@@ -114,7 +114,7 @@ public partial class HomeLauncherPage : ContentPage
         try
         {
             List<AppMenuModuleRow> modules = await App.Db.GetAppMenuModulesAsync().ConfigureAwait(false);
-            (int newCount, int orderedCount, int loadedCount) = await App.Db.GetTransportRequestActiveCountsAsync().ConfigureAwait(false);
+            (int newCount, int orderedCount, int loadedCount) = await App.Db.GetCardsCountsForCurrentSessionAsync().ConfigureAwait(false);
 
             if (modules is not null)
             {

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using Fennorio.Helpers;
 using Fennorio.Models;
 using Fennorio.Services;
 using Fennorio.Services.Sync;

@@ -262,7 +262,7 @@ public partial class EditTransportRequestPage : ContentPage
             try
             {
                 await App.Db.UpdateTransportRequestLocalAsync(
-                    localId: LocalId,
+                    id: LocalId,
                     requestNo: RequestNoEntry.Text?.Trim(),
                     client: client,
                     carrierName: CarrierNameEntry.Text?.Trim(),
@@ -280,10 +280,10 @@ public partial class EditTransportRequestPage : ContentPage
                 if (!string.Equals(selectedStatus, _originalStatus, StringComparison.OrdinalIgnoreCase))
                 {
                     await App.Db.ChangeTransportRequestStatusLocalAsync(
-                        requestLocalId: LocalId,
-                        newStatus: selectedStatus,
-                        reason: null,
-                        plannedPickupAtUtc: null);
+                        id: LocalId,
+                        status: selectedStatus,
+                        acceptedByUserId: null,
+                        deferredUntilUtc: null);
                 }
 
                 // --- Immediate sync ---

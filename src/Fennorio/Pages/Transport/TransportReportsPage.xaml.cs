@@ -2,7 +2,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Fennorio.Data;
 using Fennorio.Models.Transport;
-using Synaps.Page;
 
 namespace Fennorio.Pages.Transport;
 
@@ -12,11 +11,6 @@ public partial class TransportReportsPage : ContentPage
     {
         100, 150, 150, 160, 160, 200, 200, 160, 120, 160, 160, 120, 120, 160, 160, 160
     };
-
-    public TransportReportsPage()
-    {
-        InitializeComponent();
-    }
 
     private DataTemplate CreateReportRowTemplate() => new DataTemplate(() =>
     {

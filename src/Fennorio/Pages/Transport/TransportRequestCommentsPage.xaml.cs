@@ -226,8 +226,8 @@ public partial class TransportRequestCommentsPage : ContentPage
                         savedPhoto.OriginalFileName,
                         savedPhoto.ContentType,
                         savedPhoto.SizeBytes,
-                        checksum: null,
-                        localId: attachmentLocalId);
+                        sha256: null,
+                        attachmentLocalId: attachmentLocalId);
                 }
                 catch
                 {
@@ -382,8 +382,8 @@ public partial class TransportRequestCommentsPage : ContentPage
 
         var relativePath = AttachmentStoragePath.BuildRelative(
             companyId,
-            entity: "transport",
-            recordLocalId: attachmentLocalId,
+            module: "transport",
+            attachmentId: attachmentLocalId,
             fileName: storedFileName);
 
         var destinationPath = AttachmentStoragePath.Resolve(relativePath);

@@ -5514,6 +5514,15 @@ namespace Fennorio.Resources.Strings {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Transport report.
+        /// </summary>
+        internal static string TransportReport {
+            get {
+                return ResourceManager.GetString("TransportReport", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Accepted by.
         /// </summary>
         internal static string TransportReportAcceptedBy {

@@ -1,5 +1,4 @@
 using Fennorio.Models;
-using Fennorio.Services.UseSet;
 
 namespace Fennorio.Services.Sync;
 

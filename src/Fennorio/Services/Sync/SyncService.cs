@@ -9,7 +9,7 @@ public sealed class SyncService
     private readonly DatabaseService _db;
 
     public async Task<int> SyncUsersAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -31,15 +31,14 @@ public sealed class SyncService
 
         var remoteUsers =
             await _api.GetUsersAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
 
         await _db.UpsertUsersAsync(
-            users:
                 remoteUsers);
 
         var newLastSyncUtc =
@@ -57,7 +56,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncCurrentCompanyAsync(
-    CancellationToken ct)
+    CancellationToken ct = default)
     {
         var currentCompany =
             await _api.GetCurrentCompanyAsync(
@@ -77,7 +76,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncFactoriesAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -99,15 +98,14 @@ public sealed class SyncService
 
         var remoteFactories =
             await _api.GetFactoriesAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
 
         await _db.UpsertFactoriesAsync(
-            factories:
                 remoteFactories);
 
         var newLastSyncUtc =
@@ -125,7 +123,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncUserFactoriesAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -147,15 +145,14 @@ public sealed class SyncService
 
         var remoteUserFactories =
             await _api.GetUserFactoriesAsync(
-                onlyEnabled:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
 
         await _db.UpsertUserFactoriesAsync(
-            userFactories:
                 remoteUserFactories);
 
         var newLastSyncUtc =
@@ -173,7 +170,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncAppModulesAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -195,15 +192,14 @@ public sealed class SyncService
 
         var remoteAppModules =
             await _api.GetAppModulesAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
 
         await _db.UpsertAppModulesAsync(
-            appModules:
                 remoteAppModules);
 
         var newLastSyncUtc =
@@ -221,7 +217,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncUserAppModulesAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -243,15 +239,14 @@ public sealed class SyncService
 
         var remoteUserAppModules =
             await _api.GetUserAppModulesAsync(
-                onlyEnabled:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
 
         await _db.UpsertUserAppModulesAsync(
-            userAppModules:
                 remoteUserAppModules);
 
         var newLastSyncUtc =
@@ -269,7 +264,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncOnCallAssignmentsAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -291,15 +286,14 @@ public sealed class SyncService
 
         var remoteAssignments =
             await _api.GetOnCallAssignmentsAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
 
         await _db.UpsertOnCallAssignmentsAsync(
-            onCallAssignments:
                 remoteAssignments);
 
         var newLastSyncUtc =
@@ -317,7 +311,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncPlantsAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -339,15 +333,14 @@ public sealed class SyncService
 
         var remotePlants =
             await _api.GetPlantsAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
 
         await _db.UpsertPlantsAsync(
-            plants:
                 remotePlants);
 
         var newLastSyncUtc =
@@ -365,7 +358,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncLinesAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -387,9 +380,9 @@ public sealed class SyncService
 
         var remoteLines =
             await _api.GetLinesAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -413,7 +406,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncModulesAsync(
-    CancellationToken ct)
+    CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -435,9 +428,9 @@ public sealed class SyncService
 
         var remoteModules =
             await _api.GetModulesAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -461,7 +454,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncStatusesAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -483,9 +476,9 @@ public sealed class SyncService
 
         var remoteStatuses =
             await _api.GetStatusesAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -509,7 +502,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncIssueTypesAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -531,9 +524,9 @@ public sealed class SyncService
 
         var remoteIssueTypes =
             await _api.GetIssueTypesAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -557,7 +550,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncTeamsAsync(
-    CancellationToken ct)
+    CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -579,9 +572,9 @@ public sealed class SyncService
 
         var remoteTeams =
             await _api.GetTeamsAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -605,7 +598,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncTeamMembersAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -627,9 +620,9 @@ public sealed class SyncService
 
         var remoteTeamMembers =
             await _api.GetTeamMembersAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -653,7 +646,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncTransportUsersAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -675,15 +668,14 @@ public sealed class SyncService
 
         var remoteTransportUsers =
             await _api.GetTransportUsersAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
 
         await _db.UpsertTransportUsersAsync(
-            transportUsers:
                 remoteTransportUsers);
 
         var newLastSyncUtc =
@@ -709,7 +701,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncNotesAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -731,9 +723,9 @@ public sealed class SyncService
 
         var remoteNotes =
             await _api.GetNotesAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -757,7 +749,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncTicketsPullConfirmAsync(
-    CancellationToken ct)
+    CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -779,9 +771,9 @@ public sealed class SyncService
 
         var tickets =
             await _api.GetTicketsAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -805,7 +797,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncTicketActivityAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -827,15 +819,14 @@ public sealed class SyncService
 
         var ticketActivities =
             await _api.GetTicketActivityAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
 
         await _db.UpsertTicketActivityAsync(
-            ticketActivities:
                 ticketActivities);
 
         var newLastSyncUtc =
@@ -853,7 +844,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncAttachmentsAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -875,9 +866,9 @@ public sealed class SyncService
 
         var attachments =
             await _api.GetAttachmentsAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -910,7 +901,7 @@ public sealed class SyncService
     ///   transport_requests_{companyId}.
     /// </summary>
     public async Task<int> SyncTransportRequestsAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var companyId =
             await _db.GetActiveCompanyIdAsync();
@@ -946,9 +937,9 @@ public sealed class SyncService
 
         var remoteRequests =
             await _api.GetTransportRequestsAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -990,7 +981,7 @@ public sealed class SyncService
     ///   transport_comments_{companyId}.
     /// </summary>
     public async Task<int> SyncTransportCommentsAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var companyId =
             await _db.GetActiveCompanyIdAsync();
@@ -1026,9 +1017,9 @@ public sealed class SyncService
 
         var remoteComments =
             await _api.GetTransportCommentsAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -1070,7 +1061,7 @@ public sealed class SyncService
     ///   transport_attachments_{companyId}.
     /// </summary>
     public async Task<int> SyncTransportAttachmentsAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var companyId =
             await _db.GetActiveCompanyIdAsync();
@@ -1106,9 +1097,9 @@ public sealed class SyncService
 
         var remoteAttachments =
             await _api.GetTransportAttachmentsAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);
@@ -1153,7 +1144,7 @@ public sealed class SyncService
                     .AttachmentStoragePath
                     .BuildRelative(
                         companyId: companyId,
-                        moduleCode: "transport",
+                        module: "transport",
                         attachmentId: attachmentLocalId,
                         fileName: fileName);
 
@@ -1193,9 +1184,9 @@ public sealed class SyncService
             }
 
             await _db.SetTransportAttachmentLocalPathAsync(
-                attachmentId:
+                attachmentLocalId:
                     attachmentLocalId,
-                localFilePath:
+                localPath:
                     relativePath);
         }
 
@@ -1236,7 +1227,7 @@ public sealed class SyncService
     /// It does not fetch seen rows request-by-request.
     /// </summary>
     public async Task<int> SyncTransportSeenAsync(
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var companyId =
             await _db.GetActiveCompanyIdAsync();
@@ -1272,9 +1263,9 @@ public sealed class SyncService
 
         var remoteSeenRows =
             await _api.GetTransportSeenAsync(
-                onlyActive:
-                    true,
-                updatedAfterUtc:
+                includeDeleted:
+                    false,
+                sinceUtc:
                     updatedAfterUtc,
                 ct:
                     ct);

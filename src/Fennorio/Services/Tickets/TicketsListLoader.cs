@@ -14,7 +14,7 @@ public sealed class TicketsListLoader
     ///  - затем читает данные из локальной БД
     ///  - затем сравнивает server marker с локальным marker и вычисляет HasConversationChanges
     /// </summary>
-    public async Task<TicketRow[]> LoadAsync(bool runSyncFirst, int limit, CancellationToken ct)
+    public async Task<TicketRow[]> LoadAsync(bool runSyncFirst, int limit, CancellationToken ct = default)
     {
         if (runSyncFirst)
         {

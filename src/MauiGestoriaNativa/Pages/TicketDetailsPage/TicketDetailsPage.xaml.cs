@@ -6,9 +6,6 @@ using Microsoft.Maui.Controls.PlatformConfiguration.AndroidSpecific;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
 using Fennorio.Models;
-using Fennorio.Services.Common;
-using Fennorio.Services.Local;
-using Fennorio.Services.Remote;
 
 namespace Fennorio.Pages;
 

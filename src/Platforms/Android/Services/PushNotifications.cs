@@ -1,4 +1,4 @@
-using ApiClient;
+using static Fennorio.Services.ApiClient;
 using Microsoft.Maui.Controls;
 
 namespace Fennorio.Services.Notifications;

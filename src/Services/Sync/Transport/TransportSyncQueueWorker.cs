@@ -6,7 +6,7 @@ using Fennorio.Data;
 using Fennorio.Models.Transport;
 using Fennorio.Services.Sync.Tickets.Push;
 using Fennorio.Services.Transport;
-using ApiClient = Synaps_API.Client;
+using ApiClient = Fennorio.Services.ApiClient;
 
 namespace Fennorio.Services.Sync.Transport;
 

@@ -252,7 +252,7 @@ public partial class LoginPage : ContentPage
             var payload = new
             {
                 environment = "production",
-                baseUrl = "https://api.example"
+                apiBaseUrl = "https://api.example"
             };
 
             var environmentJson = JsonSerializer.Serialize(

@@ -1,9 +1,5 @@
-using ApiClient;
 using Microsoft.Data.Sqlite;
 using Fennorio.Models;
-using Fennorio.Services.Admin;
-using Fennorio.Services.Work.Notes;
-using Fennorio.Services.Work.Tickets;
 using System.Text.Json;
 
 namespace Fennorio.Services.Sync.Tickets.Pull;
@@ -18,7 +14,7 @@ public static class SyncPuller
 
             var remoteTickets = await App.Api.GetTicketsAsync(
                 includeDeleted: true,
-                updatedAfter: null,
+                sinceUtc: null,
                 ct).ConfigureAwait(false);
 
             await App.Db.UpsertTicketsAsync(remoteTickets).ConfigureAwait(false);

@@ -1,4 +1,4 @@
-using ApiClient;
+using static Fennorio.Services.ApiClient;
 using Microsoft.Data.Sqlite;
 using Fennorio.Data;
 using Fennorio.Models.Sync;

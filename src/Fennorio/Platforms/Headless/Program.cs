@@ -1,0 +1,9 @@
+namespace Fennorio;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        return Microsoft.Maui.Controls.HeadlessHost.Run(MauiProgram.CreateMauiApp(), args);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Fennorio.Services;
+
+public static class TransportProcessState
+{
+    public const string Draft = "draft";
+}

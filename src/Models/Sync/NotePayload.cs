@@ -1,0 +1,5 @@
+namespace Fennorio.Models.Sync;
+
+public class NotePayload
+{
+}

@@ -1,0 +1,28 @@
+namespace Fennorio.Models;
+
+public class TicketTimelineItem
+{
+    public string Id { get; set; } = "";
+    public string ItemType { get; set; } = "";
+    public string Text { get; set; } = "";
+    public string? UserId { get; set; }
+    public string? UserDisplayName { get; set; }
+    public string? ActivityType { get; set; }
+    public string? PayloadJson { get; set; }
+    public DateTime TimestampUtc { get; set; }
+    public bool IsMine { get; set; }
+    public bool IsSystem { get; set; }
+    public string? AttachmentId { get; set; }
+    public string? ImagePath { get; set; }
+
+    public string AuthorText => UserDisplayName ?? UserId ?? "";
+    public string TimestampText => TimestampUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
+
+    // read by the templates in TicketDetailsPage.xaml
+    public string Author => AuthorText;
+    public string RelativeTimestamp => TimestampText;
+    public string ChatText => Text;
+    public Color TextColor => IsMine ? Colors.Black : Colors.DimGray;
+    public LayoutOptions HorizontalAlignment => IsMine ? LayoutOptions.End : LayoutOptions.Start;
+    public string? ImageChatUrl => ImagePath;
+}
