@@ -407,6 +407,7 @@ public partial class TicketDetailsPage : ContentPage
                 throw;
             }
 
+            await this.LoadPageAsync().ConfigureAwait(false);
             await this.RefreshPageAsync().ConfigureAwait(false);
 
             this._isNearBottom = true;
@@ -495,6 +496,7 @@ public partial class TicketDetailsPage : ContentPage
                     break;
 
                 await this.RefreshPageAsync().ConfigureAwait(false);
+                await this.LoadPageAsync().ConfigureAwait(false);
             }
         }
         catch (TaskCanceledException)

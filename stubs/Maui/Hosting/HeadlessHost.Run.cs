@@ -78,13 +78,14 @@ sealed class UiLoop : SynchronizationContext
     public override void OperationStarted() { Interlocked.Increment(ref _operations); Touch(); }
     public override void OperationCompleted() { Interlocked.Decrement(ref _operations); Touch(); }
 
-    /// <summary>Nothing queued or running, no async handler pending (unless it waits for a dialog), quiet for <paramref name="quietMs"/>.</summary>
+    /// <summary>Nothing queued or running, quiet for <paramref name="quietMs"/>, and no async handler pending
+    /// (unless it waits for a dialog, or nothing has moved for 3 s: a handler awaiting something endless).</summary>
     public bool Settled(int quietMs)
     {
         bool dialogOpen;
         lock (HeadlessHost.Dialogs) dialogOpen = HeadlessHost.Dialogs.Count > 0;
-        return _queue.Count == 0 && !_running && (Volatile.Read(ref _operations) <= 0 || dialogOpen)
-            && Environment.TickCount64 - Interlocked.Read(ref _last) >= quietMs;
+        var quiet = Environment.TickCount64 - Interlocked.Read(ref _last);
+        return _queue.Count == 0 && !_running && quiet >= quietMs && (Volatile.Read(ref _operations) <= 0 || dialogOpen || quiet >= 3000);
     }
 
     public void Stop() => _queue.CompleteAdding();

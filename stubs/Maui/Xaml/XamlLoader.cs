@@ -25,7 +25,9 @@ public static partial class XamlLoader
         public List<object> Stack = new();
     }
 
+#pragma warning disable CA2255 // the stand-in installs its string conversion for bindings as soon as it is loaded
     [ModuleInitializer]
+#pragma warning restore CA2255
     internal static void Install() => HeadlessHost.StringConverter = (s, t) =>
     {
         try { return ConvertString(s, t, null); }
@@ -351,7 +353,7 @@ public static partial class XamlLoader
         {
             if (instance is BindableObject bo)
             {
-                if (prop == null && BindableObject.FindBindableProperty(type, name) == null) Debug($"{type.Name}.{name}: binding to an unknown property");
+                if (prop == null && BindableObject.FindBindableProperty(type, name) == null) Warn(e, $"{type.Name}.{name}: binding to an unknown property");
                 bo.SetBinding(name, binding);
             }
             else Warn(e, $"{type.Name} is not bindable ({name})");
