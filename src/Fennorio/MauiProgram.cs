@@ -8,6 +8,7 @@ public static class MauiProgram
     {
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<App>();
+        Fennorio.Services.Notifications.PushNotificationsPlatform.Init();
         return builder.Build();
     }
 }

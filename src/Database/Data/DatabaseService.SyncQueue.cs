@@ -85,15 +85,15 @@ ON CONFLICT(key) DO UPDATE SET
         await cmd.ExecuteNonQueryAsync().ConfigureAwait(false);
     }
 
-    // domain markers from api/SyncStatus ("security", "access", "transport")
+    // domain markers from api/SyncStatus ("security", "access", "transport"), per company as PurgeTransportLocalAsync deletes them
     public async Task<long?> GetDomainMarkerAsync(string domain)
     {
-        var raw = await GetSyncMetaValueAsync("domain_marker_" + domain).ConfigureAwait(false);
+        var raw = await GetSyncMetaValueAsync($"domain_marker_{domain}_{await GetActiveCompanyIdAsync().ConfigureAwait(false)}").ConfigureAwait(false);
         return long.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var marker) ? marker : null;
     }
 
-    public Task SetDomainMarkerAsync(string domain, long marker)
-        => SetSyncMetaValueAsync("domain_marker_" + domain, marker.ToString(CultureInfo.InvariantCulture));
+    public async Task SetDomainMarkerAsync(string domain, long marker)
+        => await SetSyncMetaValueAsync($"domain_marker_{domain}_{await GetActiveCompanyIdAsync().ConfigureAwait(false)}", marker.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
 
     // last seen conversation version of a ticket (key as in TicketsListLoader.BuildTicketMarkerKey)
     public async Task<int?> GetTicketConversationMarkerAsync(string ticketId)

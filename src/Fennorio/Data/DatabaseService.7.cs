@@ -194,7 +194,7 @@ VALUES
 
             var queuePayload = new
             {
-                id,
+                transport_seen_id = id,
                 transport_request_id = transportRequestId,
                 client_local_id = id
             };

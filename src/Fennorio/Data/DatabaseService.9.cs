@@ -164,6 +164,8 @@ WHERE tr.company_id = @company_id
          LIKE '%' || LOWER(@search_text) || '%'
       OR LOWER(COALESCE(updated_user.display_name, ''))
          LIKE '%' || LOWER(@search_text) || '%'
+      OR EXISTS (SELECT 1 FROM transport_comments c WHERE c.transport_request_id = tr.id AND c.deleted_at_utc IS NULL
+                 AND LOWER(COALESCE(c.content, '')) LIKE '%' || LOWER(@search_text) || '%')
   )
 
 ORDER BY

@@ -139,6 +139,7 @@ public partial class AppShell : Shell
         }
 
         DeviceId = deviceId;
+        _ = Fennorio.Services.Notifications.PushNotificationsPlatform.OnSignedInAsync(deviceId);
 
         await RefreshBackendStatusAsync();
     }

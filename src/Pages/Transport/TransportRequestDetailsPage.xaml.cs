@@ -32,7 +32,7 @@ public partial class TransportRequestDetailsPage : ContentPage
         await LoadLocalAsync();
         try
         {
-            await App.Db.CreateTransportSeenLocalAsync(LocalId);
+            await App.Db.AcknowledgeTransportRequestSeenAsync(LocalId);
 
             await Fennorio.Services.Sync.SyncBootstrapper.RunTransportPushAsync(CancellationToken.None);
             await Fennorio.Services.Sync.SyncBootstrapper.RunTransportSeenPullAsync(LocalId, CancellationToken.None);
@@ -73,7 +73,7 @@ public partial class TransportRequestDetailsPage : ContentPage
         DesktopStatusLabel.Text = statusText;
         MobileStatusLabel.Text = statusText;
 
-        var comments = await App.Db.GetTransportCommentsForRequestAsync(LocalId);
+        var comments = await App.Db.GetTransportCommentsAsync(LocalId);
 
         foreach (var comment in comments)
         {

@@ -62,12 +62,12 @@ public partial class TransportRequestsPage : ContentPage
     {
         if (_showDeletedOnly)
         {
-            var deletedRows = await App.Db.GetDeletedTransportRequestsForListAsync(200);
+            var deletedRows = await App.Db.GetDeletedTransportRequestsAsync(200);
             TransportRequestsCollection.ItemsSource = deletedRows;
             return;
         }
 
-        _allRows = await App.Db.GetTransportRequestsForListAsync(200);
+        _allRows = await App.Db.GetTransportRequestListAsync(200);
         ShowByStatus(_activeStatus);
     }
 

@@ -249,8 +249,15 @@ public abstract class BindingBase
     {
         if (!ok) { result = FallbackValue; return FallbackValue != null; }
         value ??= TargetNullValue;
-        result = StringFormat != null && value != null ? string.Format(CultureInfo.CurrentCulture, StringFormat, value) : value;
+        result = StringFormat != null && value != null ? Format(StringFormat, value, new[] { value }) : value;
         return true;
+    }
+
+    /// <summary>As MAUI's TryFormat: a format that doesn't fit its arguments gives <paramref name="unformatted"/>.</summary>
+    private protected static object? Format(string format, object? unformatted, object?[] args)
+    {
+        try { return string.Format(CultureInfo.CurrentCulture, format, args); }
+        catch (FormatException) { return unformatted; }
     }
 }
 
@@ -310,7 +317,7 @@ public sealed class MultiBinding : BindingBase
         var values = new object?[Bindings.Count];
         for (var i = 0; i < values.Length; i++)
             if (!Bindings[i].TryEvaluate(context, typeof(object), subscribe, out values[i])) return Finish(false, null, out value);
-        value = StringFormat != null ? string.Format(CultureInfo.CurrentCulture, StringFormat, values) : string.Join(" ", values);
+        value = StringFormat != null ? Format(StringFormat, string.Join(" ", values), values) : string.Join(" ", values);
         return true;
     }
 }

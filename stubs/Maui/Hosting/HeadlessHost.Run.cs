@@ -2,7 +2,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
-using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Hosting;
 
@@ -30,7 +29,6 @@ public static partial class HeadlessHost
         var name = i >= 0 && i + 1 < args.Length ? args[i + 1] : "WinUI";
         DeviceInfo.CurrentPlatform = new[] { DevicePlatform.WinUI, DevicePlatform.Android, DevicePlatform.iOS, DevicePlatform.MacCatalyst }
             .FirstOrDefault(p => p.ToString().Equals(name, StringComparison.OrdinalIgnoreCase), DevicePlatform.Create(name));
-        AppInfo.AppAssembly = app.ApplicationType.Assembly;
         var session = new HeadlessSession(app, print);
         session.Invoke(() => session.App = app.CreateApplication()).Wait();
         session.Invoke(() => session.App!.SendStart()).Wait();
@@ -79,11 +77,12 @@ sealed class UiLoop : SynchronizationContext
     public override void OperationCompleted() { Interlocked.Decrement(ref _operations); Touch(); }
 
     /// <summary>Nothing queued or running, quiet for <paramref name="quietMs"/>, and no async handler pending
-    /// (unless it waits for a dialog, or nothing has moved for 3 s: a handler awaiting something endless).</summary>
+    /// (unless it waits for a dialog or modal page, or nothing has moved for 3 s: a handler awaiting something endless).</summary>
     public bool Settled(int quietMs)
     {
         bool dialogOpen;
         lock (HeadlessHost.Dialogs) dialogOpen = HeadlessHost.Dialogs.Count > 0;
+        dialogOpen |= Application.Current?.Windows.Any(w => w.ModalStack.Count > 0) == true;
         var quiet = Environment.TickCount64 - Interlocked.Read(ref _last);
         return _queue.Count == 0 && !_running && quiet >= quietMs && (Volatile.Read(ref _operations) <= 0 || dialogOpen || quiet >= 3000);
     }
@@ -184,6 +183,19 @@ public sealed class HeadlessSession : IDisposable
 
     public void Dispose()
     {
+        // the app ends as when its window is destroyed: the shown pages disappear (stopping what they started)
+        try
+        {
+            Invoke(() =>
+            {
+                foreach (var w in App?.Windows.ToList() ?? new())
+                {
+                    foreach (var p in Enumerable.Reverse(w.VisibleChain())) p.SendDisappearing();
+                    w.SendDestroying();
+                }
+            }).Wait(5000);
+        }
+        catch (AggregateException) { } // reported on the UI thread
         _loop.Stop();
         HeadlessHost.UiContext = _previousContext;
         HeadlessHost.Print = _previousPrint;
@@ -216,7 +228,8 @@ public sealed class HeadlessSession : IDisposable
             case "answer": Answer(rest); break;
             case "back": Back(); break;
             case "resume": App?.Windows.FirstOrDefault()?.SendResumed(); break;
-            default: Print($"?? unknown command '{verb}' (show, type, tap, pick, date, answer, back, resume, wait, quit)"); break;
+            case "push": Plugin.Firebase.CloudMessaging.CrossFirebaseCloudMessaging.Deliver(rest); break;
+            default: Print($"?? unknown command '{verb}' (show, type, tap, pick, date, answer, back, resume, push, wait, quit)"); break;
         }
     }
 

@@ -33,6 +33,7 @@ public sealed class MauiAppBuilder : IFontCollection
     public MauiAppBuilder UseMauiApp<TApp>() where TApp : Application, new()
     {
         _type = typeof(TApp);
+        Microsoft.Maui.ApplicationModel.AppInfo.AppAssembly = _type.Assembly;
         _create = () => new TApp();
         return this;
     }

@@ -194,7 +194,7 @@ public partial class CreateTransportRequestPage : ContentPage
 
             await DisplayAlertAsync(
                 AppResources.CreateTransportTemplateLoadedTitle,
-                AppResources.CreateTransportTemplateLoadedMessage,
+                string.Format(AppResources.CreateTransportTemplateLoadedMessage, selected),
                 AppResources.CommonOk);
         }
         catch (Exception ex)

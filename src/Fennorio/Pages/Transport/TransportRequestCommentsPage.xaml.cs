@@ -46,7 +46,7 @@ public partial class TransportRequestCommentsPage : ContentPage
         if (string.IsNullOrWhiteSpace(LocalId))
             return;
 
-        var comments = await App.Db.GetTransportCommentsForRequestAsync(LocalId);
+        var comments = await App.Db.GetTransportCommentsAsync(LocalId);
 
         foreach (var comment in comments)
         {

@@ -32,7 +32,7 @@ public sealed class SyncService
         var remoteUsers =
             await _api.GetUsersAsync(
                 includeDeleted:
-                    false,
+                    true,
                 sinceUtc:
                     updatedAfterUtc,
                 ct:
