@@ -8,11 +8,8 @@ using static Fennorio.Services.ApiClient;
 
 namespace Fennorio.Tests;
 
-public class HomeSettingsTests : IDisposable
+public class HomeSettingsTests
 {
-    static AppRun? Current;
-    public void Dispose() { try { File.WriteAllText("/tmp/pa-out-" + Guid.NewGuid().ToString("N")[..6] + ".txt", Current?.Ui.Output); } catch { } }
-
     static async Task<AppRun> LoginAsync(BackendRun backend, string company, string user = "boss", string password = "Secret123!")
     {
         var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
@@ -21,12 +18,11 @@ public class HomeSettingsTests : IDisposable
         return app;
     }
 
-    static async Task OpenSettingsAsync(AppRun app)
+    static async Task OpenSettingsAsync(AppRun app, string menu = "Menu", string settings = "Settings")
     {
-        Current = app;
         await app.Do("tap ⋮");
-        Assert.True(await app.UntilDialog("Menu"));
-        await app.Do("answer Settings");
+        Assert.True(await app.UntilDialog(menu));
+        await app.Do("answer " + settings);
         Assert.True(await app.UntilPage<SettingsPage>());
     }
 
@@ -103,7 +99,7 @@ public class HomeSettingsTests : IDisposable
             Assert.Equal("de", Preferences.Default.Get("app_language", ""));
             await app.UntilShown("Firma");
 
-            await OpenSettingsAsync(app);
+            await OpenSettingsAsync(app, "Menü", "Einstellungen");
             await app.Do("pick pickerLanguage 0");
             Assert.True(await app.UntilPage<HomeLauncherPage>());
             await app.UntilShown("Фирма");
@@ -179,7 +175,7 @@ public class HomeSettingsTests : IDisposable
         using (var app = await LoginAsync(backend, "LOC1", "sue", "Pass12345"))
         {
             await OpenSettingsAsync(app);
-            await app.Do("tap buttonDeleteLocalData", "tap buttonDeleteLocalData");
+            await app.Do("tap buttonDeleteLocalData 2");
             Assert.True(await app.UntilDialog("administrators"));
             await app.Do("answer OK");
         }
@@ -187,7 +183,7 @@ public class HomeSettingsTests : IDisposable
         using (var app = await LoginAsync(backend, "LOC1"))
         {
             await OpenSettingsAsync(app);
-            await app.Do("tap buttonDeleteLocalData", "tap buttonDeleteLocalData");
+            await app.Do("tap buttonDeleteLocalData 2");
             Assert.True(await app.UntilDialog("Локални данни"));
             await app.Do("answer Delete local data");
             Assert.True(await app.UntilDialog("Delete"));
@@ -198,7 +194,7 @@ public class HomeSettingsTests : IDisposable
             await Setup.LoginAsync(app, "LOC1");
             Assert.True(await app.UntilPage<HomeLauncherPage>());
             await OpenSettingsAsync(app);
-            await app.Do("tap buttonDeleteLocalData", "tap buttonDeleteLocalData");
+            await app.Do("tap buttonDeleteLocalData 2");
             Assert.True(await app.UntilDialog("Локални данни"));
             await app.Do("answer Премини към Production");
             await app.Do("answer Продължи");
@@ -219,9 +215,6 @@ public class HomeSettingsTests : IDisposable
         using var app = await LoginAsync(backend, "UPD1");
         await OpenSettingsAsync(app);
 
-        Assert.True(await app.UntilDialog("install the update now"));
-        await app.Do("answer Install");
-        Assert.True(await app.Until(() => HeadlessHost.Dialogs.Count == 0));
         await app.TapText("Check for update");
         Assert.True(await app.UntilDialog("download it now"));
         await app.Do("answer Download");

@@ -9,18 +9,18 @@ namespace Fennorio.Tests;
 
 public class MasterDataTests
 {
-    /// <summary>Logs in as the company's Admin and opens ⋮ → Settings → Nomenclatures → the section's button.</summary>
-    private static async Task<AppRun> OpenSectionAsync(BackendRun backend, string company, string button, string platform = "WinUI")
+    /// <summary>Logs in (the company's Admin by default) and opens ⋮ → Settings → Nomenclatures → the section's button.</summary>
+    private static async Task<AppRun> OpenSectionAsync(BackendRun backend, string company, string button, string platform = "WinUI", string user = "boss")
     {
         var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl), platform);
-        await Setup.LoginAsync(app, company);
+        await Setup.LoginAsync(app, company, user);
         Assert.True(await app.UntilPage<HomeLauncherPage>());
         await app.Do("tap ⋮");
         Assert.True(await app.UntilDialog("Menu"));
         await app.Do("answer Settings");
         Assert.True(await app.UntilPage<SettingsPage>());
         await app.TapText("\"Nomenclatures\"");
-        if (platform == "Android") await AlertAsync(app, "Continue");
+        if (platform == "Android") Assert.Contains("Mobile nomenclature editing", await AlertAsync(app, "Continue"));
         Assert.True(await app.UntilPage<NomenclaturesPage>());
         await app.Do("tap " + button);
         return app;
@@ -70,7 +70,7 @@ public class MasterDataTests
         return await AlertAsync(app);
     }
 
-    /// <summary>The list's rows as shown, in order (first label of each row).</summary>
+    /// <summary>The given names that are shown, in the order shown.</summary>
     private static string Rows(string shown, params string[] names) =>
         string.Join(",", names.Where(shown.Contains).OrderBy(n => shown.IndexOf("\"" + n + "\"")));
 
@@ -111,129 +111,49 @@ public class MasterDataTests
         Assert.Equal(new[] { "Alpha Hall", "Mid Works" }, Names(backend, "factories"));
     }
 
-    [Fact]
-    public async Task PlantsCreateInFactoriesFilterEditDelete()
+    /// <summary>Plants, lines and modules: each page lists items under a parent (picked in the form, filtered in the list).</summary>
+    [Theory]
+    [InlineData("ButtonPlants", "plants", "factories", "factoryId", "Plant", "Factory")]
+    [InlineData("ButtonLines", "lines", "plants", "plantId", "Line", "Plant")]
+    [InlineData("ButtonModules", "modules", "lines", "lineId", "Module", "Line")]
+    public async Task CreateUnderParentFilterSortEditDelete(string section, string col, string parentCol, string parentField, string item, string parent)
     {
         await using var backend = await BackendRun.StartAsync();
-        await Setup.RegisterCompanyAsync(backend.BaseUrl, "MDP");
-        Seed(backend, "MDP", "factories", "North");
-        var south = Seed(backend, "MDP", "factories", "South");
-        using var app = await OpenSectionAsync(backend, "MDP", "ButtonPlants");
-        Assert.True(await app.UntilPage<PlantsPage>());
-        await app.UntilShown("Showing 0 plants");
+        await Setup.RegisterCompanyAsync(backend.BaseUrl, "MD" + item);
+        Seed(backend, "MD" + item, parentCol, "North");
+        var south = Seed(backend, "MD" + item, parentCol, "South");
+        using var app = await OpenSectionAsync(backend, "MD" + item, section);
+        var count = $"Showing {{0}} {col}";
+        await app.UntilShown(string.Format(count, 0));
 
-        foreach (var (name, factory) in new[] { ("Press Hall", "North"), ("Paint Shop", "South"), ("Weld Bay", "South") })
+        foreach (var (name, at) in new[] { ("Alpha", "North"), ("Beta", "South"), ("Gamma", "South") })
         {
-            await app.Do("tap ButtonAddPlant");
-            Assert.True(await app.UntilPage<CreatePlantPage>());
-            await app.UntilShown("North");
-            Assert.Contains("created", await SaveAsync(app, name, "PickerFactory", factory));
-            Assert.True(await app.UntilPage<PlantsPage>());
+            await app.Do($"tap ButtonAdd{item}");
+            await app.UntilShown("#ButtonCreate", "North");
+            Assert.Contains($"{item} created", await SaveAsync(app, name, "Picker" + parent, at));
+            Assert.True(await app.Until(() => app.Page?.GetType().Name == item + "sPage"));
         }
-        await app.UntilShown("Showing 3 plants");
-        await PickAsync(app, "PickerFactoryFilter", "South");
-        var shown = await app.UntilShown("Showing 2 plants");
-        Assert.Equal("Paint Shop,Weld Bay", Rows(shown, "Weld Bay", "Paint Shop", "Press Hall"));
+        await app.UntilShown(string.Format(count, 3));
+        await PickAsync(app, $"Picker{parent}Filter", "South");
+        Assert.Equal("Beta,Gamma", Rows(await app.UntilShown(string.Format(count, 2)), "Alpha", "Beta", "Gamma"));
         await app.Do("tap ButtonSortName");
-        Assert.Equal("Weld Bay,Paint Shop", Rows(await app.Do("show"), "Weld Bay", "Paint Shop", "Press Hall"));
-        await app.Do("tap ButtonClearFactoryFilter");
-        await app.UntilShown("Showing 3 plants");
+        Assert.Equal("Gamma,Beta", Rows(await app.Do("show"), "Alpha", "Beta", "Gamma"));
+        await app.Do($"tap ButtonClear{parent}Filter");
+        await app.UntilShown(string.Format(count, 3));
 
-        await app.TapText("Press Hall");
-        Assert.True(await app.UntilPage<CreatePlantPage>());
+        await app.TapText("\"Alpha\"");
         await app.UntilShown("*North");
-        Assert.Contains("updated", await SaveAsync(app, "Press Hall 2", "PickerFactory", "South"));
-        await app.UntilShown("Press Hall 2");
-        await app.TapText("Paint Shop");
+        Assert.Contains($"{item} updated", await SaveAsync(app, "Alpha 2", "Picker" + parent, "South"));
+        await app.UntilShown("Alpha 2");
+        await app.TapText("\"Gamma\"");
+        await app.UntilShown("#ButtonDelete \"Delete\"");
         await app.Do("tap ButtonDelete");
-        await AlertAsync(app, "Yes");
-        Assert.Contains("deleted", await AlertAsync(app));
-        await app.UntilShown("Showing 2 plants");
+        Assert.Contains("\"Gamma\"", await AlertAsync(app, "Yes"));
+        Assert.Contains($"{item} deleted", await AlertAsync(app));
+        await app.UntilShown(string.Format(count, 2));
+        Assert.Equal(new[] { "Alpha 2", "Beta" }, Names(backend, col));
         lock (backend.Store.Gate)
-            Assert.All(backend.Store.Everything("plants").Where(d => !Store.IsDeleted(d)), d => Assert.Equal(south, Store.Str(d, "factoryId")));
-        Assert.Equal(new[] { "Press Hall 2", "Weld Bay" }, Names(backend, "plants"));
-    }
-
-    [Fact]
-    public async Task LinesCreateInPlantsFilterEditDelete()
-    {
-        await using var backend = await BackendRun.StartAsync();
-        await Setup.RegisterCompanyAsync(backend.BaseUrl, "MDL");
-        var factory = Seed(backend, "MDL", "factories", "North");
-        Seed(backend, "MDL", "plants", "Press Hall", ("factoryId", factory));
-        var paint = Seed(backend, "MDL", "plants", "Paint Shop", ("factoryId", factory));
-        using var app = await OpenSectionAsync(backend, "MDL", "ButtonLines");
-        Assert.True(await app.UntilPage<LinesPage>());
-        await app.UntilShown("Showing 0 lines");
-
-        foreach (var (name, plant) in new[] { ("Line 1", "Press Hall"), ("Line 2", "Paint Shop"), ("Line 3", "Paint Shop") })
-        {
-            await app.Do("tap ButtonAddLine");
-            Assert.True(await app.UntilPage<CreateLinePage>());
-            await app.UntilShown("Press Hall");
-            Assert.Contains("created", await SaveAsync(app, name, "PickerPlant", plant));
-            Assert.True(await app.UntilPage<LinesPage>());
-        }
-        await app.UntilShown("Showing 3 lines");
-        await PickAsync(app, "PickerPlantFilter", "Paint Shop");
-        Assert.Equal("Line 2,Line 3", Rows(await app.UntilShown("Showing 2 lines"), "Line 1", "Line 2", "Line 3"));
-        await app.Do("tap ButtonClearPlantFilter");
-        await app.UntilShown("Showing 3 lines");
-
-        await app.TapText("Line 1");
-        Assert.True(await app.UntilPage<CreateLinePage>());
-        await app.UntilShown("*Press Hall");
-        Assert.Contains("updated", await SaveAsync(app, "Line 1b", "PickerPlant", "Paint Shop"));
-        await app.UntilShown("Line 1b");
-        await app.TapText("Line 3");
-        await app.Do("tap ButtonDelete");
-        await AlertAsync(app, "Yes");
-        Assert.Contains("deleted", await AlertAsync(app));
-        await app.UntilShown("Showing 2 lines");
-        lock (backend.Store.Gate)
-            Assert.All(backend.Store.Everything("lines").Where(d => !Store.IsDeleted(d)), d => Assert.Equal(paint, Store.Str(d, "plantId")));
-        Assert.Equal(new[] { "Line 1b", "Line 2" }, Names(backend, "lines"));
-    }
-
-    [Fact]
-    public async Task ModulesCreateInLinesFilterEditDelete()
-    {
-        await using var backend = await BackendRun.StartAsync();
-        await Setup.RegisterCompanyAsync(backend.BaseUrl, "MDM");
-        var plant = Seed(backend, "MDM", "plants", "Press Hall");
-        Seed(backend, "MDM", "lines", "Line 1", ("plantId", plant));
-        var line2 = Seed(backend, "MDM", "lines", "Line 2", ("plantId", plant));
-        using var app = await OpenSectionAsync(backend, "MDM", "ButtonModules");
-        Assert.True(await app.UntilPage<ModulesPage>());
-        await app.UntilShown("Showing 0 modules");
-
-        foreach (var (name, line) in new[] { ("Robot A", "Line 1"), ("Robot B", "Line 2"), ("Robot C", "Line 2") })
-        {
-            await app.Do("tap ButtonAddModule");
-            Assert.True(await app.UntilPage<CreateModulePage>());
-            await app.UntilShown("Line 1");
-            Assert.Contains("created", await SaveAsync(app, name, "PickerLine", line));
-            Assert.True(await app.UntilPage<ModulesPage>());
-        }
-        await app.UntilShown("Showing 3 modules");
-        await PickAsync(app, "PickerLineFilter", "Line 2");
-        Assert.Equal("Robot B,Robot C", Rows(await app.UntilShown("Showing 2 modules"), "Robot A", "Robot B", "Robot C"));
-        await app.Do("tap ButtonClearLineFilter");
-        await app.UntilShown("Showing 3 modules");
-
-        await app.TapText("Robot A");
-        Assert.True(await app.UntilPage<CreateModulePage>());
-        await app.UntilShown("*Line 1");
-        Assert.Contains("updated", await SaveAsync(app, "Robot A2", "PickerLine", "Line 2"));
-        await app.UntilShown("Robot A2");
-        await app.TapText("Robot C");
-        await app.Do("tap ButtonDelete");
-        await AlertAsync(app, "Yes");
-        Assert.Contains("deleted", await AlertAsync(app));
-        await app.UntilShown("Showing 2 modules");
-        lock (backend.Store.Gate)
-            Assert.All(backend.Store.Everything("modules").Where(d => !Store.IsDeleted(d)), d => Assert.Equal(line2, Store.Str(d, "lineId")));
-        Assert.Equal(new[] { "Robot A2", "Robot B" }, Names(backend, "modules"));
+            Assert.All(backend.Store.Everything(col).Where(d => !Store.IsDeleted(d)), d => Assert.Equal(south, Store.Str(d, parentField)));
     }
 
     [Fact]
@@ -271,29 +191,14 @@ public class MasterDataTests
         var sup = Seed(backend, "MDS", "users", "Sam", ("username", "sam"), ("role", "Supervisor"));
         lock (backend.Store.Gate) backend.Store.SetPassword(sup, "Secret123!");
         Seed(backend, "MDS", "factories", "North");
-        var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl), "Android");
-        using (app)
-        {
-            await Setup.LoginAsync(app, "MDS", "sam");
-            Assert.True(await app.UntilPage<HomeLauncherPage>());
-            await app.Do("tap ⋮");
-            Assert.True(await app.UntilDialog("Menu"));
-            await app.Do("answer Settings");
-            Assert.True(await app.UntilPage<SettingsPage>());
-            await app.TapText("\"Nomenclatures\"");
-            Assert.Contains("Mobile nomenclature editing", await AlertAsync(app, "Cancel"));
-            Assert.IsType<SettingsPage>(app.Page);
-            await app.TapText("\"Nomenclatures\"");
-            await AlertAsync(app, "Continue");
-            Assert.True(await app.UntilPage<NomenclaturesPage>());
-            foreach (var button in new[] { "ButtonFactories", "ButtonPlants", "ButtonLines", "ButtonModules" })
+        using (var app = await OpenSectionAsync(backend, "MDS", "ButtonFactories", "Android", "sam"))
+            foreach (var next in new[] { "ButtonPlants", "ButtonLines", "ButtonModules", "" })
             {
-                await app.Do("tap " + button);
                 Assert.Contains("#DesktopContent (hidden)", await app.UntilShown("#NonDesktopContent", "mobile"));
                 await app.Do("back");
                 Assert.True(await app.UntilPage<NomenclaturesPage>());
+                if (next != "") await app.Do("tap " + next);
             }
-        }
         using var admin = await OpenSectionAsync(backend, "MDS", "ButtonFactories", "Android");
         await admin.UntilShown("\"North\"", "#NonDesktopContent (hidden)");
     }

@@ -200,16 +200,14 @@ public class OnCallTests
         using var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
         await Setup.LoginAsync(app, "OCS");
         Assert.True(await app.UntilPage<HomeLauncherPage>());
+        await app.UntilShown("Emergencies");
+        await app.TapText("\"Emergencies\"");
+        await AlertAsync(app, "Continue");
+        Assert.True(await app.UntilPage<EmTicketPage>());
 
+        // South has its own electrician on duty; North has none of its roles, so the global one is offered
         foreach (var (factory, choice, phone) in new[] { ("S1 - South", "Електротехник", "+222"), ("N1 - North", "Глобален отговорник", "+111") })
         {
-            if (factory.StartsWith("S1"))
-            {
-                await app.UntilShown("Emergencies");
-                await app.TapText("\"Emergencies\"");
-                await AlertAsync(app, "Continue");
-                Assert.True(await app.UntilPage<EmTicketPage>());
-            }
             await app.TapText("Подай Авария");
             Assert.True(await app.UntilPage<SubmitTicketPage>());
             await app.UntilShown(factory);

@@ -3,6 +3,7 @@ using Fennorio.Backend;
 using Fennorio.Pages;
 using Fennorio.Pages.EmTicketPages;
 using Fennorio.Pages.HomePages;
+using static Fennorio.Services.ApiClient;
 using Microsoft.Maui.Controls;
 using Xunit;
 
@@ -22,6 +23,14 @@ public class TicketTests
         return path;
     }
 
+    /// <summary>Starts the app; SyncBootstrapper's queue workers are static and hold the App.Db of the first app in this process, so they are dropped first.</summary>
+    internal static Task<AppRun> StartAppAsync(BackendRun backend)
+    {
+        foreach (var name in new[] { "_worker", "_transportWorker" })
+            typeof(Fennorio.Services.Sync.SyncBootstrapper).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
+        return AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
+    }
+
     internal static string CompanyId(BackendRun backend, string code)
     {
         lock (backend.Store.Gate)
@@ -36,13 +45,13 @@ public class TicketTests
     /// <summary>Logs in and opens the emergencies tile (past its warning) to the ticket list.</summary>
     private static async Task<AppRun> OpenTicketsAsync(BackendRun backend, string company)
     {
-        var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
+        var app = await StartAppAsync(backend);
         await Setup.LoginAsync(app, company);
         Assert.True(await app.UntilPage<HomeLauncherPage>());
         await app.UntilShown("\"Emergencies\"");
         await app.TapText("Label \"Emergencies\"");
         Assert.True(await app.Until(() => { lock (HeadlessHost.Dialogs) return HeadlessHost.Dialogs.Count > 0; }));
-        await app.Do("answer " + HeadlessHost.Dialogs[0].Buttons.First());
+        await app.Do("answer " + HeadlessHost.Dialogs[0].Accept);
         Assert.True(await app.UntilPage<EmTicketPage>());
         return app;
     }
@@ -60,12 +69,16 @@ public class TicketTests
             var plant = Store.Str(backend.Store.Insert("plants", company, new JsonObject { ["name"] = "Press", ["factoryId"] = factory }), "id");
             var line = Store.Str(backend.Store.Insert("lines", company, new JsonObject { ["name"] = "L1", ["plantId"] = plant }), "id");
             backend.Store.Insert("modules", company, new JsonObject { ["name"] = "Robot", ["lineId"] = line });
+            var boss = backend.Store.All("users", company).First();
+            boss["phone"] = "+359888000111";
+            backend.Store.Insert("onCallAssignments", company, new JsonObject { ["factoryId"] = factory, ["userId"] = Store.Str(boss, "id"),
+                ["role"] = "electrician", ["startAtUtc"] = Store.Iso(DateTime.UtcNow.AddHours(-1)) });
         }
         using var app = await OpenTicketsAsync(backend, "TCK1");
         await app.TapText("\"Подай Авария\"");
         Assert.True(await app.UntilPage<SubmitTicketPage>());
 
-        foreach (var choice in new[] { "North", "Press", "L1", "Robot" })
+        foreach (var choice in new[] { "N - North", "Press", "L1", "Robot" })
         {
             await app.UntilShown("Button \"" + choice);
             await app.TapText("Button \"" + choice);
@@ -76,6 +89,8 @@ public class TicketTests
         await app.Do("answer " + PhotoFile());
         Assert.True(await app.UntilDialog("Избрана е снимка"));
         await app.Do("answer OK", "type DescriptionEditor Oil leak", "tap BtnSubmit");
+        Assert.True(await app.UntilDialog("Обаждане към дежурен"));
+        Assert.Contains("dial: +359888000111", await app.Do("answer Електротехник"));
         Assert.True(await app.UntilDialog("записан локално"));
         await app.Do("answer OK");
 
@@ -85,5 +100,85 @@ public class TicketTests
         var ticket = Docs(backend, "tickets")[0];
         Assert.Equal("Oil leak", Store.Str(ticket, "description"));
         Assert.Equal(Store.Str(ticket, "id"), Store.Str(Docs(backend, "attachments")[0], "ticketId"));
+    }
+
+    private static async Task OpenTicketAsync(AppRun app, string title)
+    {
+        var shown = await app.UntilShown("\"" + title + "\"");
+        var titles = shown.Split('\n').Where(l => l.Contains("Label \"Ticket ") || l.Contains("Label \"АВАРИЯ")).ToList();
+        await app.Do($"pick TicketsCollection {titles.FindIndex(l => l.Contains(title))}");
+        Assert.True(await app.UntilPage<TicketDetailsPage>());
+        await app.UntilShown("#HeaderTitleLabel \"" + title);
+    }
+
+    [Fact]
+    public async Task TicketListShowsNewTicketsWithTheUnreadDotAfterPullToRefresh()
+    {
+        await using var backend = await BackendRun.StartAsync();
+        await Setup.RegisterCompanyAsync(backend.BaseUrl, "TCK2");
+        using var app = await OpenTicketsAsync(backend, "TCK2");
+        await app.UntilShown("TicketsCollection items=0");
+
+        var first = await App.Api.CreateTicketAsync(new CreateTicketRequest { ClientLocalId = Guid.NewGuid().ToString(), Title = "Ticket A", Description = "a" }, CancellationToken.None);
+        await App.Api.CreateTicketAsync(new CreateTicketRequest { ClientLocalId = Guid.NewGuid().ToString(), Title = "Ticket B", Description = "b" }, CancellationToken.None);
+        await App.Api.CreateNoteAsync(new CreateNoteRequest { ClientLocalId = Guid.NewGuid().ToString(), EntityType = "ticket", EntityId = first.Id, Content = "from the night shift" }, CancellationToken.None);
+        await app.Do("tap ActiveRefreshView");
+        var shown = await app.UntilShown("TicketsCollection items=2", "\"Ticket A\"", "\"Ticket B\"");
+        var rowA = shown[..shown.IndexOf("\"Ticket A\"")];
+        Assert.DoesNotContain("(hidden)", rowA[rowA.LastIndexOf("BoxView")..]);
+
+        await OpenTicketAsync(app, "Ticket A");
+        await app.UntilShown("\"from the night shift\"");
+        await app.Do("back");
+        Assert.True(await app.UntilPage<EmTicketPage>());
+        await app.Do("tap ActiveRefreshView");
+        await app.Until(() => !app.Page!.FindByName<RefreshView>("ActiveRefreshView")!.IsRefreshing);
+        shown = await app.UntilShown("\"Ticket A\"");
+        rowA = shown[..shown.IndexOf("\"Ticket A\"")];
+        Assert.Contains("(hidden)", rowA[rowA.LastIndexOf("BoxView")..]);
+    }
+
+    [Fact]
+    public async Task DetailsAddNoteAndPhotoTakeChangeStatusAndCloseArePushed()
+    {
+        await using var backend = await BackendRun.StartAsync();
+        await Setup.RegisterCompanyAsync(backend.BaseUrl, "TCK3");
+        using var app = await OpenTicketsAsync(backend, "TCK3");
+        await App.Api.CreateTicketAsync(new CreateTicketRequest { ClientLocalId = Guid.NewGuid().ToString(), Title = "Ticket A", Description = "a" }, CancellationToken.None);
+        await App.Api.CreateTicketAsync(new CreateTicketRequest { ClientLocalId = Guid.NewGuid().ToString(), Title = "Ticket B", Description = "b" }, CancellationToken.None);
+        await app.Do("tap ActiveRefreshView");
+        await OpenTicketAsync(app, "Ticket B");
+        var ticketId = Store.Str(Docs(backend, "tickets").First(t => Store.Str(t, "title") == "Ticket B"), "id");
+
+        await app.Do("tap " + await app.Find("Button \">>\""));
+        await app.Do("type CommentEditor Motor replaced", "tap " + await app.Find("Button \">>\""));
+        await app.UntilShown("\"Motor replaced\"");
+        await app.Do("tap " + await app.Find("Label \"+\""));
+        Assert.True(await app.UntilDialog("Добавяне на снимка"));
+        await app.Do("answer Избери снимка");
+        Assert.True(await app.UntilDialog("Pick photos"));
+        await app.Do("answer " + PhotoFile());
+        await app.UntilShown("#TimelineCollection items=2", "Image src=/");
+
+        await app.TapText("Button \"Поеми\"");
+        await app.UntilShown("#HeaderAssignedLabel \"The Boss\"");
+        await app.TapText("Button \"Статус\"");
+        Assert.True(await app.UntilDialog("Избери нов статус"));
+        await app.Do("answer Waiting");
+        await app.UntilShown("Waiting");
+        await app.TapText("Button \"Затвори\"");
+        Assert.True(await app.UntilDialog("затворите"));
+        await app.Do("answer Да");
+
+        Assert.True(await app.Until(() =>
+        {
+            var t = Docs(backend, "tickets").First(x => Store.Str(x, "id") == ticketId);
+            return t["status"]?.ToString() == "4" && Docs(backend, "ticketActivity").Count == 3;
+        }));
+        var ticket = Docs(backend, "tickets").First(x => Store.Str(x, "id") == ticketId);
+        Assert.Equal(Store.Str(Docs(backend, "users").First(), "id"), Store.Str(ticket, "assignedToUserId"));
+        var note = Assert.Single(Docs(backend, "notes"));
+        Assert.Equal(("Motor replaced", ticketId), (Store.Str(note, "content"), Store.Str(note, "entityId")));
+        Assert.Equal(ticketId, Store.Str(Assert.Single(Docs(backend, "attachments")), "ticketId"));
     }
 }

@@ -12,7 +12,7 @@ public class TransportTests
     /// <summary>Logs in and opens the transport tile; with <paramref name="create"/> creates that many requests through the form.</summary>
     private static async Task<AppRun> OpenTransportAsync(BackendRun backend, string company, int create = 0)
     {
-        var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
+        var app = await TicketTests.StartAppAsync(backend);
         await Setup.LoginAsync(app, company);
         Assert.True(await app.UntilPage<HomeLauncherPage>());
         await app.UntilShown("\"Transport\"");
@@ -87,8 +87,8 @@ public class TransportTests
         await app.TapText("Button \"Comments\"");
         Assert.True(await app.UntilPage<TransportRequestCommentsPage>());
         await app.UntilShown("\"Truck is late\"");
-        await app.TapText("Image src=");
-        Assert.True(await app.UntilPage<TransportPhotoViewerPage>());
+        await app.TapText("_thumb.jpg");
+        await app.UntilShown("TransportPhotoViewerPage", "#FullPhotoImage src=");
     }
 
     [Fact]

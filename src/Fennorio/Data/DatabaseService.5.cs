@@ -83,7 +83,7 @@ LIMIT 1;";
         }
 
         if (string.IsNullOrWhiteSpace(serverId))
-            throw new InvalidOperationException("Transport request has no server_id yet.");
+            serverId = id; // not pushed yet: queued under the local id, after its create job
 
         var nowUtc = DateTime.UtcNow.ToString("o");
 
@@ -206,7 +206,7 @@ LIMIT 1;";
         }
 
         if (string.IsNullOrWhiteSpace(serverId))
-            throw new InvalidOperationException("Transport request has no server_id yet.");
+            serverId = id; // not pushed yet: queued under the local id, after its create job
 
         var nowUtc = DateTime.UtcNow.ToString("o");
 
@@ -291,7 +291,7 @@ WHERE company_id = @company_id
         }
 
         if (string.IsNullOrWhiteSpace(serverId))
-            throw new InvalidOperationException("Transport request has no server_id yet.");
+            serverId = id; // not pushed yet: queued under the local id, after its create job
 
         var nowUtc = DateTime.UtcNow.ToString("o");
 
@@ -544,7 +544,7 @@ required_by_utc = @required_by_utc,
 WHERE client_local_id = @client_local_id
   AND (
         sync_state = 0
-        OR COALESCE(version, 0) < @version
+        OR COALESCE(version, 0) <= @version
       );";
 
             updateCmd.Parameters.AddWithValue("@id", r.Id);

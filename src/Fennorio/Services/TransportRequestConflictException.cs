@@ -1,6 +1,6 @@
 namespace Fennorio.Services;
 
-public sealed class TransportRequestConflictException : Exception
+public sealed class TransportRequestConflictException : HttpRequestException
 {
     public TransportRequestConflictException(
         string code,
@@ -11,7 +11,7 @@ public sealed class TransportRequestConflictException : Exception
         string? updatedByUserId,
         string? updatedByDisplayName,
         DateTime? updatedAtUtc)
-        : base(message)
+        : base(message, null, System.Net.HttpStatusCode.Conflict)
     {
         TransportRequestId = transportRequestId;
         ExpectedVersion = expectedVersion;

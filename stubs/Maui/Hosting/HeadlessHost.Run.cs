@@ -217,7 +217,7 @@ public sealed class HeadlessSession : IDisposable
                 if (Find(Arg(0)) is InputView input) input.Text = Arg(1);
                 else Print($"?? {Arg(0)} is not a text field");
                 break;
-            case "tap": Tap(Arg(0)); break;
+            case "tap": for (var k = int.TryParse(Arg(1), out var times) ? times : 1; k > 0; k--) Tap(Arg(0)); break; // `tap N 2`: a double press
             case "pick": Pick(Arg(0), Arg(1)); break;
             case "date":
                 var target = Find(Arg(0));
