@@ -62,6 +62,13 @@ public sealed class Server(HttpClient http, string companyId)
         await Send("DELETE", $"api/UserAppModules/{row!["id"]}");
     }
 
+    /// <summary>SyncBootstrapper's queue workers are static and keep the App.Db of the first app in this process: dropped before a start.</summary>
+    public static void DropQueueWorkers()
+    {
+        foreach (var name in new[] { "_worker", "_transportWorker" })
+            typeof(Fennorio.Services.Sync.SyncBootstrapper).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
+    }
+
     /// <summary>Rows of a table in the app's SQLite file.</summary>
     public static long Rows(AppRun app, string table, string where = "1=1")
     {
@@ -107,6 +114,7 @@ public class SyncTests
         var third = await boss.AddRequestAsync("Third client");
         await boss.AddUserAsync("ivan", "emergencies");
 
+        Server.DropQueueWorkers();
         using (var app = await AppRun.StartAsync(dataDir))
         {
             Assert.True(await app.UntilPage<HomeLauncherPage>());

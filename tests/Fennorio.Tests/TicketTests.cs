@@ -181,4 +181,44 @@ public class TicketTests
         Assert.Equal(("Motor replaced", ticketId), (Store.Str(note, "content"), Store.Str(note, "entityId")));
         Assert.Equal(ticketId, Store.Str(Assert.Single(Docs(backend, "attachments")), "ticketId"));
     }
+
+    [Fact]
+    public async Task TicketSyncDownloadsAnotherDevicesPhotoOnDemandAndDropsStaleSendingJobs()
+    {
+        await using var backend = await BackendRun.StartAsync();
+        await Setup.RegisterCompanyAsync(backend.BaseUrl, "TCK4");
+        using var app = await OpenTicketsAsync(backend, "TCK4");
+        var other = await App.Api.CreateTicketAsync(new CreateTicketRequest { ClientLocalId = Guid.NewGuid().ToString(), Title = "Ticket A", Description = "a" }, CancellationToken.None);
+        await App.Api.UploadAttachmentAsync(other.Id, PhotoFile(), Guid.NewGuid().ToString(), "pump.png", "image/png", null, CancellationToken.None);
+        await App.Api.CreateTicketAsync(new CreateTicketRequest { ClientLocalId = Guid.NewGuid().ToString(), Title = "Ticket B", Description = "b" }, CancellationToken.None);
+
+        await using (var conn = App.Db.OpenConnection())
+        {
+            await conn.OpenAsync();
+            await using var cmd = conn.CreateCommand();
+            cmd.CommandText = @"INSERT INTO sync_queue (id, company_id, entity_type, entity_id, operation, payload_json, attempt_count, created_at_utc, updated_at_utc, sync_state, version)
+                SELECT 'stale-1', company_id, 'notes', 'x', 'create', '{}', 1, @at, @at, 1, 1 FROM session LIMIT 1;";
+            cmd.Parameters.AddWithValue("@at", DateTime.UtcNow.AddMinutes(-10).ToString("o"));
+            await cmd.ExecuteNonQueryAsync();
+        }
+        await app.Do("tap ActiveRefreshView");
+        Assert.True(await app.UntilDialog("Прекъсната синхронизация"));
+        await app.Do("answer OK");
+        await using (var conn = App.Db.OpenConnection())
+        {
+            await conn.OpenAsync();
+            await using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT deleted_at_utc IS NOT NULL FROM sync_queue WHERE id = 'stale-1';";
+            Assert.Equal(1L, await cmd.ExecuteScalarAsync());
+        }
+
+        await OpenTicketAsync(app, "Ticket A");
+        Assert.True(await app.Until(() => app.Page!.FindByName<CollectionView>("TimelineCollection")!.ItemsSource!
+            .Cast<Fennorio.Models.TicketTimelineItem>().Any(i => i.ImagePath != null), 30000));
+        var shown = await app.UntilShown("#TimelineCollection items=1", "Image src=/");
+        var path = shown.Split('\n').First(l => l.Contains("Image src=/")).Split("src=")[1].Trim();
+        Assert.True(File.Exists(path));
+        await app.TapText("Image src=/");
+        await app.UntilShown("ContentPage \"Снимка\"", "Image src=" + path);
+    }
 }

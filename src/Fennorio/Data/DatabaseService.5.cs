@@ -479,12 +479,12 @@ VALUES (
             insertCmd.Parameters.AddWithValue("@requested_at_utc",
                 r.RequestedAtUtc == default ? syncedAtUtc : r.RequestedAtUtc.ToString("o"));
 
-            insertCmd.Parameters.AddWithValue("@accepted_at_utc", (object?)r.AcceptedAtUtc ?? DBNull.Value);
-            insertCmd.Parameters.AddWithValue("@ordered_at_utc", (object?)r.OrderedAtUtc ?? DBNull.Value);
-            insertCmd.Parameters.AddWithValue("@loaded_at_utc", (object?)r.LoadedAtUtc ?? DBNull.Value);
-            insertCmd.Parameters.AddWithValue("@completed_at_utc", (object?)r.CompletedAtUtc ?? DBNull.Value);
-            insertCmd.Parameters.AddWithValue("@cancelled_at_utc", (object?)r.CancelledAtUtc ?? DBNull.Value);
-            insertCmd.Parameters.AddWithValue("@deferred_until_utc", (object?)r.DeferredUntilUtc ?? DBNull.Value);
+            insertCmd.Parameters.AddWithValue("@accepted_at_utc", (object?)r.AcceptedAtUtc?.ToString("o") ?? DBNull.Value);
+            insertCmd.Parameters.AddWithValue("@ordered_at_utc", (object?)r.OrderedAtUtc?.ToString("o") ?? DBNull.Value);
+            insertCmd.Parameters.AddWithValue("@loaded_at_utc", (object?)r.LoadedAtUtc?.ToString("o") ?? DBNull.Value);
+            insertCmd.Parameters.AddWithValue("@completed_at_utc", (object?)r.CompletedAtUtc?.ToString("o") ?? DBNull.Value);
+            insertCmd.Parameters.AddWithValue("@cancelled_at_utc", (object?)r.CancelledAtUtc?.ToString("o") ?? DBNull.Value);
+            insertCmd.Parameters.AddWithValue("@deferred_until_utc", (object?)r.DeferredUntilUtc?.ToString("o") ?? DBNull.Value);
 
             insertCmd.Parameters.AddWithValue("@created_at_utc",
                 r.CreatedAtUtc == default ? syncedAtUtc : r.CreatedAtUtc.ToString("o"));
@@ -492,7 +492,7 @@ VALUES (
             insertCmd.Parameters.AddWithValue("@updated_at_utc",
                 r.UpdatedAtUtc == default ? syncedAtUtc : r.UpdatedAtUtc.ToString("o"));
 
-            insertCmd.Parameters.AddWithValue("@deleted_at_utc", (object?)r.DeletedAtUtc ?? DBNull.Value);
+            insertCmd.Parameters.AddWithValue("@deleted_at_utc", (object?)r.DeletedAtUtc?.ToString("o") ?? DBNull.Value);
             insertCmd.Parameters.AddWithValue("@version", r.Version > 0 ? r.Version : 1);
 
             await insertCmd.ExecuteNonQueryAsync();
@@ -586,12 +586,12 @@ WHERE client_local_id = @client_local_id
             updateCmd.Parameters.AddWithValue("@requested_at_utc",
                 r.RequestedAtUtc == default ? syncedAtUtc : r.RequestedAtUtc.ToString("o"));
 
-            updateCmd.Parameters.AddWithValue("@accepted_at_utc", (object?)r.AcceptedAtUtc ?? DBNull.Value);
-            updateCmd.Parameters.AddWithValue("@ordered_at_utc", (object?)r.OrderedAtUtc ?? DBNull.Value);
-            updateCmd.Parameters.AddWithValue("@loaded_at_utc", (object?)r.LoadedAtUtc ?? DBNull.Value);
-            updateCmd.Parameters.AddWithValue("@completed_at_utc", (object?)r.CompletedAtUtc ?? DBNull.Value);
-            updateCmd.Parameters.AddWithValue("@cancelled_at_utc", (object?)r.CancelledAtUtc ?? DBNull.Value);
-            updateCmd.Parameters.AddWithValue("@deferred_until_utc", (object?)r.DeferredUntilUtc ?? DBNull.Value);
+            updateCmd.Parameters.AddWithValue("@accepted_at_utc", (object?)r.AcceptedAtUtc?.ToString("o") ?? DBNull.Value);
+            updateCmd.Parameters.AddWithValue("@ordered_at_utc", (object?)r.OrderedAtUtc?.ToString("o") ?? DBNull.Value);
+            updateCmd.Parameters.AddWithValue("@loaded_at_utc", (object?)r.LoadedAtUtc?.ToString("o") ?? DBNull.Value);
+            updateCmd.Parameters.AddWithValue("@completed_at_utc", (object?)r.CompletedAtUtc?.ToString("o") ?? DBNull.Value);
+            updateCmd.Parameters.AddWithValue("@cancelled_at_utc", (object?)r.CancelledAtUtc?.ToString("o") ?? DBNull.Value);
+            updateCmd.Parameters.AddWithValue("@deferred_until_utc", (object?)r.DeferredUntilUtc?.ToString("o") ?? DBNull.Value);
 
             updateCmd.Parameters.AddWithValue("@created_at_utc",
                 r.CreatedAtUtc == default ? syncedAtUtc : r.CreatedAtUtc.ToString("o"));
@@ -599,7 +599,7 @@ WHERE client_local_id = @client_local_id
             updateCmd.Parameters.AddWithValue("@updated_at_utc",
                 r.UpdatedAtUtc == default ? syncedAtUtc : r.UpdatedAtUtc.ToString("o"));
 
-            updateCmd.Parameters.AddWithValue("@deleted_at_utc", (object?)r.DeletedAtUtc ?? DBNull.Value);
+            updateCmd.Parameters.AddWithValue("@deleted_at_utc", (object?)r.DeletedAtUtc?.ToString("o") ?? DBNull.Value);
             updateCmd.Parameters.AddWithValue("@version", r.Version > 0 ? r.Version : 1);
 
             await updateCmd.ExecuteNonQueryAsync();

@@ -744,6 +744,9 @@ public partial class TicketDetailsPage : ContentPage
                 this._lastKnownTimelineCount = this._timelineItems.Count;
                 return;
             }
+
+            if (!string.Equals(existing.ImagePath, incoming.ImagePath, StringComparison.Ordinal))
+                this._timelineItems[i] = incoming;
         }
 
         // 5. Side-append — само нови елементи
