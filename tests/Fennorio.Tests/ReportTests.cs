@@ -6,8 +6,12 @@ using Xunit;
 
 namespace Fennorio.Tests;
 
-public class ReportTests
+public class ReportTests : IAsyncLifetime
 {
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public Task DisposeAsync() => TransportTests.SyncIdleAsync();
+
     static int Items(string shown) => int.Parse(Regex.Match(shown, @"#ReportResultsCollection items=(\d+)").Groups[1].Value);
 
     [Fact]

@@ -9,8 +9,19 @@ using Xunit;
 
 namespace Fennorio.Tests;
 
-public class TransportTests
+public class TransportTests : IAsyncLifetime
 {
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    /// <summary>A sync still running from this test's app would make the next test's start-up sync skip (one static gate).</summary>
+    public Task DisposeAsync() => SyncIdleAsync();
+
+    internal static async Task SyncIdleAsync()
+    {
+        var gate = (SemaphoreSlim)typeof(SyncBootstrapper).GetField("_syncGate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        for (var i = 0; i < 150 && gate.CurrentCount == 0; i++) await Task.Delay(100);
+    }
+
     /// <summary>Registers a company (its admin: transport role from <paramref name="role"/>), logs in and opens the transport list.</summary>
     internal static async Task<AppRun> OpenTransportAsync(BackendRun backend, string company, string role = "supervisor")
     {
