@@ -14,8 +14,7 @@ public static class BackendHost
     };
 
     /// <summary>Builds the backend. Args as for dotnet run: --urls http://127.0.0.1:5080 (default),
-    /// --TokenMinutes 60, --UpdateVersion 1.0.0 (or FENNORIO_UPDATE_VERSION), --UpdateFile path,
-    /// --FixedVerificationCode 123456 (or FENNORIO_FIXED_VERIFICATION_CODE).</summary>
+    /// --TokenMinutes 60, --UpdateVersion 1.0.0 (or FENNORIO_UPDATE_VERSION), --UpdateFile path.</summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
@@ -27,7 +26,6 @@ public static class BackendHost
         var store = new Store
         {
             AccessTokenLifetime = TimeSpan.FromMinutes(double.TryParse(config["TokenMinutes"], out var m) ? m : 60),
-            FixedVerificationCode = config["FixedVerificationCode"] ?? config["FENNORIO_FIXED_VERIFICATION_CODE"],
         };
         builder.Services.AddSingleton(store);
 

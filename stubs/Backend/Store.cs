@@ -26,7 +26,6 @@ public sealed class Store
 {
     public readonly object Gate = new();
     public TimeSpan AccessTokenLifetime = TimeSpan.FromMinutes(60);
-    public string? FixedVerificationCode;
     public string UpdateVersion = "1.0.0";
     public string? UpdateFile;
 
@@ -233,7 +232,7 @@ public sealed class Store
     // ---- codes
     public string NewCode(string email)
     {
-        var code = FixedVerificationCode ?? RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+        var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
         SentCodes[email] = code;
         Console.WriteLine($"verification code for {email}: {code}");
         return code;

@@ -250,7 +250,7 @@ public class Window : NavigableElement
             Orphan(_page);
             _page = value;
             Adopt(value);
-        });
+        }, afterLayout: true);
     }
 
     public string? Title { get; set; }
@@ -279,7 +279,7 @@ public class Window : NavigableElement
         return chain;
     }
 
-    internal void Transition(Action change)
+    internal void Transition(Action change, bool afterLayout = false)
     {
         if (!_open) { change(); return; }
         var before = VisibleChain();
@@ -287,7 +287,11 @@ public class Window : NavigableElement
         var after = VisibleChain();
         foreach (var p in Enumerable.Reverse(before)) if (!after.Contains(p)) p.SendDisappearing();
         if (after.LastOrDefault() is { } leaf && !ReferenceEquals(leaf, before.LastOrDefault())) PrintPage(leaf);
-        foreach (var p in after) if (!before.Contains(p)) p.SendAppearing();
+        var appearing = after.Where(p => !before.Contains(p)).ToList();
+        if (afterLayout && HeadlessHost.UiContext is { } ui)
+            // a new window page appears once laid out, a frame later (MAUI raises Appearing on the platform view's Loaded)
+            _ = Task.Delay(16).ContinueWith(_ => ui.Post(_ => appearing.FindAll(VisibleChain().Contains).ForEach(p => p.SendAppearing()), null));
+        else appearing.ForEach(p => p.SendAppearing());
     }
 
     static void PrintPage(Page page) => HeadlessHost.Print($"== page: {page.GetType().Name} {page.Title}".TrimEnd());
