@@ -135,227 +135,116 @@ ORDER BY name;",
     // Master data pulls (server rows; company_id falls back to the active company)
     //--------------------------------------------
     public Task UpsertLinesAsync(IEnumerable<LineApiDto> lines)
-        => UpsertServerRowsAsync(lines, @"
-INSERT INTO lines (
-    id, company_id, plant_id, code, name, description, is_template, status_id,
-    created_at_utc, updated_at_utc, deleted_at_utc, sync_state, version
-)
-VALUES (
-    @id, @company_id, @plant_id, @code, @name, @description, @is_template, @status_id,
-    @created_at_utc, @updated_at_utc, @deleted_at_utc, @sync_state, @version
-)
-ON CONFLICT(id) DO UPDATE SET
-    company_id = excluded.company_id,
-    plant_id = excluded.plant_id,
-    code = excluded.code,
-    name = excluded.name,
-    description = excluded.description,
-    is_template = excluded.is_template,
-    status_id = excluded.status_id,
-    updated_at_utc = excluded.updated_at_utc,
-    deleted_at_utc = excluded.deleted_at_utc,
-    sync_state = excluded.sync_state,
-    version = excluded.version;",
+        => UpsertServerRowsAsync(lines, "lines",
             (x, companyId) => new Dictionary<string, object?>
             {
-                ["@id"] = x.Id,
-                ["@company_id"] = x.CompanyId ?? companyId,
-                ["@plant_id"] = x.PlantId,
-                ["@code"] = x.Code,
-                ["@name"] = x.Name,
-                ["@description"] = x.Description,
-                ["@is_template"] = x.IsTemplate ? 1 : 0,
-                ["@status_id"] = x.StatusId,
-                ["@created_at_utc"] = x.CreatedAtUtc.ToString("o"),
-                ["@updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
-                ["@deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
-                ["@sync_state"] = x.SyncState,
-                ["@version"] = x.Version
+                ["id"] = x.Id,
+                ["company_id"] = x.CompanyId ?? companyId,
+                ["plant_id"] = x.PlantId,
+                ["code"] = x.Code,
+                ["name"] = x.Name,
+                ["description"] = x.Description,
+                ["is_template"] = x.IsTemplate ? 1 : 0,
+                ["status_id"] = x.StatusId,
+                ["created_at_utc"] = x.CreatedAtUtc.ToString("o"),
+                ["updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
+                ["deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
+                ["sync_state"] = x.SyncState,
+                ["version"] = x.Version
             });
 
     public Task UpsertModulesAsync(IEnumerable<ModuleApiDto> modules)
-        => UpsertServerRowsAsync(modules, @"
-INSERT INTO modules (
-    id, company_id, line_id, code, name, description, is_template, status_id,
-    created_at_utc, updated_at_utc, deleted_at_utc, sync_state, version
-)
-VALUES (
-    @id, @company_id, @line_id, @code, @name, @description, @is_template, @status_id,
-    @created_at_utc, @updated_at_utc, @deleted_at_utc, @sync_state, @version
-)
-ON CONFLICT(id) DO UPDATE SET
-    company_id = excluded.company_id,
-    line_id = excluded.line_id,
-    code = excluded.code,
-    name = excluded.name,
-    description = excluded.description,
-    is_template = excluded.is_template,
-    status_id = excluded.status_id,
-    updated_at_utc = excluded.updated_at_utc,
-    deleted_at_utc = excluded.deleted_at_utc,
-    sync_state = excluded.sync_state,
-    version = excluded.version;",
+        => UpsertServerRowsAsync(modules, "modules",
             (x, companyId) => new Dictionary<string, object?>
             {
-                ["@id"] = x.Id,
-                ["@company_id"] = x.CompanyId ?? companyId,
-                ["@line_id"] = x.LineId,
-                ["@code"] = x.Code,
-                ["@name"] = x.Name,
-                ["@description"] = x.Description,
-                ["@is_template"] = x.IsTemplate ? 1 : 0,
-                ["@status_id"] = x.StatusId,
-                ["@created_at_utc"] = x.CreatedAtUtc.ToString("o"),
-                ["@updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
-                ["@deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
-                ["@sync_state"] = x.SyncState,
-                ["@version"] = x.Version
+                ["id"] = x.Id,
+                ["company_id"] = x.CompanyId ?? companyId,
+                ["line_id"] = x.LineId,
+                ["code"] = x.Code,
+                ["name"] = x.Name,
+                ["description"] = x.Description,
+                ["is_template"] = x.IsTemplate ? 1 : 0,
+                ["status_id"] = x.StatusId,
+                ["created_at_utc"] = x.CreatedAtUtc.ToString("o"),
+                ["updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
+                ["deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
+                ["sync_state"] = x.SyncState,
+                ["version"] = x.Version
             });
 
     public Task UpsertIssueTypesAsync(IEnumerable<IssueTypeApiDto> issueTypes)
-        => UpsertServerRowsAsync(issueTypes, @"
-INSERT INTO issue_types (
-    id, company_id, code, name, description, severity,
-    created_at_utc, updated_at_utc, deleted_at_utc, sync_state, version
-)
-VALUES (
-    @id, @company_id, @code, @name, @description, @severity,
-    @created_at_utc, @updated_at_utc, @deleted_at_utc, @sync_state, @version
-)
-ON CONFLICT(id) DO UPDATE SET
-    company_id = excluded.company_id,
-    code = excluded.code,
-    name = excluded.name,
-    description = excluded.description,
-    severity = excluded.severity,
-    updated_at_utc = excluded.updated_at_utc,
-    deleted_at_utc = excluded.deleted_at_utc,
-    sync_state = excluded.sync_state,
-    version = excluded.version;",
+        => UpsertServerRowsAsync(issueTypes, "issue_types",
             (x, companyId) => new Dictionary<string, object?>
             {
-                ["@id"] = x.Id,
-                ["@company_id"] = x.CompanyId ?? companyId,
-                ["@code"] = x.Code,
-                ["@name"] = x.Name,
-                ["@description"] = x.Description,
-                ["@severity"] = x.Severity,
-                ["@created_at_utc"] = x.CreatedAtUtc.ToString("o"),
-                ["@updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
-                ["@deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
-                ["@sync_state"] = x.SyncState,
-                ["@version"] = x.Version
+                ["id"] = x.Id,
+                ["company_id"] = x.CompanyId ?? companyId,
+                ["code"] = x.Code,
+                ["name"] = x.Name,
+                ["description"] = x.Description,
+                ["severity"] = x.Severity,
+                ["created_at_utc"] = x.CreatedAtUtc.ToString("o"),
+                ["updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
+                ["deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
+                ["sync_state"] = x.SyncState,
+                ["version"] = x.Version
             });
 
     public Task UpsertStatusesAsync(IEnumerable<StatusApiDto> statuses)
-        => UpsertServerRowsAsync(statuses, @"
-INSERT INTO statuses (
-    id, company_id, entity_type, scope, code, name, description, is_active,
-    created_at_utc, updated_at_utc, deleted_at_utc, sync_state, version
-)
-VALUES (
-    @id, @company_id, @entity_type, @scope, @code, @name, @description, @is_active,
-    @created_at_utc, @updated_at_utc, @deleted_at_utc, @sync_state, @version
-)
-ON CONFLICT(id) DO UPDATE SET
-    company_id = excluded.company_id,
-    entity_type = excluded.entity_type,
-    scope = excluded.scope,
-    code = excluded.code,
-    name = excluded.name,
-    description = excluded.description,
-    is_active = excluded.is_active,
-    updated_at_utc = excluded.updated_at_utc,
-    deleted_at_utc = excluded.deleted_at_utc,
-    sync_state = excluded.sync_state,
-    version = excluded.version;",
+        => UpsertServerRowsAsync(statuses, "statuses",
             (x, companyId) => new Dictionary<string, object?>
             {
-                ["@id"] = x.Id,
-                ["@company_id"] = companyId,
-                ["@entity_type"] = x.EntityType,
-                ["@scope"] = x.Scope,
-                ["@code"] = x.Code,
-                ["@name"] = x.Name,
-                ["@description"] = x.Description,
-                ["@is_active"] = x.IsActive ? 1 : 0,
-                ["@created_at_utc"] = x.CreatedAtUtc.ToString("o"),
-                ["@updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
-                ["@deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
-                ["@sync_state"] = x.SyncState,
-                ["@version"] = x.Version
+                ["id"] = x.Id,
+                ["company_id"] = companyId,
+                ["entity_type"] = x.EntityType,
+                ["scope"] = x.Scope,
+                ["code"] = x.Code,
+                ["name"] = x.Name,
+                ["description"] = x.Description,
+                ["is_active"] = x.IsActive ? 1 : 0,
+                ["created_at_utc"] = x.CreatedAtUtc.ToString("o"),
+                ["updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
+                ["deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
+                ["sync_state"] = x.SyncState,
+                ["version"] = x.Version
             });
 
     public Task UpsertTeamsAsync(IEnumerable<TeamApiDto> teams)
-        => UpsertServerRowsAsync(teams, @"
-INSERT INTO teams (
-    id, company_id, factory_id, code, name, description,
-    created_at_utc, updated_at_utc, deleted_at_utc, sync_state, version
-)
-VALUES (
-    @id, @company_id, @factory_id, @code, @name, @description,
-    @created_at_utc, @updated_at_utc, @deleted_at_utc, @sync_state, @version
-)
-ON CONFLICT(id) DO UPDATE SET
-    company_id = excluded.company_id,
-    factory_id = excluded.factory_id,
-    code = excluded.code,
-    name = excluded.name,
-    description = excluded.description,
-    updated_at_utc = excluded.updated_at_utc,
-    deleted_at_utc = excluded.deleted_at_utc,
-    sync_state = excluded.sync_state,
-    version = excluded.version;",
+        => UpsertServerRowsAsync(teams, "teams",
             (x, companyId) => new Dictionary<string, object?>
             {
-                ["@id"] = x.Id,
-                ["@company_id"] = x.CompanyId ?? companyId,
-                ["@factory_id"] = x.FactoryId,
-                ["@code"] = x.Code,
-                ["@name"] = x.Name,
-                ["@description"] = x.Description,
-                ["@created_at_utc"] = x.CreatedAtUtc.ToString("o"),
-                ["@updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
-                ["@deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
-                ["@sync_state"] = x.SyncState,
-                ["@version"] = x.Version
+                ["id"] = x.Id,
+                ["company_id"] = x.CompanyId ?? companyId,
+                ["factory_id"] = x.FactoryId,
+                ["code"] = x.Code,
+                ["name"] = x.Name,
+                ["description"] = x.Description,
+                ["created_at_utc"] = x.CreatedAtUtc.ToString("o"),
+                ["updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
+                ["deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
+                ["sync_state"] = x.SyncState,
+                ["version"] = x.Version
             });
 
     public Task UpsertTeamMembersAsync(IEnumerable<TeamMemberApiDto> teamMembers)
-        => UpsertServerRowsAsync(teamMembers, @"
-INSERT INTO team_members (
-    id, company_id, team_id, user_id,
-    created_at_utc, updated_at_utc, deleted_at_utc, sync_state, version
-)
-VALUES (
-    @id, @company_id, @team_id, @user_id,
-    @created_at_utc, @updated_at_utc, @deleted_at_utc, @sync_state, @version
-)
-ON CONFLICT(id) DO UPDATE SET
-    company_id = excluded.company_id,
-    team_id = excluded.team_id,
-    user_id = excluded.user_id,
-    updated_at_utc = excluded.updated_at_utc,
-    deleted_at_utc = excluded.deleted_at_utc,
-    sync_state = excluded.sync_state,
-    version = excluded.version;",
+        => UpsertServerRowsAsync(teamMembers, "team_members",
             (x, companyId) => new Dictionary<string, object?>
             {
-                ["@id"] = x.Id,
-                ["@company_id"] = x.CompanyId ?? companyId,
-                ["@team_id"] = x.TeamId,
-                ["@user_id"] = x.UserId,
-                ["@created_at_utc"] = x.CreatedAtUtc.ToString("o"),
-                ["@updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
-                ["@deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
-                ["@sync_state"] = x.SyncState,
-                ["@version"] = x.Version
+                ["id"] = x.Id,
+                ["company_id"] = x.CompanyId ?? companyId,
+                ["team_id"] = x.TeamId,
+                ["user_id"] = x.UserId,
+                ["created_at_utc"] = x.CreatedAtUtc.ToString("o"),
+                ["updated_at_utc"] = x.UpdatedAtUtc.ToString("o"),
+                ["deleted_at_utc"] = x.DeletedAtUtc?.ToString("o"),
+                ["sync_state"] = x.SyncState,
+                ["version"] = x.Version
             });
 
+    /// <summary>Inserts or updates each row by id; every column but id and created_at_utc is updated.</summary>
     private async Task UpsertServerRowsAsync<T>(
         IEnumerable<T> rows,
-        string sql,
-        Func<T, string?, Dictionary<string, object?>> parameters)
+        string table,
+        Func<T, string?, Dictionary<string, object?>> columns)
     {
         var companyId = await GetActiveCompanyIdAsync();
 
@@ -367,9 +256,14 @@ ON CONFLICT(id) DO UPDATE SET
         {
             await using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
-            cmd.CommandText = sql;
-            foreach (var p in parameters(row, companyId))
-                cmd.Parameters.AddWithValue(p.Key, p.Value ?? DBNull.Value);
+            var values = columns(row, companyId);
+            cmd.CommandText = $@"
+INSERT INTO {table} ({string.Join(", ", values.Keys)})
+VALUES ({string.Join(", ", values.Keys.Select(c => "@" + c))})
+ON CONFLICT(id) DO UPDATE SET
+    {string.Join(",\n    ", values.Keys.Where(c => c is not "id" and not "created_at_utc").Select(c => $"{c} = excluded.{c}"))};";
+            foreach (var p in values)
+                cmd.Parameters.AddWithValue("@" + p.Key, p.Value ?? DBNull.Value);
 
             await cmd.ExecuteNonQueryAsync();
         }
