@@ -8,7 +8,7 @@ using Microsoft.Maui.Dispatching;
 
 namespace Microsoft.Maui.Controls;
 
-public enum BindingMode { Default, TwoWay, OneWay, OneWayToSource, OneTime }
+public enum BindingMode { Default, TwoWay, OneWay, OneWayToSource }
 
 public delegate void BindingPropertyChangedDelegate(BindableObject bindable, object oldValue, object newValue);
 
@@ -47,7 +47,6 @@ public abstract class BindableObject : INotifyPropertyChanged
     bool _contextSet;
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    public event EventHandler? BindingContextChanged;
 
     public IDispatcher Dispatcher => Dispatching.Dispatcher.GetForCurrentThread()!;
 
@@ -79,7 +78,7 @@ public abstract class BindableObject : INotifyPropertyChanged
     /// <summary>Objects that inherit this object's BindingContext.</summary>
     internal virtual IEnumerable<BindableObject> ContextChildren => Array.Empty<BindableObject>();
 
-    protected virtual void OnBindingContextChanged() => BindingContextChanged?.Invoke(this, EventArgs.Empty);
+    protected virtual void OnBindingContextChanged() { }
 
     protected virtual void OnPropertyChanged([CallerMemberName] string? propertyName = null)
     {
@@ -103,20 +102,10 @@ public abstract class BindableObject : INotifyPropertyChanged
         OnPropertyChanged(property.PropertyName);
     }
 
-    public void ClearValue(BindableProperty property) => SetValue(property, property.DefaultValue);
-
-    public bool IsSet(BindableProperty property) => _values.ContainsKey(property);
-
     public void SetBinding(BindableProperty targetProperty, BindingBase binding) => AddBinding(new BindingExpression(this, targetProperty.PropertyName, targetProperty, binding));
 
     /// <summary>Binding on a CLR property by name (the XAML loader's {Binding}).</summary>
     internal void SetBinding(string clrPropertyName, BindingBase binding) => AddBinding(new BindingExpression(this, clrPropertyName, null, binding));
-
-    public void RemoveBinding(BindableProperty property)
-    {
-        var old = _bindings?.FirstOrDefault(b => b.Name == property.PropertyName);
-        if (old != null) { old.Detach(); _bindings!.Remove(old); }
-    }
 
     void AddBinding(BindingExpression expression)
     {
@@ -351,10 +340,6 @@ public interface IValueConverter
 
 public static class BindableObjectExtensions
 {
-    public static void SetBinding(this BindableObject self, BindableProperty targetProperty, string path, BindingMode mode = BindingMode.Default,
-        IValueConverter? converter = null, string? stringFormat = null)
-        => self.SetBinding(targetProperty, new Binding(path, mode, converter, stringFormat: stringFormat));
-
     public static void SetBinding<TSource, TProperty>(this BindableObject self, BindableProperty targetProperty, Func<TSource, TProperty> getter,
         BindingMode mode = BindingMode.Default, IValueConverter? converter = null, object? converterParameter = null, string? stringFormat = null,
         object? source = null, object? fallbackValue = null, object? targetNullValue = null)
@@ -383,16 +368,13 @@ public class Command : ICommand
 {
     readonly Action<object?> _execute;
     readonly Func<object?, bool>? _canExecute;
-    public Command(Action execute) : this(_ => execute()) { }
     public Command(Action<object?> execute, Func<object?, bool>? canExecute = null) { _execute = execute; _canExecute = canExecute; }
-    public event EventHandler? CanExecuteChanged;
+    public event EventHandler? CanExecuteChanged { add { } remove { } }
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
     public void Execute(object? parameter) => _execute(parameter);
-    public void ChangeCanExecute() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 }
 
 public sealed class Command<T> : Command
 {
     public Command(Action<T> execute) : base(o => execute((T)o!)) { }
-    public Command(Action<T> execute, Func<T, bool> canExecute) : base(o => execute((T)o!), o => canExecute((T)o!)) { }
 }

@@ -10,11 +10,10 @@ public class ElementCollection<T> : Collection<T>
 {
     readonly Action<T>? _added, _removed;
     public ElementCollection(Action<T>? added = null, Action<T>? removed = null) { _added = added; _removed = removed; }
-    internal event EventHandler? Changed;
-    protected override void InsertItem(int index, T item) { base.InsertItem(index, item); _added?.Invoke(item); Changed?.Invoke(this, EventArgs.Empty); }
-    protected override void SetItem(int index, T item) { _removed?.Invoke(this[index]); base.SetItem(index, item); _added?.Invoke(item); Changed?.Invoke(this, EventArgs.Empty); }
-    protected override void RemoveItem(int index) { var old = this[index]; base.RemoveItem(index); _removed?.Invoke(old); Changed?.Invoke(this, EventArgs.Empty); }
-    protected override void ClearItems() { var old = this.ToList(); base.ClearItems(); foreach (var o in old) _removed?.Invoke(o); Changed?.Invoke(this, EventArgs.Empty); }
+    protected override void InsertItem(int index, T item) { base.InsertItem(index, item); _added?.Invoke(item); }
+    protected override void SetItem(int index, T item) { _removed?.Invoke(this[index]); base.SetItem(index, item); _added?.Invoke(item); }
+    protected override void RemoveItem(int index) { var old = this[index]; base.RemoveItem(index); _removed?.Invoke(old); }
+    protected override void ClearItems() { var old = this.ToList(); base.ClearItems(); foreach (var o in old) _removed?.Invoke(o); }
 }
 
 public class Element : BindableObject
@@ -29,14 +28,8 @@ public class Element : BindableObject
             if (ReferenceEquals(_parent, value)) return;
             _parent = value;
             if (value != null) SetInheritedContext(value.BindingContext);
-            OnParentSet();
         }
     }
-
-    protected virtual void OnParentSet() { }
-
-    public string? StyleId { get; set; }
-    public string? AutomationId { get; set; }
 
     /// <summary>Names registered by the XAML loader on a root (page or template instance).</summary>
     internal Dictionary<string, object>? NameScope { get; set; }
@@ -75,12 +68,7 @@ public class NavigableElement : Element
     public INavigation Navigation => _navigation ??= new PageNavigation(this);
 }
 
-public class FocusEventArgs : EventArgs
-{
-    public FocusEventArgs(VisualElement visualElement, bool isFocused) { VisualElement = visualElement; IsFocused = isFocused; }
-    public VisualElement VisualElement { get; }
-    public bool IsFocused { get; }
-}
+public class FocusEventArgs : EventArgs { }
 
 public class VisualElement : NavigableElement
 {
@@ -93,7 +81,6 @@ public class VisualElement : NavigableElement
     public bool IsEnabled { get => (bool)GetValue(IsEnabledProperty)!; set => SetValue(IsEnabledProperty, value); }
     public double Opacity { get => (double)GetValue(OpacityProperty)!; set => SetValue(OpacityProperty, value); }
     public Color? BackgroundColor { get => (Color?)GetValue(BackgroundColorProperty); set => SetValue(BackgroundColorProperty, value); }
-    public Brush? Background { get; set; }
     public bool InputTransparent { get; set; }
     public double WidthRequest { get; set; } = -1;
     public double HeightRequest { get; set; } = -1;
@@ -101,11 +88,8 @@ public class VisualElement : NavigableElement
     public double MinimumHeightRequest { get; set; } = -1;
     public double MaximumWidthRequest { get; set; } = double.PositiveInfinity;
     public double MaximumHeightRequest { get; set; } = double.PositiveInfinity;
-    /// <summary>Headless: nothing is measured, sizes stay -1.</summary>
-    public double Width { get; private set; } = -1;
+    /// <summary>Headless: nothing is measured, the height stays -1.</summary>
     public double Height { get; private set; } = -1;
-    public double X => 0;
-    public double Y => 0;
 
     public Window? Window
     {
@@ -129,8 +113,6 @@ public class VisualElement : NavigableElement
     IList<TriggerBase>? _triggers;
     public IList<TriggerBase> Triggers => _triggers ??= new ElementCollection<TriggerBase>(t => t.Attach(this));
 
-    internal override IEnumerable<BindableObject> ContextChildren => base.ContextChildren;
-
     protected override void OnBindingContextChanged()
     {
         base.OnBindingContextChanged();
@@ -139,29 +121,17 @@ public class VisualElement : NavigableElement
 
     public bool IsFocused { get; private set; }
     public event EventHandler<FocusEventArgs>? Focused;
-    public event EventHandler<FocusEventArgs>? Unfocused;
-    public event EventHandler? SizeChanged;
-    public event EventHandler? Loaded;
-    public event EventHandler? Unloaded;
+    public event EventHandler? SizeChanged { add { } remove { } }
 
     public bool Focus()
     {
         if (IsFocused) return true;
         IsFocused = true;
-        Focused?.Invoke(this, new FocusEventArgs(this, true));
+        Focused?.Invoke(this, new FocusEventArgs());
         return true;
     }
 
-    public void Unfocus()
-    {
-        if (!IsFocused) return;
-        IsFocused = false;
-        Unfocused?.Invoke(this, new FocusEventArgs(this, false));
-    }
-
-    internal void SendLoaded() => Loaded?.Invoke(this, EventArgs.Empty);
-    internal void SendUnloaded() => Unloaded?.Invoke(this, EventArgs.Empty);
-    internal void SendSizeChanged() => SizeChanged?.Invoke(this, EventArgs.Empty);
+    public void Unfocus() => IsFocused = false;
 }
 
 public class View : VisualElement, IView
@@ -204,7 +174,7 @@ public struct LayoutOptions
 
 public enum LayoutAlignment { Start, Center, End, Fill }
 
-[Flags] public enum FontAttributes { None = 0, Bold = 1, Italic = 2 }
+[Flags] public enum FontAttributes { None = 0, Bold = 1 }
 
 /// <summary>XAML children with x:Key are added by key (no content property, as in MAUI).</summary>
 public class ResourceDictionary : IDictionary<string, object>
@@ -230,8 +200,6 @@ public class ResourceDictionary : IDictionary<string, object>
     }
 
     public void Add(string key, object value) => _own[key] = value;
-    /// <summary>Implicit styles (no x:Key) are keyed by their target type.</summary>
-    public void Add(Style style) => _own[style.TargetType?.FullName ?? Guid.NewGuid().ToString()] = style;
     public bool ContainsKey(string key) => TryGetValue(key, out _);
     public bool Remove(string key) => _own.Remove(key);
     public ICollection<string> Keys => _own.Keys;
@@ -250,19 +218,11 @@ public class ResourceDictionary : IDictionary<string, object>
 [ContentProperty(nameof(Setters))]
 public sealed class Style
 {
-    public Style() { }
-    public Style(Type targetType) => TargetType = targetType;
     public Type? TargetType { get; set; }
     public IList<Setter> Setters { get; } = new List<Setter>();
-    public Style? BasedOn { get; set; }
-    public string? BaseResourceKey { get; set; }
-    public bool ApplyToDerivedTypes { get; set; }
-    public IList<string>? Class { get; set; }
-    public bool CanCascade { get; set; }
 
     internal void ApplyTo(BindableObject target)
     {
-        BasedOn?.ApplyTo(target);
         foreach (var s in Setters) s.Apply(target);
     }
 }
@@ -271,22 +231,17 @@ public sealed class Setter
 {
     public BindableProperty? Property { get; set; }
     public object? Value { get; set; }
-    public string? TargetName { get; set; }
 
     internal void Apply(BindableObject target)
     {
         if (Property == null) return;
-        if (TargetName != null && target is Element e && e.FindByName(TargetName) is BindableObject named) target = named;
         target.SetPropertyValue(Property, Value);
     }
 }
 
 public abstract class TriggerBase : BindableObject
 {
-    /// <summary>Settable so the XAML loader can use the parameterless constructor with TargetType="...".</summary>
-    public Type TargetType { get; set; }
     public IList<Setter> Setters { get; } = new List<Setter>();
-    protected TriggerBase(Type targetType) => TargetType = targetType;
 
     readonly Dictionary<VisualElement, Dictionary<BindableProperty, object?>?> _applied = new();
 
@@ -329,8 +284,8 @@ public abstract class TriggerBase : BindableObject
 [ContentProperty(nameof(Setters))]
 public sealed class DataTrigger : TriggerBase
 {
-    public DataTrigger() : base(typeof(BindableObject)) { }
-    public DataTrigger(Type targetType) : base(targetType) { }
+    public DataTrigger() { }
+    public DataTrigger(Type targetType) { }
     public BindingBase? Binding { get; set; }
     public object? Value { get; set; }
     readonly Dictionary<VisualElement, BindingWatcher> _watchers = new();
@@ -354,8 +309,6 @@ public sealed class BindingCondition : Condition
 [ContentProperty(nameof(Setters))]
 public sealed class MultiTrigger : TriggerBase
 {
-    public MultiTrigger() : base(typeof(BindableObject)) { }
-    public MultiTrigger(Type targetType) : base(targetType) { }
     public IList<Condition> Conditions { get; } = new List<Condition>();
     readonly Dictionary<VisualElement, List<(BindingCondition, BindingWatcher)>> _watchers = new();
 

@@ -1,6 +1,5 @@
 // Stand-in for MAUI's pages, navigation, window and application: lifecycle (OnAppearing/OnDisappearing), dialogs through HeadlessHost, page changes printed.
 using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Graphics;
 
 namespace Microsoft.Maui.Controls;
 
@@ -11,28 +10,17 @@ public class Page : VisualElement
     public Page() => ToolbarItems = new ElementCollection<ToolbarItem>(Adopt, Orphan);
 
     public string? Title { get; set; }
-    public ImageSource? IconImageSource { get; set; }
-    public ImageSource? BackgroundImageSource { get; set; }
-    public Thickness Padding { get; set; }
-    public bool IsBusy { get; set; }
     public IList<ToolbarItem> ToolbarItems { get; }
-
-    public event EventHandler? Appearing;
-    public event EventHandler? Disappearing;
 
     protected virtual void OnAppearing() { }
     protected virtual void OnDisappearing() { }
     protected virtual void OnSizeAllocated(double width, double height) { }
-    protected virtual bool OnBackButtonPressed() => false;
-
-    internal bool HasAppeared => _appeared;
 
     internal void SendAppearing()
     {
         if (_appeared) return;
         _appeared = true;
         OnAppearing();
-        Appearing?.Invoke(this, EventArgs.Empty);
     }
 
     internal void SendDisappearing()
@@ -40,11 +28,7 @@ public class Page : VisualElement
         if (!_appeared) return;
         _appeared = false;
         OnDisappearing();
-        Disappearing?.Invoke(this, EventArgs.Empty);
     }
-
-    /// <summary>Host `back`: true when the page handled it itself.</summary>
-    internal bool SendBackButtonPressed() => OnBackButtonPressed();
 
     internal override IEnumerable<Element> HostChildren => ToolbarItems;
 
@@ -90,26 +74,16 @@ public class ContentPage : Page
         set { Orphan(_content); _content = value; Adopt(value); }
     }
     public SafeAreaEdges SafeAreaEdges { get; set; }
-    public bool HideSoftInputOnTapped { get; set; }
     internal override IEnumerable<Element> HostChildren => _content == null ? base.HostChildren : base.HostChildren.Append(_content);
 }
 
 public interface INavigation
 {
     IReadOnlyList<Page> NavigationStack { get; }
-    IReadOnlyList<Page> ModalStack { get; }
     Task PushAsync(Page page);
-    Task PushAsync(Page page, bool animated);
     Task<Page?> PopAsync();
-    Task<Page?> PopAsync(bool animated);
-    Task PopToRootAsync();
-    Task PopToRootAsync(bool animated);
     Task PushModalAsync(Page page);
-    Task PushModalAsync(Page page, bool animated);
     Task<Page?> PopModalAsync();
-    Task<Page?> PopModalAsync(bool animated);
-    void InsertPageBefore(Page page, Page before);
-    void RemovePage(Page page);
 }
 
 /// <summary>A page stack: NavigationPage and Shell.</summary>
@@ -118,9 +92,6 @@ interface IPageStackHost
     IReadOnlyList<Page> Stack { get; }
     void Push(Page page);
     Page? Pop();
-    void PopToRoot();
-    void Insert(Page page, Page before);
-    void Remove(Page page);
 }
 
 /// <summary>Element.Navigation: the nearest NavigationPage/Shell stack; modal pages go to the window.</summary>
@@ -142,72 +113,43 @@ sealed class PageNavigation : INavigation
     Window? Win => (_owner as VisualElement)?.Window ?? Application.Current?.Windows.FirstOrDefault();
 
     public IReadOnlyList<Page> NavigationStack => Host?.Stack ?? (_owner is Page p ? new[] { p } : Array.Empty<Page>());
-    public IReadOnlyList<Page> ModalStack => Win?.ModalStack ?? Array.Empty<Page>();
 
-    public Task PushAsync(Page page) => PushAsync(page, true);
-    public Task PushAsync(Page page, bool animated)
+    public Task PushAsync(Page page)
     {
         if (Host is { } h) HostPage!.InWindow(() => h.Push(page));
-        else return PushModalAsync(page, animated);
+        else return PushModalAsync(page);
         return Task.CompletedTask;
     }
 
-    public Task<Page?> PopAsync() => PopAsync(true);
-    public Task<Page?> PopAsync(bool animated)
+    public Task<Page?> PopAsync()
     {
         Page? popped = null;
         if (Host is { } h) HostPage!.InWindow(() => popped = h.Pop());
-        else return PopModalAsync(animated);
+        else return PopModalAsync();
         return Task.FromResult(popped);
     }
 
-    public Task PopToRootAsync() => PopToRootAsync(true);
-    public Task PopToRootAsync(bool animated)
-    {
-        if (Host is { } h) HostPage!.InWindow(h.PopToRoot);
-        return Task.CompletedTask;
-    }
-
-    public Task PushModalAsync(Page page) => PushModalAsync(page, true);
-    public Task PushModalAsync(Page page, bool animated)
+    public Task PushModalAsync(Page page)
     {
         (Win ?? throw new InvalidOperationException("No window to show a modal page in.")).PushModal(page);
         return Task.CompletedTask;
     }
 
-    public Task<Page?> PopModalAsync() => PopModalAsync(true);
     /// <summary>With no modal page open, pops the page stack instead (pages pushed normally that close themselves as modals).</summary>
-    public Task<Page?> PopModalAsync(bool animated)
+    public Task<Page?> PopModalAsync()
     {
         if (Win is { ModalStack.Count: > 0 } w) return Task.FromResult(w.PopModal());
-        return Host != null ? PopAsync(animated) : Task.FromResult<Page?>(null);
-    }
-
-    public void InsertPageBefore(Page page, Page before) => Host?.Insert(page, before);
-    public void RemovePage(Page page)
-    {
-        if (Host is { } h) HostPage!.InWindow(() => h.Remove(page));
+        return Host != null ? PopAsync() : Task.FromResult<Page?>(null);
     }
 }
 
 public class NavigationPage : Page, IPageStackHost
 {
-    public static readonly BindableProperty HasNavigationBarProperty = BindableProperty.CreateAttached("HasNavigationBar", typeof(bool), typeof(NavigationPage), true);
-    public static readonly BindableProperty HasBackButtonProperty = BindableProperty.CreateAttached("HasBackButton", typeof(bool), typeof(NavigationPage), true);
-    public static bool GetHasNavigationBar(BindableObject page) => (bool)page.GetValue(HasNavigationBarProperty)!;
-    public static void SetHasNavigationBar(BindableObject page, bool value) => page.SetValue(HasNavigationBarProperty, value);
-    public static bool GetHasBackButton(BindableObject page) => (bool)page.GetValue(HasBackButtonProperty)!;
-    public static void SetHasBackButton(BindableObject page, bool value) => page.SetValue(HasBackButtonProperty, value);
-
     readonly List<Page> _stack = new();
 
-    public NavigationPage() { }
     public NavigationPage(Page root) { _stack.Add(root); Adopt(root); }
 
-    public Page? RootPage => _stack.FirstOrDefault();
     public Page? CurrentPage => _stack.LastOrDefault();
-    public Color? BarBackgroundColor { get; set; }
-    public Color? BarTextColor { get; set; }
 
     IReadOnlyList<Page> IPageStackHost.Stack => _stack;
     void IPageStackHost.Push(Page page) { _stack.Add(page); Adopt(page); }
@@ -220,14 +162,6 @@ public class NavigationPage : Page, IPageStackHost
         Orphan(top);
         return top;
     }
-
-    void IPageStackHost.PopToRoot()
-    {
-        while (_stack.Count > 1) { Orphan(_stack[^1]); _stack.RemoveAt(_stack.Count - 1); }
-    }
-
-    void IPageStackHost.Insert(Page page, Page before) { _stack.Insert(Math.Max(0, _stack.IndexOf(before)), page); Adopt(page); }
-    void IPageStackHost.Remove(Page page) { if (_stack.Count > 1 && _stack.Remove(page)) Orphan(page); }
 }
 
 public class Window : NavigableElement
@@ -236,7 +170,6 @@ public class Window : NavigableElement
     readonly List<Page> _modals = new();
     bool _open;
 
-    public Window() { }
     public Window(Page page) => Page = page;
 
     /// <summary>Setting it shows the new page (closing modal pages): lifecycle and print.</summary>
@@ -253,19 +186,9 @@ public class Window : NavigableElement
         }, afterLayout: true);
     }
 
-    public string? Title { get; set; }
-    public double Width { get; set; } = -1;
-    public double Height { get; set; } = -1;
-    public double X { get; set; }
-    public double Y { get; set; }
     public IReadOnlyList<Page> ModalStack => _modals;
 
-    public event EventHandler? Created;
-    public event EventHandler? Activated;
-    public event EventHandler? Deactivated;
-    public event EventHandler? Stopped;
     public event EventHandler? Resumed;
-    public event EventHandler? Destroying;
 
     /// <summary>Pages shown, outermost first: top modal (else Page), then NavigationPage/Shell current pages.</summary>
     internal List<Page> VisibleChain()
@@ -306,34 +229,17 @@ public class Window : NavigableElement
         return top;
     }
 
-    /// <summary>The application opened this window: Created, Activated, the page appears.</summary>
+    /// <summary>The application opened this window: the page appears.</summary>
     internal void Open()
     {
-        Created?.Invoke(this, EventArgs.Empty);
-        Activated?.Invoke(this, EventArgs.Empty);
         _open = true;
         var chain = VisibleChain();
         if (chain.LastOrDefault() is { } leaf) PrintPage(leaf);
         foreach (var p in chain) p.SendAppearing();
     }
 
-    /// <summary>Host `resume`: the app comes back (Application.OnResume, Resumed, Activated).</summary>
-    internal void SendResumed()
-    {
-        (Parent as Application)?.SendResume();
-        Resumed?.Invoke(this, EventArgs.Empty);
-        Activated?.Invoke(this, EventArgs.Empty);
-    }
-
-    /// <summary>Host: the app goes to the background (Deactivated, Stopped, Application.OnSleep).</summary>
-    internal void SendStopped()
-    {
-        Deactivated?.Invoke(this, EventArgs.Empty);
-        Stopped?.Invoke(this, EventArgs.Empty);
-        (Parent as Application)?.SendSleep();
-    }
-
-    internal void SendDestroying() => Destroying?.Invoke(this, EventArgs.Empty);
+    /// <summary>Host `resume`: the app comes back (Resumed).</summary>
+    internal void SendResumed() => Resumed?.Invoke(this, EventArgs.Empty);
 }
 
 public class AppThemeChangedEventArgs : EventArgs
@@ -358,8 +264,6 @@ sealed class PlatformConfiguration<TPlatform, TElement> : IPlatformElementConfig
 
 public class Application : Element
 {
-    Page? _mainPage;
-    AppTheme _userTheme;
     readonly List<Window> _windows = new();
 
     public Application() => Current = this;
@@ -371,56 +275,22 @@ public class Application : Element
 
     public IReadOnlyList<Window> Windows => _windows;
 
-    [Obsolete("Use Window.Page")]
-    public Page? MainPage
-    {
-        get => _windows.FirstOrDefault()?.Page ?? _mainPage;
-        set
-        {
-            _mainPage = value;
-            if (_windows.FirstOrDefault() is { } w) w.Page = value;
-        }
-    }
-
-    public AppTheme UserAppTheme
-    {
-        get => _userTheme;
-        set
-        {
-            if (_userTheme == value) return;
-            var before = RequestedTheme;
-            _userTheme = value;
-            if (RequestedTheme != before) RequestedThemeChanged?.Invoke(this, new AppThemeChangedEventArgs(RequestedTheme));
-        }
-    }
-
-    /// <summary>Headless: the platform theme is Light.</summary>
-    public AppTheme RequestedTheme => _userTheme == AppTheme.Unspecified ? AppTheme.Light : _userTheme;
-    public AppTheme PlatformAppTheme => AppTheme.Light;
-    public event EventHandler<AppThemeChangedEventArgs>? RequestedThemeChanged;
+    /// <summary>Headless: the theme is Light and never changes.</summary>
+    public AppTheme RequestedTheme => AppTheme.Light;
+    public event EventHandler<AppThemeChangedEventArgs>? RequestedThemeChanged { add { } remove { } }
 
     public IPlatformElementConfiguration<T, Application> On<T>() where T : IConfigPlatform => new PlatformConfiguration<T, Application>(this);
 
-#pragma warning disable CS0618
     protected virtual Window CreateWindow(IActivationState? activationState) =>
-        new(_mainPage ?? throw new InvalidOperationException("Set MainPage or override CreateWindow."));
-#pragma warning restore CS0618
+        throw new InvalidOperationException("Override CreateWindow.");
 
-    protected virtual void OnStart() { }
-    protected virtual void OnSleep() { }
-    protected virtual void OnResume() { }
-
-    /// <summary>Host start-up, as a platform does it: CreateWindow, the window opens (its page appears), OnStart.</summary>
+    /// <summary>Host start-up, as a platform does it: CreateWindow, the window opens (its page appears).</summary>
     internal Window SendStart(IActivationState? activationState = null)
     {
         var window = CreateWindow(activationState);
         _windows.Add(window);
         window.Parent = this;
         window.Open();
-        OnStart();
         return window;
     }
-
-    internal void SendSleep() => OnSleep();
-    internal void SendResume() => OnResume();
 }

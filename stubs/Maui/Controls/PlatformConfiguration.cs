@@ -2,22 +2,19 @@
 namespace Microsoft.Maui.Controls.PlatformConfiguration
 {
     public sealed class Android : IConfigPlatform { }
-    public sealed class iOS : IConfigPlatform { }
-    public sealed class Windows : IConfigPlatform { }
 }
 
 namespace Microsoft.Maui.Controls.PlatformConfiguration.AndroidSpecific
 {
     using FormsApplication = Microsoft.Maui.Controls.Application;
 
-    public enum WindowSoftInputModeAdjust { Pan, Resize, Unspecified }
+    public enum WindowSoftInputModeAdjust { Pan, Resize }
 
     public static class Application
     {
         public static readonly BindableProperty WindowSoftInputModeAdjustProperty =
             BindableProperty.CreateAttached("WindowSoftInputModeAdjust", typeof(WindowSoftInputModeAdjust), typeof(Application), WindowSoftInputModeAdjust.Pan);
 
-        public static WindowSoftInputModeAdjust GetWindowSoftInputModeAdjust(BindableObject element) => (WindowSoftInputModeAdjust)element.GetValue(WindowSoftInputModeAdjustProperty)!;
         public static void SetWindowSoftInputModeAdjust(BindableObject element, WindowSoftInputModeAdjust value) => element.SetValue(WindowSoftInputModeAdjustProperty, value);
 
         public static IPlatformElementConfiguration<Android, FormsApplication> UseWindowSoftInputModeAdjust(

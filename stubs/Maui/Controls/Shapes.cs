@@ -11,6 +11,6 @@ namespace Microsoft.Maui.Controls.Shapes
 
 namespace Microsoft.Maui.Layouts
 {
-    public enum FlexWrap { NoWrap, Wrap, Reverse }
-    public enum FlexJustify { Start, Center, End, SpaceBetween, SpaceAround, SpaceEvenly }
+    public enum FlexWrap { NoWrap, Wrap }
+    public enum FlexJustify { Start }
 }

@@ -2,7 +2,6 @@
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Reflection;
-using Microsoft.Maui.Graphics;
 
 namespace Microsoft.Maui.Controls;
 
@@ -19,20 +18,15 @@ public class BaseShellItem : NavigableElement
 {
     public string? Title { get; set; }
     public string? Route { get; set; }
-    public ImageSource? Icon { get; set; }
-    public bool IsVisible { get; set; } = true;
-    public bool IsEnabled { get; set; } = true;
 }
 
-[ContentProperty(nameof(Content))]
 public class ShellContent : BaseShellItem
 {
     Page? _page;
-    public object? Content { get; set; }
     public DataTemplate? ContentTemplate { get; set; }
 
-    /// <summary>The content's page: Content if it is one, else one made from ContentTemplate (once).</summary>
-    internal Page Page => _page ??= Content as Page ?? ContentTemplate?.CreateContent() as Page
+    /// <summary>The content's page, made from ContentTemplate (once).</summary>
+    internal Page Page => _page ??= ContentTemplate?.CreateContent() as Page
         ?? throw new InvalidOperationException($"ShellContent '{Route}' has no page.");
 }
 
@@ -41,40 +35,24 @@ public class ShellSection : BaseShellItem
 {
     public ShellSection() => Items = new ShellCollection<ShellContent>(this);
     public IList<ShellContent> Items { get; }
-    public ShellContent? CurrentItem { get; set; }
     public static implicit operator ShellSection(ShellContent content) { var s = new ShellSection { Route = content.Route, Title = content.Title }; s.Items.Add(content); return s; }
 }
-
-public class Tab : ShellSection { }
 
 [ContentProperty(nameof(Items))]
 public class ShellItem : BaseShellItem
 {
     public ShellItem() => Items = new ShellCollection<ShellSection>(this);
     public IList<ShellSection> Items { get; }
-    public ShellSection? CurrentItem { get; set; }
     public static implicit operator ShellItem(ShellSection section) { var i = new ShellItem { Route = section.Route, Title = section.Title }; i.Items.Add(section); return i; }
     public static implicit operator ShellItem(ShellContent content) => (ShellSection)content;
 }
 
-public class FlyoutItem : ShellItem { }
-public class TabBar : ShellItem { }
-
-public enum FlyoutBehavior { Disabled, Flyout, Locked }
-
 public class ShellNavigationState
 {
     public ShellNavigationState(string location) => Location = new Uri(location, UriKind.RelativeOrAbsolute);
-    public ShellNavigationState(Uri location) => Location = location;
     public Uri Location { get; }
     public static implicit operator ShellNavigationState(string location) => new(location);
-    public static implicit operator ShellNavigationState(Uri location) => new(location);
     public override string ToString() => Location.OriginalString;
-}
-
-public interface IQueryAttributable
-{
-    void ApplyQueryAttributes(IDictionary<string, object> query);
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -89,7 +67,6 @@ public static class Routing
 {
     static readonly Dictionary<string, Type> Routes = new();
     public static void RegisterRoute(string route, Type type) { lock (Routes) Routes[route] = type; }
-    public static void UnRegisterRoute(string route) { lock (Routes) Routes.Remove(route); }
     internal static Type? Find(string route) { lock (Routes) return Routes.GetValueOrDefault(route); }
 }
 
@@ -97,15 +74,10 @@ public static class Routing
 public class Shell : Page, IPageStackHost
 {
     public static readonly BindableProperty NavBarIsVisibleProperty = BindableProperty.CreateAttached("NavBarIsVisible", typeof(bool), typeof(Shell), true);
-    public static readonly BindableProperty TabBarIsVisibleProperty = BindableProperty.CreateAttached("TabBarIsVisible", typeof(bool), typeof(Shell), true);
     public static readonly BindableProperty TitleViewProperty = BindableProperty.CreateAttached("TitleView", typeof(View), typeof(Shell),
         propertyChanged: (b, _, v) => (b as Element)?.Adopt(v as Element));
-    public static bool GetNavBarIsVisible(BindableObject obj) => (bool)obj.GetValue(NavBarIsVisibleProperty)!;
     public static void SetNavBarIsVisible(BindableObject obj, bool value) => obj.SetValue(NavBarIsVisibleProperty, value);
-    public static bool GetTabBarIsVisible(BindableObject obj) => (bool)obj.GetValue(TabBarIsVisibleProperty)!;
-    public static void SetTabBarIsVisible(BindableObject obj, bool value) => obj.SetValue(TabBarIsVisibleProperty, value);
     public static View? GetTitleView(BindableObject obj) => (View?)obj.GetValue(TitleViewProperty);
-    public static void SetTitleView(BindableObject obj, View? value) => obj.SetValue(TitleViewProperty, value);
 
     readonly List<Page> _stack = new();
     ShellContent? _content;
@@ -115,10 +87,6 @@ public class Shell : Page, IPageStackHost
     public static Shell? Current => Application.Current?.Windows.FirstOrDefault()?.Page as Shell;
 
     public IList<ShellItem> Items { get; }
-    public ShellItem? CurrentItem { get; set; }
-    public FlyoutBehavior FlyoutBehavior { get; set; } = FlyoutBehavior.Flyout;
-    public bool FlyoutIsPresented { get; set; }
-    public Color? FlyoutBackgroundColor { get; set; }
 
     ShellContent? Content => _content ??= Items.SelectMany(i => i.Items).SelectMany(s => s.Items).FirstOrDefault();
     Page? RootPage => Content is { } c ? Adopted(c.Page) : null;
@@ -130,9 +98,6 @@ public class Shell : Page, IPageStackHost
     }
 
     public Page? CurrentPage => _stack.Count > 0 ? _stack[^1] : RootPage;
-    public ShellNavigationState CurrentState => new("//" + string.Join("/", new[] { Content?.Route }.Concat(_stack.Select(RouteOf)).Where(r => r != null)));
-
-    static string RouteOf(Page page) => page.GetType().Name;
 
     internal override IEnumerable<Element> HostChildren => GetTitleView(this) is { } tv ? base.HostChildren.Prepend(tv) : base.HostChildren;
 
@@ -148,26 +113,13 @@ public class Shell : Page, IPageStackHost
         return top;
     }
 
-    void IPageStackHost.PopToRoot()
+    void PopToRoot()
     {
         foreach (var p in _stack) Orphan(p);
         _stack.Clear();
     }
 
-    void IPageStackHost.Insert(Page page, Page before)
-    {
-        var i = _stack.IndexOf(before);
-        _stack.Insert(i < 0 ? 0 : i, page);
-        Adopt(page);
-    }
-
-    void IPageStackHost.Remove(Page page) { if (_stack.Remove(page)) Orphan(page); }
-
-    public Task GoToAsync(ShellNavigationState state) => GoToAsync(state, true, null);
-    public Task GoToAsync(ShellNavigationState state, bool animate) => GoToAsync(state, animate, null);
-    public Task GoToAsync(ShellNavigationState state, IDictionary<string, object> parameters) => GoToAsync(state, true, parameters);
-
-    public Task GoToAsync(ShellNavigationState state, bool animate, IDictionary<string, object>? parameters)
+    public Task GoToAsync(ShellNavigationState state)
     {
         var location = state.Location.OriginalString;
         var q = location.IndexOf('?');
@@ -180,7 +132,6 @@ public class Shell : Page, IPageStackHost
                 var key = Uri.UnescapeDataString(eq < 0 ? pair : pair[..eq]);
                 query[key] = eq < 0 ? "" : Uri.UnescapeDataString(pair[(eq + 1)..].Replace('+', ' '));
             }
-        if (parameters != null) foreach (var (k, v) in parameters) query[k] = v;
 
         var self = (IPageStackHost)this;
         InWindow(() =>
@@ -210,9 +161,8 @@ public class Shell : Page, IPageStackHost
 
     void SwitchTo(ShellContent content)
     {
-        ((IPageStackHost)this).PopToRoot();
+        PopToRoot();
         _content = content;
-        CurrentItem = Items.FirstOrDefault(i => i.Items.Any(s => s.Items.Contains(content)));
     }
 
     ShellContent? FindContent(string route)
@@ -230,7 +180,5 @@ public class Shell : Page, IPageStackHost
         foreach (var attr in page.GetType().GetCustomAttributes<QueryPropertyAttribute>(true))
             if (query.TryGetValue(attr.QueryId, out var value) && FindClrProperty(page.GetType(), attr.Name) is { SetMethod: not null } p)
                 p.SetValue(page, HeadlessHost.ConvertTo(value, p.PropertyType));
-        if (page is IQueryAttributable qa) qa.ApplyQueryAttributes(query);
-        else if (page.BindingContext is IQueryAttributable bqa) bqa.ApplyQueryAttributes(query);
     }
 }

@@ -12,7 +12,6 @@ public struct Thickness
     public Thickness(double horizontal, double vertical) : this(horizontal, vertical, horizontal, vertical) { }
     public Thickness(double left, double top, double right, double bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
     public static implicit operator Thickness(double uniform) => new(uniform);
-    public static Thickness Zero => default;
     public override string ToString() => $"{Left},{Top},{Right},{Bottom}";
 }
 
@@ -40,23 +39,21 @@ public struct GridLength
     public static readonly GridLength Star = new(1, GridUnitType.Star);
     public bool IsAuto => GridUnitType == GridUnitType.Auto;
     public bool IsStar => GridUnitType == GridUnitType.Star;
-    public bool IsAbsolute => GridUnitType == GridUnitType.Absolute;
     public static implicit operator GridLength(double value) => new(value);
     public override string ToString() => IsAuto ? "Auto" : IsStar ? $"{Value}*" : Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 }
 
-public enum TextAlignment { Start, Center, End, Justify }
-public enum LineBreakMode { NoWrap, WordWrap, CharacterWrap, HeadTruncation, TailTruncation, MiddleTruncation }
-public enum Aspect { AspectFit, AspectFill, Fill, Center }
+public enum TextAlignment { Start, Center, End }
+public enum LineBreakMode { NoWrap, WordWrap, TailTruncation, MiddleTruncation }
+public enum Aspect { AspectFit, AspectFill }
 public enum ClearButtonVisibility { Never, WhileEditing }
-public enum ScrollBarVisibility { Default, Always, Never }
-[Flags] public enum TextDecorations { None = 0, Underline = 1, Strikethrough = 2 }
-public enum ScrollOrientation { Vertical, Horizontal, Both, Neither }
+public enum ScrollBarVisibility { Default }
+[Flags] public enum TextDecorations { None = 0, Underline = 1 }
+public enum ScrollOrientation { Vertical, Horizontal }
 
 public struct SafeAreaEdges
 {
     public static SafeAreaEdges All => new() { Value = "All" };
-    public static SafeAreaEdges None => new() { Value = "None" };
     public string Value { get; init; }
 }
 
@@ -67,11 +64,6 @@ public class Keyboard
     public static Keyboard Default { get; } = new("Default");
     public static Keyboard Numeric { get; } = new("Numeric");
     public static Keyboard Email { get; } = new("Email");
-    public static Keyboard Text { get; } = new("Text");
-    public static Keyboard Telephone { get; } = new("Telephone");
-    public static Keyboard Url { get; } = new("Url");
-    public static Keyboard Chat { get; } = new("Chat");
-    public static Keyboard Plain { get; } = new("Plain");
     public override string ToString() => _name;
 }
 

@@ -56,11 +56,7 @@ namespace Microsoft.Maui.ApplicationModel
 
     public interface IAppInfo
     {
-        string Name { get; }
-        string PackageName { get; }
-        Version Version { get; }
         string VersionString { get; }
-        string BuildString { get; }
     }
 
     public static class AppInfo
@@ -68,45 +64,28 @@ namespace Microsoft.Maui.ApplicationModel
         internal static Assembly AppAssembly = Assembly.GetEntryAssembly() ?? typeof(AppInfo).Assembly;
 
         public static IAppInfo Current { get; } = new AssemblyAppInfo();
-        public static string Name => Current.Name;
-        public static string PackageName => Current.PackageName;
-        public static Version Version => Current.Version;
         public static string VersionString => Current.VersionString;
-        public static string BuildString => Current.BuildString;
 
         sealed class AssemblyAppInfo : IAppInfo
         {
-            public string Name => AppAssembly.GetName().Name ?? "";
-            public string PackageName => Name;
             public Version Version => AppAssembly.GetName().Version ?? new Version(1, 0);
             public string VersionString =>
                 AppAssembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? Version.ToString(3);
-            public string BuildString => Version.ToString();
         }
     }
 
-    public class PermissionException : UnauthorizedAccessException
-    {
-        public PermissionException(string message) : base(message) { }
-    }
+    public class PermissionException : UnauthorizedAccessException { }
 
-    public class FeatureNotSupportedException : NotSupportedException
-    {
-        public FeatureNotSupportedException() { }
-        public FeatureNotSupportedException(string message) : base(message) { }
-    }
+    public class FeatureNotSupportedException : NotSupportedException { }
 
     public class OpenFileRequest
     {
-        public string? Title { get; set; }
         public ReadOnlyFile? File { get; set; }
     }
 
     public interface ILauncher
     {
         Task<bool> OpenAsync(OpenFileRequest request);
-        Task<bool> OpenAsync(string uri);
-        Task<bool> OpenAsync(Uri uri);
     }
 
     public static class Launcher
@@ -115,10 +94,7 @@ namespace Microsoft.Maui.ApplicationModel
 
         sealed class ConsoleLauncher : ILauncher
         {
-            public Task<bool> OpenAsync(OpenFileRequest request) => Print(request.File?.FullPath);
-            public Task<bool> OpenAsync(string uri) => Print(uri);
-            public Task<bool> OpenAsync(Uri uri) => Print(uri.ToString());
-            static Task<bool> Print(string? what) { HeadlessHost.Print("launch: " + what); return Task.FromResult(true); }
+            public Task<bool> OpenAsync(OpenFileRequest request) { HeadlessHost.Print("launch: " + request.File?.FullPath); return Task.FromResult(true); }
         }
     }
 }
@@ -148,7 +124,6 @@ namespace Microsoft.Maui.ApplicationModel.DataTransfer
     public interface IClipboard
     {
         Task SetTextAsync(string? text);
-        Task<string?> GetTextAsync();
     }
 
     public static class Clipboard
@@ -157,37 +132,19 @@ namespace Microsoft.Maui.ApplicationModel.DataTransfer
 
         sealed class ConsoleClipboard : IClipboard
         {
-            string? _text;
-            public Task SetTextAsync(string? text) { _text = text; HeadlessHost.Print("clipboard: " + text); return Task.CompletedTask; }
-            public Task<string?> GetTextAsync() => Task.FromResult(_text);
+            public Task SetTextAsync(string? text) { HeadlessHost.Print("clipboard: " + text); return Task.CompletedTask; }
         }
     }
 
-    public abstract class ShareRequestBase
+    public class ShareTextRequest
     {
         public string? Title { get; set; }
-    }
-
-    public class ShareTextRequest : ShareRequestBase
-    {
         public string? Text { get; set; }
-        public string? Uri { get; set; }
-    }
-
-    public class ShareFileRequest : ShareRequestBase
-    {
-        public ShareFile? File { get; set; }
-    }
-
-    public class ShareFile : FileBase
-    {
-        public ShareFile(string fullPath) : base(fullPath) { }
     }
 
     public interface IShare
     {
         Task RequestAsync(ShareTextRequest request);
-        Task RequestAsync(ShareFileRequest request);
     }
 
     public static class Share
@@ -198,13 +155,7 @@ namespace Microsoft.Maui.ApplicationModel.DataTransfer
         {
             public Task RequestAsync(ShareTextRequest request)
             {
-                HeadlessHost.Print($"share: {request.Title}: {request.Text}{(request.Uri == null ? "" : " " + request.Uri)}");
-                return Task.CompletedTask;
-            }
-
-            public Task RequestAsync(ShareFileRequest request)
-            {
-                HeadlessHost.Print($"share: {request.Title}: {request.File?.FullPath}");
+                HeadlessHost.Print($"share: {request.Title}: {request.Text}");
                 return Task.CompletedTask;
             }
         }

@@ -10,7 +10,6 @@ public readonly struct DevicePlatform : IEquatable<DevicePlatform>
     public static DevicePlatform iOS { get; } = new("iOS");
     public static DevicePlatform MacCatalyst { get; } = new("MacCatalyst");
     public static DevicePlatform WinUI { get; } = new("WinUI");
-    public static DevicePlatform Unknown { get; } = new("Unknown");
     public bool Equals(DevicePlatform other) => string.Equals(ToString(), other.ToString(), StringComparison.OrdinalIgnoreCase);
     public override bool Equals(object? obj) => obj is DevicePlatform p && Equals(p);
     public override int GetHashCode() => ToString().ToLowerInvariant().GetHashCode();
@@ -24,9 +23,7 @@ public readonly struct DeviceIdiom : IEquatable<DeviceIdiom>
     readonly string _name;
     DeviceIdiom(string name) => _name = name;
     public static DeviceIdiom Phone { get; } = new("Phone");
-    public static DeviceIdiom Tablet { get; } = new("Tablet");
     public static DeviceIdiom Desktop { get; } = new("Desktop");
-    public static DeviceIdiom Unknown { get; } = new("Unknown");
     public bool Equals(DeviceIdiom other) => ToString() == other.ToString();
     public override bool Equals(object? obj) => obj is DeviceIdiom i && Equals(i);
     public override int GetHashCode() => ToString().GetHashCode();
@@ -35,17 +32,10 @@ public readonly struct DeviceIdiom : IEquatable<DeviceIdiom>
     public static bool operator !=(DeviceIdiom a, DeviceIdiom b) => !a.Equals(b);
 }
 
-public enum DeviceType { Unknown, Physical, Virtual }
-
 public interface IDeviceInfo
 {
     DevicePlatform Platform { get; }
     DeviceIdiom Idiom { get; }
-    string Model { get; }
-    string Manufacturer { get; }
-    string Name { get; }
-    string VersionString { get; }
-    DeviceType DeviceType { get; }
 }
 
 public static class DeviceInfo
@@ -56,20 +46,10 @@ public static class DeviceInfo
     public static IDeviceInfo Current { get; } = new HeadlessDeviceInfo();
     public static DevicePlatform Platform => Current.Platform;
     public static DeviceIdiom Idiom => Current.Idiom;
-    public static string Model => Current.Model;
-    public static string Manufacturer => Current.Manufacturer;
-    public static string Name => Current.Name;
-    public static string VersionString => Current.VersionString;
-    public static DeviceType DeviceType => Current.DeviceType;
 
     sealed class HeadlessDeviceInfo : IDeviceInfo
     {
         public DevicePlatform Platform => CurrentPlatform;
         public DeviceIdiom Idiom => Platform == DevicePlatform.WinUI || Platform == DevicePlatform.MacCatalyst ? DeviceIdiom.Desktop : DeviceIdiom.Phone;
-        public string Model => "Headless";
-        public string Manufacturer => "Fennorio";
-        public string Name => Environment.MachineName;
-        public string VersionString => Environment.OSVersion.Version.ToString();
-        public DeviceType DeviceType => DeviceType.Virtual;
     }
 }

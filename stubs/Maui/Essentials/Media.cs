@@ -6,7 +6,6 @@ namespace Microsoft.Maui.Media;
 
 public class MediaPickerOptions
 {
-    public string? Title { get; set; }
     public int SelectionLimit { get; set; } = 1;
 }
 
@@ -14,7 +13,6 @@ public interface IMediaPicker
 {
     bool IsCaptureSupported { get; }
     Task<FileResult?> CapturePhotoAsync(MediaPickerOptions? options = null);
-    Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null);
     Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions? options = null);
 }
 
@@ -25,12 +23,11 @@ public static class MediaPicker
     sealed class ConsoleMediaPicker : IMediaPicker
     {
         public bool IsCaptureSupported => true;
-        public Task<FileResult?> CapturePhotoAsync(MediaPickerOptions? options = null) => Ask(options?.Title ?? "Capture photo");
-        public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null) => Ask(options?.Title ?? "Pick photo");
+        public Task<FileResult?> CapturePhotoAsync(MediaPickerOptions? options = null) => Ask("Capture photo");
 
         public async Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions? options = null)
         {
-            var one = await Ask(options?.Title ?? "Pick photos");
+            var one = await Ask("Pick photos");
             return one == null ? new List<FileResult>() : new List<FileResult> { one };
         }
 

@@ -9,8 +9,6 @@ public static class FileSystem
     /// <summary>LocalApplicationData/Fennorio (XDG_DATA_HOME moves it); created on use.</summary>
     public static string AppDataDirectory =>
         Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Fennorio")).FullName;
-
-    public static string CacheDirectory => Directory.CreateDirectory(Path.Combine(AppDataDirectory, "cache")).FullName;
 }
 
 /// <summary>A string → JSON value map kept in one file of the app data folder.</summary>
@@ -47,15 +45,11 @@ sealed class JsonStore
             File.WriteAllText(PathName, o.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
     }
-
-    public bool ContainsKey(string key) { lock (this) return Load().ContainsKey(key); }
 }
 
 public interface IPreferences
 {
-    bool ContainsKey(string key, string? sharedName = null);
     void Remove(string key, string? sharedName = null);
-    void Clear(string? sharedName = null);
     void Set<T>(string key, T value, string? sharedName = null);
     T Get<T>(string key, T defaultValue, string? sharedName = null);
 }
@@ -70,9 +64,7 @@ public static class Preferences
     sealed class JsonPreferences : IPreferences
     {
         readonly JsonStore _store = new("preferences.json");
-        public bool ContainsKey(string key, string? sharedName = null) => _store.ContainsKey(key);
         public void Remove(string key, string? sharedName = null) => _store.Update(o => o.Remove(key));
-        public void Clear(string? sharedName = null) => _store.Update(o => o.Clear());
         public void Set<T>(string key, T value, string? sharedName = null) => _store.Update(o => o[key] = JsonSerializer.SerializeToNode(value));
         public T Get<T>(string key, T defaultValue, string? sharedName = null) => _store.Get(key, defaultValue);
     }
@@ -82,9 +74,6 @@ public static class SecureStorage
 {
     static readonly JsonStore Store = new("securestorage.json");
     public static Task<string?> GetAsync(string key) => Task.FromResult(Store.Get<string?>(key, null));
-    public static Task SetAsync(string key, string value) { Store.Update(o => o[key] = value); return Task.CompletedTask; }
-    public static bool Remove(string key) { var had = Store.ContainsKey(key); Store.Update(o => o.Remove(key)); return had; }
-    public static void RemoveAll() => Store.Update(o => o.Clear());
 }
 
 public class FileBase

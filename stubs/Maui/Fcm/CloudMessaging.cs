@@ -6,8 +6,6 @@ namespace Plugin.Firebase.CloudMessaging;
 
 public sealed class FCMNotification
 {
-    public string? Title { get; init; }
-    public string? Body { get; init; }
     public IDictionary<string, string> Data { get; init; } = new Dictionary<string, string>();
 }
 

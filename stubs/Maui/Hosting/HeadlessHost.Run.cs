@@ -29,7 +29,7 @@ public static partial class HeadlessHost
         var name = i >= 0 && i + 1 < args.Length ? args[i + 1] : "WinUI";
         DeviceInfo.CurrentPlatform = new[] { DevicePlatform.WinUI, DevicePlatform.Android, DevicePlatform.iOS, DevicePlatform.MacCatalyst }
             .FirstOrDefault(p => p.ToString().Equals(name, StringComparison.OrdinalIgnoreCase), DevicePlatform.Create(name));
-        var session = new HeadlessSession(app, print);
+        var session = new HeadlessSession(print);
         session.Invoke(() => session.App = app.CreateApplication()).Wait();
         session.Invoke(() => session.App!.SendStart()).Wait();
         return session;
@@ -110,7 +110,7 @@ public sealed class HeadlessSession : IDisposable
     readonly SynchronizationContext? _previousContext;
     List<Element> _numbered = new();
 
-    internal HeadlessSession(MauiApp app, Action<string>? print)
+    internal HeadlessSession(Action<string>? print)
     {
         _previousPrint = HeadlessHost.Print;
         _previousContext = HeadlessHost.UiContext;
@@ -189,10 +189,7 @@ public sealed class HeadlessSession : IDisposable
             Invoke(() =>
             {
                 foreach (var w in App?.Windows.ToList() ?? new())
-                {
                     foreach (var p in Enumerable.Reverse(w.VisibleChain())) p.SendDisappearing();
-                    w.SendDestroying();
-                }
             }).Wait(5000);
         }
         catch (AggregateException) { } // reported on the UI thread
@@ -247,7 +244,6 @@ public sealed class HeadlessSession : IDisposable
         }
         var all = Chain().SelectMany(p => Walk(p)).ToList();
         var found = all.Select(e => e.NameScope?.GetValueOrDefault(key)).OfType<Element>().FirstOrDefault()
-            ?? all.FirstOrDefault(e => e.StyleId == key || e.AutomationId == key)
             ?? all.FirstOrDefault(e => e is Button b && b.Text == key || e is MenuItem m && m.Text == key);
         if (found == null) Print($"?? no element '{key}'");
         return found;
@@ -330,7 +326,6 @@ public sealed class HeadlessSession : IDisposable
         var window = App?.Windows.FirstOrDefault();
         var page = HeadlessHost.CurrentPage;
         if (window == null || page == null) return;
-        if (page.SendBackButtonPressed()) return;
         if (window.ModalStack.Count > 0) { window.PopModal(); return; }
         var host = Chain().LastOrDefault(p => p is NavigationPage or Shell);
         if (host == null || host.Navigation.NavigationStack.Count <= 1) { Print("?? nothing to go back to"); return; }

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Xml;
 using System.Xml.Linq;
-using Microsoft.Maui.Devices;
 
 namespace Microsoft.Maui.Controls.Xaml;
 
@@ -99,7 +98,6 @@ public static partial class XamlLoader
         if (instance == null && e.Name.NamespaceName == MauiNs)
             switch (local)
             {
-                case "OnPlatform": case "OnIdiom": return BuildOnValue(e, s);
                 case "AppThemeBinding": return PickTheme(n => e.Attribute(n) is { } a ? AttrValue(a.Value, e, s) : e.Element(e.Name.Namespace + (e.Name.LocalName + "." + n))?.Elements().Select(c => Build(c, s)).FirstOrDefault());
                 case "DataTemplate": return BuildTemplate(e, s);
                 case "ControlTemplate": return null;
@@ -144,9 +142,6 @@ public static partial class XamlLoader
     {
         if (type.IsAbstract) { Warn(e, $"{type.Name} is abstract"); return null; }
         if (type.GetConstructor(Type.EmptyTypes) != null) return Activator.CreateInstance(type);
-        // DataTrigger/MultiTrigger take their TargetType in the constructor
-        if (type.GetConstructor(new[] { typeof(Type) }) is { } byType && e.Attribute("TargetType") is { } tt)
-            return byType.Invoke(new object?[] { ResolveTypeName(tt.Value, e) });
         if (type.IsValueType) return Activator.CreateInstance(type);
         Warn(e, $"{type.Name} has no parameterless constructor");
         return null;
@@ -169,12 +164,11 @@ public static partial class XamlLoader
     {
         var target = e.Ancestors().Select(a => a.Attribute("TargetType")?.Value).FirstOrDefault(v => v != null) is { } tn
             ? ResolveTypeName(tn, e) ?? typeof(BindableObject) : typeof(BindableObject);
-        var setter = new Setter { TargetName = e.Attribute("TargetName")?.Value };
+        var setter = new Setter();
         var name = e.Attribute("Property")?.Value ?? "";
         setter.Property = PropertyFor(target, name);
         var clrType = BindableObject.FindClrProperty(target, name)?.PropertyType ?? setter.Property.ReturnType;
-        object? value = e.Attribute("Value") is { } v ? AttrValue(v.Value, e, s)
-            : e.Elements().FirstOrDefault(c => c.Name.LocalName == "Setter.Value")?.Elements().Select(c => Build(c, s)).FirstOrDefault();
+        object? value = e.Attribute("Value") is { } v ? AttrValue(v.Value, e, s) : null;
         setter.Value = TryConvert(value, clrType, e, $"Setter {target.Name}.{name}");
         return setter;
     }
@@ -192,29 +186,6 @@ public static partial class XamlLoader
                 Placeholders[(target, name)] = bp = BindableProperty.Create(name, BindableObject.FindClrProperty(target, name)?.PropertyType ?? typeof(object), target);
             return bp;
         }
-    }
-
-    /// <summary>Element form of OnPlatform/OnIdiom: attributes per platform/idiom, &lt;On Platform="A, B" Value=".."/&gt; children.</summary>
-    static object? BuildOnValue(XElement e, Scope s)
-    {
-        var key = e.Name.LocalName == "OnPlatform" ? DeviceInfo.Platform.ToString() : DeviceInfo.Idiom.ToString();
-        object? value = null;
-        var found = false;
-        foreach (var on in e.Elements().Where(c => c.Name.LocalName == "On"))
-            if ((on.Attribute("Platform")?.Value ?? "").Split(',').Any(p => p.Trim().Equals(key, StringComparison.OrdinalIgnoreCase)))
-            {
-                value = on.Attribute("Value") is { } v ? AttrValue(v.Value, on, s) : on.Elements().Select(c => Build(c, s)).FirstOrDefault();
-                found = true;
-                break;
-            }
-        if (!found)
-        {
-            var a = e.Attributes().FirstOrDefault(x => x.Name.LocalName.Equals(key, StringComparison.OrdinalIgnoreCase))
-                ?? e.Attributes().FirstOrDefault(x => x.Name.LocalName == "Default");
-            if (a != null) value = AttrValue(a.Value, e, s);
-        }
-        var targs = e.Attribute(XAttr(e, "TypeArguments"))?.Value;
-        return targs != null && ResolveTypeName(targs, e) is { } t ? TryConvert(value, t, e, e.Name.LocalName) : value;
     }
 
     static object? PickTheme(Func<string, object?> get)
@@ -239,7 +210,6 @@ public static partial class XamlLoader
             rd.Source = new Uri(a.Value, UriKind.RelativeOrAbsolute);
             return;
         }
-        if (name == "TargetType" && instance is TriggerBase) return; // taken by the constructor
         if (name.Contains('.'))
         {
             var dot = name.IndexOf('.');
@@ -328,7 +298,6 @@ public static partial class XamlLoader
             {
                 case ResourceDictionary rd:
                     if (key != null) rd[key] = item!;
-                    else if (item is Style st) rd.Add(st);
                     else if (item is ResourceDictionary merged) rd.MergedDictionaries.Add(merged);
                     else Warn(c, "resource without x:Key");
                     return;

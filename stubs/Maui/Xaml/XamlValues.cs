@@ -78,7 +78,6 @@ public static partial class XamlLoader
             {
                 case "Null": return null;
                 case "Static": return StaticMember((string?)Arg("Member", 0) ?? "", e);
-                case "Type": return ResolveTypeName((string?)Arg("TypeName", 0) ?? "", e);
                 case "Reference":
                     var refName = (string?)Arg("Name", 0) ?? "";
                     return s.Names.GetValueOrDefault(refName) ?? (s.Root as Element)?.FindByName(refName);
@@ -95,11 +94,7 @@ public static partial class XamlLoader
                 b.FallbackValue = Arg("FallbackValue");
                 b.TargetNullValue = Arg("TargetNullValue");
                 return b;
-            case "TemplateBinding":
-            case "RelativeSource":
-                return Skip;
             case "StaticResource":
-            case "DynamicResource":
                 return Lookup((string?)Arg("Key", 0) ?? "", s);
             case "AppThemeBinding":
                 return PickTheme(k => Has(k) ? Arg(k) : null);
@@ -209,12 +204,6 @@ public static partial class XamlLoader
         return HeadlessHost.ConvertTo(value, type);
     }
 
-    static readonly Dictionary<string, double> FontSizes = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ["Default"] = 14, ["Micro"] = 10, ["Small"] = 12, ["Medium"] = 16, ["Large"] = 20, ["Body"] = 16,
-        ["Header"] = 14, ["Title"] = 24, ["Subtitle"] = 16, ["Caption"] = 12,
-    };
-
     static double[] Numbers(string s) => s.Split(',', StringSplitOptions.TrimEntries).Select(p => double.Parse(p, Inv)).ToArray();
 
     static object? ConvertString(string s, Type type, XElement? e)
@@ -224,7 +213,7 @@ public static partial class XamlLoader
         if (t == typeof(string) || t == typeof(object)) return s;
         if (t.IsEnum) return Enum.Parse(t, s.Replace(" ", ""), true);
         if (t == typeof(bool)) return bool.Parse(s);
-        if (t == typeof(double)) return double.TryParse(s, NumberStyles.Float, Inv, out var d) ? d : FontSizes.TryGetValue(s, out var fs) ? fs : throw new FormatException();
+        if (t == typeof(double)) return double.Parse(s, NumberStyles.Float, Inv);
         if (t.IsPrimitive || t == typeof(decimal)) return System.Convert.ChangeType(s, t, Inv);
         if (t == typeof(Thickness))
         {
@@ -253,12 +242,7 @@ public static partial class XamlLoader
         }
         if (t == typeof(Color)) return ParseColor(s);
         if (typeof(Brush).IsAssignableFrom(t) && t.IsAssignableFrom(typeof(SolidColorBrush))) return new SolidColorBrush(ParseColor(s));
-        if (t == typeof(TimeSpan)) return TimeSpan.Parse(s, Inv);
-        if (t == typeof(DateTime)) return DateTime.Parse(s, Inv);
         if (t == typeof(Type)) return e == null ? Type.GetType(s) : ResolveTypeName(s, e);
-        if (t == typeof(Uri)) return new Uri(s, UriKind.RelativeOrAbsolute);
-        if (t == typeof(Point)) { var n = Numbers(s); return new Point(n[0], n[1]); }
-        if (t == typeof(Rect)) { var n = Numbers(s); return new Rect(n[0], n[1], n[2], n[3]); }
         if (typeof(Shape).IsAssignableFrom(t))
         {
             // StrokeShape="RoundRectangle 12" / "RoundRectangle 12,12,12,12"
