@@ -18,10 +18,9 @@ public static class AuthEndpoints
 
     public static void Map(WebApplication app, Store s, IConfiguration config)
     {
-        s.UpdateVersion = config["UpdateVersion"] ?? config["FENNORIO_UPDATE_VERSION"] ?? s.UpdateVersion;
-        s.UpdateFile = config["UpdateFile"] ?? config["FENNORIO_UPDATE_FILE"];
+        s.UpdateVersion = config["UpdateVersion"] ?? s.UpdateVersion;
 
-        app.MapGet("/api/ping", () => Results.Json(new { status = "ok" }));
+        app.MapGet("/api/ping", () => Results.Ok());
 
         // ---- tokens
         app.MapPost("/api/auth/login", async Task<IResult> (HttpContext ctx) =>
@@ -67,7 +66,7 @@ public static class AuthEndpoints
                     return Error(400, "Select at least one module (emergencies, transport, administration).");
                 var pending = new PendingCode
                 {
-                    Id = Guid.NewGuid().ToString(), Email = email, Request = (JsonObject)b.DeepClone(),
+                    Id = Guid.NewGuid().ToString(), Request = (JsonObject)b.DeepClone(),
                     Code = s.NewCode(email), ExpiresAtUtc = DateTime.UtcNow.AddMinutes(15),
                 };
                 s.Registrations[pending.Id] = pending;
@@ -156,8 +155,7 @@ public static class AuthEndpoints
                 user["deletedAtUtc"] = null;
                 Store.Apply(user, b, Users.Fields, mergeNonNull: true, c, create: false);
                 s.Touch(user);
-                s.Bump(c.CompanyId, "security");
-                return Results.Json(Store.Out(user));
+                return DataEndpoints.Written(s, c, Users, user);
             }
         });
 
@@ -185,7 +183,7 @@ public static class AuthEndpoints
                 var email = Store.Str(s.Get("users", c.CompanyId, c.UserId)!, "email");
                 if (string.IsNullOrWhiteSpace(email))
                     return Results.Json(new { success = true, confirmationMethod = "password" });
-                s.Erasures[c.UserId] = new PendingCode { Id = c.UserId, Email = email, Code = s.NewCode(email), ExpiresAtUtc = DateTime.UtcNow.AddMinutes(15) };
+                s.Erasures[c.UserId] = new PendingCode { Code = s.NewCode(email), ExpiresAtUtc = DateTime.UtcNow.AddMinutes(15) };
                 return Results.Json(new { success = true, confirmationMethod = "email_code" });
             }
         });
@@ -220,7 +218,6 @@ public static class AuthEndpoints
             var c = Who(ctx);
             var b = await Body(ctx);
             b["userId"] = c.UserId;
-            b["isActive"] = true;
             lock (s.Gate)
             {
                 b["lastSeenAtUtc"] = Store.Iso(s.Tick());
@@ -228,7 +225,7 @@ public static class AuthEndpoints
             }
         });
 
-        // ---- app update feed (AppUpdateService): version from --UpdateVersion / FENNORIO_UPDATE_VERSION, "1.0.0" = no update
+        // ---- app update feed (AppUpdateService): version from --UpdateVersion, "1.0.0" = no update
         app.MapGet("/updates/latest.json", (HttpContext ctx) =>
         {
             var baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}/updates/files/Fennorio-{s.UpdateVersion}";
@@ -239,18 +236,11 @@ public static class AuthEndpoints
         {
             var stem = $"Fennorio-{s.UpdateVersion}";
             if (name != stem + ".apk" && name != stem + ".zip") return Error(404, "No such update file.");
-            byte[] bytes;
-            if (!string.IsNullOrEmpty(s.UpdateFile))
-                bytes = File.ReadAllBytes(s.UpdateFile);
-            else
-            {
-                using var ms = new MemoryStream();
-                using (var zip = new ZipArchive(ms, ZipArchiveMode.Create))
-                using (var w = new StreamWriter(zip.CreateEntry("VERSION.txt").Open()))
-                    w.Write($"Fennorio {s.UpdateVersion}\n");
-                bytes = ms.ToArray();
-            }
-            return Results.File(bytes, name.EndsWith(".zip") ? "application/zip" : "application/vnd.android.package-archive", name);
+            using var ms = new MemoryStream();
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create))
+            using (var w = new StreamWriter(zip.CreateEntry("VERSION.txt").Open()))
+                w.Write($"Fennorio {s.UpdateVersion}\n");
+            return Results.File(ms.ToArray(), name.EndsWith(".zip") ? "application/zip" : "application/vnd.android.package-archive", name);
         });
     }
 

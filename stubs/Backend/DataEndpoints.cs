@@ -17,17 +17,17 @@ public static class DataEndpoints
 {
     public static void Map(WebApplication app, Store s)
     {
-        MapCrud(app, s, "Factories", new Spec("factories", new[] { "name!", "code", "description" }), "LGCUD");
-        MapCrud(app, s, "Plants", new Spec("plants", new[] { "name!", "factoryId", "code", "description", "isTemplate=false", "statusId" }), "LGCUD");
-        MapCrud(app, s, "Lines", new Spec("lines", new[] { "name!", "plantId!", "code", "description", "isTemplate=false", "statusId" }), "LGCUD");
-        MapCrud(app, s, "Modules", new Spec("modules", new[] { "name!", "lineId!", "code", "description", "isTemplate=false", "statusId" }), "LGCUD");
-        MapCrud(app, s, "Statuses", new Spec("statuses", new[] { "entityType=\"\"", "scope=\"\"", "code=\"\"", "name!", "description", "isActive=false" }), "LGCUD");
-        MapCrud(app, s, "IssueTypes", new Spec("issueTypes", new[] { "name!", "code", "description", "severity=0" }), "LGCUD");
-        MapCrud(app, s, "Teams", new Spec("teams", new[] { "factoryId", "name!", "code", "description" }), "LGCUD");
+        MapCrud(app, s, "Factories", new Spec("factories", new[] { "name!", "code", "description" }), "LCUD");
+        MapCrud(app, s, "Plants", new Spec("plants", new[] { "name!", "factoryId", "code", "description", "isTemplate=false", "statusId" }), "LCUD");
+        MapCrud(app, s, "Lines", new Spec("lines", new[] { "name!", "plantId!", "code", "description", "isTemplate=false", "statusId" }), "LCUD");
+        MapCrud(app, s, "Modules", new Spec("modules", new[] { "name!", "lineId!", "code", "description", "isTemplate=false", "statusId" }), "LCUD");
+        MapCrud(app, s, "Statuses", new Spec("statuses", new[] { "entityType=\"\"", "scope=\"\"", "code=\"\"", "name!", "description", "isActive=false" }), "LCUD");
+        MapCrud(app, s, "IssueTypes", new Spec("issueTypes", new[] { "name!", "code", "description", "severity=0" }), "LCUD");
+        MapCrud(app, s, "Teams", new Spec("teams", new[] { "factoryId", "name!", "code", "description" }), "LCUD");
         MapCrud(app, s, "OnCallAssignments", new Spec("onCallAssignments", new[]
-            { "clientLocalId", "factoryId", "userId!", "role!", "startAtUtc!", "endAtUtc", "createdByUserId=@caller", "updatedByUserId=@caller" }), "LGCUD");
+            { "clientLocalId", "factoryId", "userId!", "role!", "startAtUtc!", "endAtUtc", "createdByUserId=@caller", "updatedByUserId=@caller" }), "LCUD");
         MapCrud(app, s, "TeamMembers", new Spec("teamMembers", new[] { "teamId!", "userId!" }, Key: new[] { "teamId", "userId" }), "LCQ");
-        MapCrud(app, s, "UserFactories", new Spec("userFactories", new[] { "userId!", "factoryId!" }, Key: new[] { "userId", "factoryId" }), "LCQ");
+        MapCrud(app, s, "UserFactories", new Spec("userFactories", Array.Empty<string>()), "L");
         MapCrud(app, s, "AppModules", new Spec("appModules", Array.Empty<string>()), "L");
         MapCrud(app, s, "UserAppModules", new Spec("userAppModules", new[] { "userId!", "appModuleId!", "canView=false", "canAdmin=false" },
             "access", Key: new[] { "userId", "appModuleId" }), "LCD");
@@ -116,9 +116,7 @@ public static class DataEndpoints
                     doc["clientLocalId"] = Store.Str(doc, "id");
             }
 
-            s.Bump(c.CompanyId, spec.Markers);
-            spec.OnWrite?.Invoke(s, c, doc);
-            return Results.Json(Store.Out(doc));
+            return Written(s, c, spec, doc);
         }
     }
 
@@ -133,10 +131,16 @@ public static class DataEndpoints
                 return Error(404, "Not found.");
             Store.Apply(doc, body, fields, spec.MergeNonNull, c, create: false);
             s.Touch(doc);
-            s.Bump(c.CompanyId, spec.Markers);
-            spec.OnWrite?.Invoke(s, c, doc);
-            return Results.Json(Store.Out(doc));
+            return Written(s, c, spec, doc);
         }
+    }
+
+    /// <summary>After a write: bumps the collection's markers, runs its hook and answers with the document.</summary>
+    public static IResult Written(Store s, Caller c, Spec spec, JsonObject doc)
+    {
+        s.Bump(c.CompanyId, spec.Markers);
+        spec.OnWrite?.Invoke(s, c, doc);
+        return Results.Json(Store.Out(doc));
     }
 
     public static IResult Delete(Store s, Caller c, Spec spec, JsonObject doc)

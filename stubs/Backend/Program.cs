@@ -13,8 +13,7 @@ public static class BackendHost
         "/api/companies/register", "/api/companies/start-registration", "/api/companies/confirm-registration",
     };
 
-    /// <summary>Builds the backend. Args as for dotnet run: --urls http://127.0.0.1:5080 (default),
-    /// --TokenMinutes 60, --UpdateVersion 1.0.0 (or FENNORIO_UPDATE_VERSION), --UpdateFile path.</summary>
+    /// <summary>Builds the backend. Args as for dotnet run: --urls http://127.0.0.1:5080 (default), --UpdateVersion 1.0.0.</summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
@@ -23,10 +22,7 @@ public static class BackendHost
         builder.Logging.SetMinimumLevel(LogLevel.Warning).AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
 
         var config = builder.Configuration;
-        var store = new Store
-        {
-            AccessTokenLifetime = TimeSpan.FromMinutes(double.TryParse(config["TokenMinutes"], out var m) ? m : 60),
-        };
+        var store = new Store();
         builder.Services.AddSingleton(store);
 
         var app = builder.Build();

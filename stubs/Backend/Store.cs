@@ -16,7 +16,7 @@ public sealed class TokenInfo
 
 public sealed class PendingCode
 {
-    public string Id = "", Code = "", Email = "";
+    public string Id = "", Code = "";
     public JsonObject Request = new();
     public DateTime ExpiresAtUtc;
     public int Attempts;
@@ -27,7 +27,6 @@ public sealed class Store
     public readonly object Gate = new();
     public TimeSpan AccessTokenLifetime = TimeSpan.FromMinutes(60);
     public string UpdateVersion = "1.0.0";
-    public string? UpdateFile;
 
     readonly Dictionary<string, Dictionary<string, JsonObject>> _docs = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, string> _passwords = new();                 // userId -> pbkdf2 hash

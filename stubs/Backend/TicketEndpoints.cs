@@ -1,4 +1,4 @@
-// Stands in for the Fennorio REST backend: tickets, notes, ticket activity, seen/teams, conversation versions, attachments.
+// Stands in for the Fennorio REST backend: tickets, notes, ticket activity, conversation versions, attachments.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using static Fennorio.Backend.BackendHost;
@@ -13,16 +13,8 @@ public static class TicketEndpoints
         {
             "clientLocalId", "factoryId", "teamId", "plantId", "lineId", "moduleId", "issueTypeId", "title", "description",
             "status=0", "priority=0", "createdByUserId=@caller", "assignedToUserId",
-        }, MergeNonNull: true, OnWrite: (st, c, t) =>
-        {
-            var teamId = Store.Str(t, "teamId");
-            if (!string.IsNullOrEmpty(teamId) && !st.All("ticketTeams", c.CompanyId).Any(x =>
-                    Store.Str(x, "ticketId") == Store.Str(t, "id") && Store.Str(x, "teamId") == teamId && !Store.IsDeleted(x)))
-                st.Insert("ticketTeams", c.CompanyId, new JsonObject { ["ticketId"] = Store.Str(t, "id"), ["teamId"] = teamId });
-        });
+        }, MergeNonNull: true);
         DataEndpoints.MapCrud(app, s, "Tickets", tickets, "LGCU");
-        DataEndpoints.MapCrud(app, s, "TicketSeen", new Spec("ticketSeen", Array.Empty<string>()), "L");
-        DataEndpoints.MapCrud(app, s, "TicketTeams", new Spec("ticketTeams", Array.Empty<string>()), "L");
 
         app.MapGet("/api/Tickets/conversation-versions", (HttpContext ctx) =>
         {
@@ -85,11 +77,6 @@ public static class TicketEndpoints
         });
 
         DataEndpoints.MapCrud(app, s, "attachments", new Spec("attachments", Array.Empty<string>()), "L");
-        app.MapGet("/api/tickets/{ticketId}/attachments", (HttpContext ctx, string ticketId) =>
-        {
-            lock (s.Gate)
-                return Results.Json(s.List("attachments", Who(ctx).CompanyId, false, null, a => Store.Str(a, "ticketId") == ticketId));
-        });
         app.MapGet("/api/attachments/{id}/download", (HttpContext ctx, string id) => Download(s, Who(ctx), "attachments", id));
     }
 

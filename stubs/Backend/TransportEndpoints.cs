@@ -12,8 +12,6 @@ public static class TransportEndpoints
         "quantityKg", "driverName", "truckText", "freightPrice", "note", "deferredUntilUtc",
     };
 
-    static readonly string[] Stamps = { "acceptedAtUtc", "orderedAtUtc", "loadedAtUtc", "completedAtUtc", "cancelledAtUtc" };
-
     public static void Map(WebApplication app, Store s)
     {
         var requests = new Spec("transportRequests",
@@ -24,7 +22,6 @@ public static class TransportEndpoints
                     r["requestNo"] = $"TR-{st.All("transportRequests", c.CompanyId).Count():000000}";
                 r["requestedAtUtc"] ??= r["createdAtUtc"]!.DeepClone();
                 r["updatedByUserId"] = c.UserId;
-                foreach (var f in Stamps) if (!r.ContainsKey(f)) r[f] = null;
                 if (r["acceptedByUserId"] is not null) r["acceptedAtUtc"] ??= r["updatedAtUtc"]!.DeepClone();
             });
         DataEndpoints.MapCrud(app, s, "TransportRequests", requests, "LGCD");
@@ -55,9 +52,7 @@ public static class TransportEndpoints
                 if (string.IsNullOrWhiteSpace(Store.Str(b, "requestNo"))) b.Remove("requestNo");
                 Store.Apply(r, b, Editable, mergeNonNull: false, c, create: false);
                 s.Touch(r);
-                s.Bump(c.CompanyId, "transport");
-                requests.OnWrite!(s, c, r);
-                return Results.Json(Store.Out(r));
+                return DataEndpoints.Written(s, c, requests, r);
             }
         });
 
@@ -81,9 +76,7 @@ public static class TransportEndpoints
                 if (stamp is not null) r[stamp] = now;
                 if (status == "accepted") r["acceptedByUserId"] ??= c.UserId;
                 s.Touch(r);
-                s.Bump(c.CompanyId, "transport");
-                requests.OnWrite!(s, c, r);
-                return Results.Json(Store.Out(r));
+                return DataEndpoints.Written(s, c, requests, r);
             }
         });
 
@@ -97,11 +90,6 @@ public static class TransportEndpoints
             lock (s.Gate)
                 return s.Get("transportRequests", c.CompanyId, Store.Str(b, "transportRequestId") ?? "") is null
                     ? Error(404, "Transport request not found.") : DataEndpoints.Create(s, c, comments, b);
-        });
-        app.MapGet("/api/TransportComments/by-request/{requestId}", (HttpContext ctx, string requestId, bool? includeDeleted) =>
-        {
-            lock (s.Gate)
-                return Results.Json(s.List("transportComments", Who(ctx).CompanyId, includeDeleted, null, x => Store.Str(x, "transportRequestId") == requestId));
         });
 
         // attachments on comments: multipart up, raw bytes down
@@ -141,7 +129,6 @@ public static class TransportEndpoints
                 else
                 {
                     seen["seenAtUtc"] = now;
-                    seen["deletedAtUtc"] = null;
                     s.Touch(seen);
                 }
                 s.Bump(c.CompanyId, "transport");
@@ -153,12 +140,6 @@ public static class TransportEndpoints
         {
             lock (s.Gate)
                 return Results.Json(s.List("transportSeen", Who(ctx).CompanyId, false, null, x => Store.Str(x, "transportRequestId") == requestId));
-        });
-        app.MapGet("/api/TransportSeen/mine", (HttpContext ctx, bool? includeDeleted, string? sinceUtc) =>
-        {
-            var c = Who(ctx);
-            lock (s.Gate)
-                return Results.Json(s.List("transportSeen", c.CompanyId, includeDeleted, sinceUtc, x => Store.Str(x, "userId") == c.UserId));
         });
     }
 }
