@@ -68,7 +68,6 @@ public partial class App : Microsoft.Maui.Controls.Application
 
         string environment = "production";
         string? apiBaseUrl = null;
-        string? updateFeedUrl = null;
 
         try
         {
@@ -82,9 +81,6 @@ public partial class App : Microsoft.Maui.Controls.Application
 
             if (doc.RootElement.TryGetProperty("apiBaseUrl", out var apiBaseNode))
                 apiBaseUrl = apiBaseNode.GetString();
-
-            if (doc.RootElement.TryGetProperty("updateFeedUrl", out var updateFeedNode))
-                updateFeedUrl = updateFeedNode.GetString();
         }
         catch (Exception ex)
         {
@@ -97,7 +93,7 @@ public partial class App : Microsoft.Maui.Controls.Application
             : string.Equals(environment, "development", StringComparison.OrdinalIgnoreCase)
             ? "https://dev.api.example"
             : "https://api.example";
-        UpdateFeedUrl = !string.IsNullOrWhiteSpace(updateFeedUrl) ? updateFeedUrl : apiBase.TrimEnd('/') + "/updates/latest.json";
+        UpdateFeedUrl = apiBase.TrimEnd('/') + "/updates/latest.json";
 
         Api = new ApiClient(apiBase);
         _ = Log.InfoAsync($"App: environment={environment}; API={apiBase}");

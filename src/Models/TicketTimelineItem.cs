@@ -15,12 +15,9 @@ public class TicketTimelineItem
     public string? AttachmentId { get; set; }
     public string? ImagePath { get; set; }
 
-    public string AuthorText => UserDisplayName ?? UserId ?? "";
-    public string TimestampText => TimestampUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
-
     // read by the templates in TicketDetailsPage.xaml
-    public string Author => AuthorText;
-    public string RelativeTimestamp => TimestampText;
+    public string Author => UserDisplayName ?? UserId ?? "";
+    public string RelativeTimestamp => TimestampUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
     public string ChatText => Text;
     public Color TextColor => IsMine ? Colors.Black : Colors.DimGray;
     public LayoutOptions HorizontalAlignment => IsMine ? LayoutOptions.End : LayoutOptions.Start;

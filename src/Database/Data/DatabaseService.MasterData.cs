@@ -70,21 +70,21 @@ ORDER BY name;",
         return result;
     }
 
-    public async Task<List<(string Id, string TeamId, string UserId)>> GetTeamMembersByTeamIdAsync(string teamId)
+    public async Task<List<(string Id, string UserId)>> GetTeamMembersByTeamIdAsync(string teamId)
     {
-        var result = new List<(string, string, string)>();
+        var result = new List<(string, string)>();
 
         if (string.IsNullOrWhiteSpace(teamId))
             return result;
 
         await ReadCompanyRowsAsync(@"
-SELECT id, team_id, user_id
+SELECT id, user_id
 FROM team_members
 WHERE deleted_at_utc IS NULL
   AND company_id = $company_id
   AND team_id = $team_id
 ORDER BY created_at_utc;",
-            r => result.Add((r.GetString(0), r.GetString(1), r.GetString(2))),
+            r => result.Add((r.GetString(0), r.GetString(1))),
             ("$team_id", teamId));
 
         return result;

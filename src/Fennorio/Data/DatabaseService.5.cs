@@ -83,7 +83,7 @@ LIMIT 1;";
         }
 
         if (string.IsNullOrWhiteSpace(serverId))
-            serverId = id; // not pushed yet: queued under the local id, after its create job
+            throw new InvalidOperationException("Transport request has no server_id yet.");
 
         var nowUtc = DateTime.UtcNow.ToString("o");
 
@@ -206,7 +206,7 @@ LIMIT 1;";
         }
 
         if (string.IsNullOrWhiteSpace(serverId))
-            serverId = id; // not pushed yet: queued under the local id, after its create job
+            throw new InvalidOperationException("Transport request has no server_id yet.");
 
         var nowUtc = DateTime.UtcNow.ToString("o");
 
@@ -291,7 +291,7 @@ WHERE company_id = @company_id
         }
 
         if (string.IsNullOrWhiteSpace(serverId))
-            serverId = id; // not pushed yet: queued under the local id, after its create job
+            throw new InvalidOperationException("Transport request has no server_id yet.");
 
         var nowUtc = DateTime.UtcNow.ToString("o");
 

@@ -485,7 +485,7 @@ LIMIT 1;";
         }
 
         if (string.IsNullOrWhiteSpace(serverTransportRequestId))
-            serverTransportRequestId = transportRequestId; // not pushed yet: the push maps it to the server id
+            throw new InvalidOperationException("Transport request has no server_id yet.");
 
         var id = Guid.NewGuid().ToString();
         var nowUtc = DateTime.UtcNow.ToString("o");

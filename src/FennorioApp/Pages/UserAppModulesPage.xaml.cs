@@ -83,7 +83,7 @@ public partial class UserAppModulesPage : ContentPage
         SetBusy(true);
         try
         {
-            var currentRows = await App.Api.GetUserAppModulesAsync(includeDeleted: true, sinceUtc: null, ct: CancellationToken.None);
+            var currentRows = await App.Api.GetUserAppModulesAsync(includeDeleted: true);
             var activeByModuleId = currentRows
                 .Where(x => x.UserId == _user.Id && x.DeletedAtUtc is null && x.CanView)
                 .GroupBy(x => x.AppModuleId)

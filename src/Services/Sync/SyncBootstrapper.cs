@@ -698,10 +698,6 @@ LIMIT 1;";
                 PushTransportSeenUpsertAsync
             );
         }
-        // jobs queued before their request was pushed carry its local id
-        private static async Task<string> MapTransportRequestServerIdAsync(string id)
-            => await App.Db.GetTransportRequestServerIdAsync(id).ConfigureAwait(false) is { Length: > 0 } serverId ? serverId : id;
-
         private static async Task<PushResult> PushTransportRequestCreateAsync(
             ApiClient.CreateTransportRequest payload,
             CancellationToken ct)
@@ -744,8 +740,6 @@ LIMIT 1;";
         {
             try
             {
-                transportRequestId = await MapTransportRequestServerIdAsync(transportRequestId).ConfigureAwait(false);
-
                 var updated = await App.Api
                     .UpdateTransportRequestAsync(transportRequestId, payload, ct)
                     .ConfigureAwait(false);
@@ -808,8 +802,6 @@ LIMIT 1;";
         {
             try
             {
-                transportRequestId = await MapTransportRequestServerIdAsync(transportRequestId).ConfigureAwait(false);
-
                 var updated = await App.Api
                     .ChangeTransportRequestStatusAsync(transportRequestId, payload, ct)
                     .ConfigureAwait(false);
@@ -901,8 +893,6 @@ LIMIT 1;";
         {
             try
             {
-                payload.TransportRequestId = await MapTransportRequestServerIdAsync(payload.TransportRequestId).ConfigureAwait(false);
-
                 var created = await App.Api
                     .CreateTransportCommentAsync(payload, ct)
                     .ConfigureAwait(false);

@@ -56,7 +56,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncCurrentCompanyAsync(
-    CancellationToken ct = default)
+    CancellationToken ct)
     {
         var currentCompany =
             await _api.GetCurrentCompanyAsync(
@@ -76,7 +76,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncFactoriesAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -123,7 +123,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncUserFactoriesAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -170,7 +170,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncAppModulesAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -311,7 +311,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncPlantsAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -406,7 +406,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncModulesAsync(
-    CancellationToken ct = default)
+    CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -454,7 +454,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncStatusesAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -502,7 +502,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncIssueTypesAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -701,7 +701,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncNotesAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -749,7 +749,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncTicketsPullConfirmAsync(
-    CancellationToken ct = default)
+    CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -797,7 +797,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncTicketActivityAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -844,7 +844,7 @@ public sealed class SyncService
     }
 
     public async Task<int> SyncAttachmentsAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var lastSyncUtcText =
             await _db.GetSyncMetaValueAsync(
@@ -901,7 +901,7 @@ public sealed class SyncService
     ///   transport_requests_{companyId}.
     /// </summary>
     public async Task<int> SyncTransportRequestsAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var companyId =
             await _db.GetActiveCompanyIdAsync();
@@ -981,7 +981,7 @@ public sealed class SyncService
     ///   transport_comments_{companyId}.
     /// </summary>
     public async Task<int> SyncTransportCommentsAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var companyId =
             await _db.GetActiveCompanyIdAsync();
@@ -1061,7 +1061,7 @@ public sealed class SyncService
     ///   transport_attachments_{companyId}.
     /// </summary>
     public async Task<int> SyncTransportAttachmentsAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var companyId =
             await _db.GetActiveCompanyIdAsync();
@@ -1227,7 +1227,7 @@ public sealed class SyncService
     /// It does not fetch seen rows request-by-request.
     /// </summary>
     public async Task<int> SyncTransportSeenAsync(
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var companyId =
             await _db.GetActiveCompanyIdAsync();

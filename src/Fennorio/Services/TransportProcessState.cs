@@ -1,6 +1,0 @@
-namespace Fennorio.Services;
-
-public static class TransportProcessState
-{
-    public const string Draft = "draft";
-}
