@@ -10,47 +10,12 @@ namespace Fennorio.Tests;
 
 public class HomeSettingsTests
 {
-    static async Task<AppRun> LoginAsync(BackendRun backend, string company, string user = "boss", string password = "Secret123!")
-    {
-        var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
-        await Setup.LoginAsync(app, company, user, password);
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
-        return app;
-    }
-
-    static async Task OpenSettingsAsync(AppRun app, string menu = "Menu", string settings = "Settings")
-    {
-        await app.Do("tap ⋮");
-        Assert.True(await app.UntilDialog(menu));
-        await app.Do("answer " + settings);
-        Assert.True(await app.UntilPage<SettingsPage>());
-    }
-
-    /// <summary>A second user of the company, made by the admin through the app's ApiClient.</summary>
-    static async Task AddUserAsync(BackendRun backend, string company, string username, string role, string? email = null)
-    {
-        using var admin = await LoginAsync(backend, company);
-        var user = await App.Api.CreateUserAsync(new CreateUserRequest { Username = username, DisplayName = username.ToUpperInvariant(), Role = role, Email = email }, CancellationToken.None);
-        await App.Api.SetUserPasswordAsync(user.Id, "Pass12345", CancellationToken.None);
-        var modules = await App.Api.GetAppModulesAsync(false, null, CancellationToken.None);
-        foreach (var module in modules)
-            await App.Api.CreateUserAppModuleAsync(user.Id, module.Id, canView: true, canAdmin: false);
-    }
-
-    static async Task<bool> CanLoginAsync(BackendRun backend, string company, string user, string password)
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(backend.BaseUrl) };
-        var answer = await http.PostAsync("api/auth/login", new StringContent(
-            $"{{\"companyId\":\"{company}\",\"username\":\"{user}\",\"password\":\"{password}\"}}", System.Text.Encoding.UTF8, "application/json"));
-        return answer.IsSuccessStatusCode;
-    }
-
     [Fact]
     public async Task HomeShowsModuleTilesCountersAndOpensModules()
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "HOME1");
-        using var app = await LoginAsync(backend, "HOME1");
+        using var app = await Setup.StartLoggedInAsync(backend, "HOME1");
         await app.UntilShown("ModulesCollection items=3", "\"Emergencies\"", "\"Transport\"", "\"Administration\"", "New: 0");
 
         foreach (var status in new[] { "new", "new", "ordered" })
@@ -71,16 +36,16 @@ public class HomeSettingsTests
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "SET1");
-        await AddUserAsync(backend, "SET1", "ann", "User");
-        using (var app = await LoginAsync(backend, "SET1"))
+        await (await Server.AsAsync(backend, "SET1")).AddUserAsync("ann", [], "User");
+        using (var app = await Setup.StartLoggedInAsync(backend, "SET1"))
         {
-            await OpenSettingsAsync(app);
+            await Setup.OpenSettingsAsync(app);
             await app.UntilShown("Button \"The Boss\"", "\"WinUI\"", "Button \"Nomenclatures\"");
         }
 
-        using (var app = await LoginAsync(backend, "SET1", "ann", "Pass12345"))
+        using (var app = await Setup.StartLoggedInAsync(backend, "SET1", "ann"))
         {
-            await OpenSettingsAsync(app);
+            await Setup.OpenSettingsAsync(app);
             Assert.DoesNotContain("Nomenclatures", await app.UntilShown("Button \"ANN\"", "\"WinUI\""));
         }
     }
@@ -90,16 +55,16 @@ public class HomeSettingsTests
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "LANG1");
-        using var app = await LoginAsync(backend, "LANG1");
+        using var app = await Setup.StartLoggedInAsync(backend, "LANG1");
         try
         {
-            await OpenSettingsAsync(app);
+            await Setup.OpenSettingsAsync(app);
             await app.Do("pick pickerLanguage 2");
             Assert.True(await app.UntilPage<HomeLauncherPage>());
             Assert.Equal("de", Preferences.Default.Get("app_language", ""));
             await app.UntilShown("Firma");
 
-            await OpenSettingsAsync(app, "Menü", "Einstellungen");
+            await Setup.OpenSettingsAsync(app, "Menü", "Einstellungen");
             await app.Do("pick pickerLanguage 0");
             Assert.True(await app.UntilPage<HomeLauncherPage>());
             await app.UntilShown("Фирма");
@@ -116,9 +81,9 @@ public class HomeSettingsTests
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "ERA1");
-        await AddUserAsync(backend, "ERA1", "eve", "User", "eve@era.test");
-        using var app = await LoginAsync(backend, "ERA1", "eve", "Pass12345");
-        await OpenSettingsAsync(app);
+        await (await Server.AsAsync(backend, "ERA1")).AddUserAsync("eve", [], "User", "eve@era.test");
+        using var app = await Setup.StartLoggedInAsync(backend, "ERA1", "eve");
+        await Setup.OpenSettingsAsync(app);
 
         await app.Do("tap EVE", "tap buttonRequestAccountDeletion");
         Assert.True(await app.UntilDialog("account deletion"));
@@ -131,7 +96,7 @@ public class HomeSettingsTests
         await app.Do("answer OK", "answer " + backend.Store.SentCodes["eve@era.test"]);
         Assert.True(await app.Until(() => HeadlessHost.Dialogs.Count == 0));
 
-        Assert.False(await CanLoginAsync(backend, "ERA1", "eve", "Pass12345"));
+        Assert.False(await Setup.CanLoginAsync(backend, "ERA1", "eve", "Secret123!"));
     }
 
     [Fact]
@@ -139,9 +104,9 @@ public class HomeSettingsTests
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "ERA2");
-        await AddUserAsync(backend, "ERA2", "pat", "User");
-        using var app = await LoginAsync(backend, "ERA2", "pat", "Pass12345");
-        await OpenSettingsAsync(app);
+        await (await Server.AsAsync(backend, "ERA2")).AddUserAsync("pat", [], "User");
+        using var app = await Setup.StartLoggedInAsync(backend, "ERA2", "pat");
+        await Setup.OpenSettingsAsync(app);
 
         await app.Do("tap PAT", "tap buttonRequestAccountDeletion");
         Assert.True(await app.UntilDialog("account deletion"));
@@ -160,10 +125,10 @@ public class HomeSettingsTests
 
         // locked for an hour: even the right password is not sent
         await app.Do("tap buttonRequestAccountDeletion", "answer Continue", "answer OK",
-            "type entryAccountDeletionPassword Pass12345", "tap buttonConfirmAccountDeletionPassword");
+            "type entryAccountDeletionPassword Secret123!", "tap buttonConfirmAccountDeletionPassword");
         Assert.True(await app.UntilDialog("Too many"));
         await app.Do("answer OK");
-        Assert.True(await CanLoginAsync(backend, "ERA2", "pat", "Pass12345"));
+        Assert.True(await Setup.CanLoginAsync(backend, "ERA2", "pat", "Secret123!"));
     }
 
     [Fact]
@@ -171,18 +136,18 @@ public class HomeSettingsTests
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "LOC1");
-        await AddUserAsync(backend, "LOC1", "sue", "Supervisor");
-        using (var app = await LoginAsync(backend, "LOC1", "sue", "Pass12345"))
+        await (await Server.AsAsync(backend, "LOC1")).AddUserAsync("sue", [], "Supervisor");
+        using (var app = await Setup.StartLoggedInAsync(backend, "LOC1", "sue"))
         {
-            await OpenSettingsAsync(app);
+            await Setup.OpenSettingsAsync(app);
             await app.Do("tap buttonDeleteLocalData 2");
             Assert.True(await app.UntilDialog("administrators"));
             await app.Do("answer OK");
         }
 
-        using (var app = await LoginAsync(backend, "LOC1"))
+        using (var app = await Setup.StartLoggedInAsync(backend, "LOC1"))
         {
-            await OpenSettingsAsync(app);
+            await Setup.OpenSettingsAsync(app);
             await app.Do("tap buttonDeleteLocalData 2");
             Assert.True(await app.UntilDialog("Локални данни"));
             await app.Do("answer Delete local data");
@@ -193,7 +158,7 @@ public class HomeSettingsTests
 
             await Setup.LoginAsync(app, "LOC1");
             Assert.True(await app.UntilPage<HomeLauncherPage>());
-            await OpenSettingsAsync(app);
+            await Setup.OpenSettingsAsync(app);
             await app.Do("tap buttonDeleteLocalData 2");
             Assert.True(await app.UntilDialog("Локални данни"));
             await app.Do("answer Премини към Production");
@@ -212,8 +177,8 @@ public class HomeSettingsTests
     {
         await using var backend = await BackendRun.StartAsync("--UpdateVersion", "9.9.9");
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "UPD1");
-        using var app = await LoginAsync(backend, "UPD1");
-        await OpenSettingsAsync(app);
+        using var app = await Setup.StartLoggedInAsync(backend, "UPD1");
+        await Setup.OpenSettingsAsync(app);
 
         await app.TapText("Check for update");
         Assert.True(await app.UntilDialog("download it now"));

@@ -1,57 +1,18 @@
 using System.Text.Json.Nodes;
 using Fennorio.Backend;
 using Fennorio.Pages;
-using Fennorio.Pages.HomePages;
-using Microsoft.Maui.Controls;
 using Xunit;
 
 namespace Fennorio.Tests;
 
 public class MasterDataTests
 {
-    /// <summary>Logs in (the company's Admin by default) and opens ⋮ → Settings → Nomenclatures → the section's button.</summary>
-    private static async Task<AppRun> OpenSectionAsync(BackendRun backend, string company, string button, string platform = "WinUI", string user = "boss")
-    {
-        var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl), platform);
-        await Setup.LoginAsync(app, company, user);
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
-        await app.Do("tap ⋮");
-        Assert.True(await app.UntilDialog("Menu"));
-        await app.Do("answer Settings");
-        Assert.True(await app.UntilPage<SettingsPage>());
-        await app.TapText("\"Nomenclatures\"");
-        if (platform == "Android") Assert.Contains("Mobile nomenclature editing", await AlertAsync(app, "Continue"));
-        Assert.True(await app.UntilPage<NomenclaturesPage>());
-        await app.Do("tap " + button);
-        return app;
-    }
-
     /// <summary>A row written straight into the backend (another user's change).</summary>
     private static string Seed(BackendRun backend, string company, string col, string name, params (string, string)[] fields)
     {
-        lock (backend.Store.Gate)
-        {
-            var companyId = Store.Str(backend.Store.Everything("companies").First(c => Store.Str(c, "code") == company), "id")!;
-            var doc = new JsonObject { ["name"] = name, ["code"] = name[..2].ToUpperInvariant() };
-            foreach (var (k, v) in fields) doc[k] = v;
-            return Store.Str(backend.Store.Insert(col, companyId, doc), "id")!;
-        }
-    }
-
-    private static List<string> Names(BackendRun backend, string col)
-    {
-        lock (backend.Store.Gate)
-            return backend.Store.Everything(col).Where(d => !Store.IsDeleted(d)).Select(d => Store.Str(d, "name")!).Order().ToList();
-    }
-
-    /// <summary>Waits for the open alert, answers it; returns its title and message.</summary>
-    private static async Task<string> AlertAsync(AppRun app, string answer = "OK")
-    {
-        Assert.True(await app.Until(() => { lock (HeadlessHost.Dialogs) return HeadlessHost.Dialogs.Count > 0; }));
-        string text;
-        lock (HeadlessHost.Dialogs) text = $"{HeadlessHost.Dialogs[0].Title} | {HeadlessHost.Dialogs[0].Message}";
-        await app.Do("answer " + answer);
-        return text;
+        var doc = new JsonObject { ["name"] = name, ["code"] = name[..2].ToUpperInvariant() };
+        foreach (var (k, v) in fields) doc[k] = v;
+        return backend.Insert(company, col, doc);
     }
 
     /// <summary>Picks the picker item whose shown text starts with <paramref name="text"/>.</summary>
@@ -67,7 +28,7 @@ public class MasterDataTests
     {
         if (picker != null) await PickAsync(app, picker, parent!);
         await app.Do("type EntryName " + name, "type EditorDescription about " + name, "tap ButtonCreate");
-        return await AlertAsync(app);
+        return await app.AlertAsync();
     }
 
     /// <summary>The given names that are shown, in the order shown.</summary>
@@ -79,7 +40,7 @@ public class MasterDataTests
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "MDF");
-        using var app = await OpenSectionAsync(backend, "MDF", "ButtonFactories");
+        using var app = await Setup.OpenNomenclatureAsync(backend, "MDF", "ButtonFactories");
         Assert.True(await app.UntilPage<FactoriesPage>());
         await app.UntilShown("Showing 0 factories");
 
@@ -104,11 +65,11 @@ public class MasterDataTests
         await app.UntilShown("Alpha Hall");
         await app.TapText("Zeta Works");
         await app.Do("tap ButtonDelete");
-        Assert.Contains("delete factory \"Zeta Works\"", await AlertAsync(app, "Yes"));
-        Assert.Contains("Factory deleted", await AlertAsync(app));
+        Assert.Contains("delete factory \"Zeta Works\"", await app.AlertAsync("Yes"));
+        Assert.Contains("Factory deleted", await app.AlertAsync());
         Assert.True(await app.UntilPage<FactoriesPage>());
         await app.UntilShown("Showing 2 factories");
-        Assert.Equal(new[] { "Alpha Hall", "Mid Works" }, Names(backend, "factories"));
+        Assert.Equal(new[] { "Alpha Hall", "Mid Works" }, backend.Names("factories"));
     }
 
     /// <summary>Plants, lines and modules: each page lists items under a parent (picked in the form, filtered in the list).</summary>
@@ -122,7 +83,7 @@ public class MasterDataTests
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "MD" + item);
         Seed(backend, "MD" + item, parentCol, "North");
         var south = Seed(backend, "MD" + item, parentCol, "South");
-        using var app = await OpenSectionAsync(backend, "MD" + item, section);
+        using var app = await Setup.OpenNomenclatureAsync(backend, "MD" + item, section);
         var count = $"Showing {{0}} {col}";
         await app.UntilShown(string.Format(count, 0));
 
@@ -148,10 +109,10 @@ public class MasterDataTests
         await app.TapText("\"Gamma\"");
         await app.UntilShown("#ButtonDelete \"Delete\"");
         await app.Do("tap ButtonDelete");
-        Assert.Contains("\"Gamma\"", await AlertAsync(app, "Yes"));
-        Assert.Contains($"{item} deleted", await AlertAsync(app));
+        Assert.Contains("\"Gamma\"", await app.AlertAsync("Yes"));
+        Assert.Contains($"{item} deleted", await app.AlertAsync());
         await app.UntilShown(string.Format(count, 2));
-        Assert.Equal(new[] { "Alpha 2", "Beta" }, Names(backend, col));
+        Assert.Equal(new[] { "Alpha 2", "Beta" }, backend.Names(col));
         lock (backend.Store.Gate)
             Assert.All(backend.Store.Everything(col).Where(d => !Store.IsDeleted(d)), d => Assert.Equal(south, Store.Str(d, parentField)));
     }
@@ -161,7 +122,7 @@ public class MasterDataTests
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "MDR");
-        using var app = await OpenSectionAsync(backend, "MDR", "ButtonFactories");
+        using var app = await Setup.OpenNomenclatureAsync(backend, "MDR", "ButtonFactories");
         foreach (var (button, add, parentRefused) in new[] { ("ButtonFactories", "ButtonAddFactory", false), ("ButtonPlants", "ButtonAddPlant", false),
                      ("ButtonLines", "ButtonAddLine", true), ("ButtonModules", "ButtonAddModule", true) })
         {
@@ -170,17 +131,17 @@ public class MasterDataTests
             await app.Do("tap " + add);
             await app.UntilShown("#ButtonCreate");
             await app.Do("type EntryName  ", "tap ButtonCreate");
-            Assert.Contains("name is required", await AlertAsync(app));
+            Assert.Contains("name is required", await app.AlertAsync());
             if (parentRefused)
             {
                 await app.Do("type EntryName Orphan", "tap ButtonCreate");   // "no plant"/"no line" picked: the backend refuses
-                Assert.StartsWith("Error | Response status code does not indicate success: 400", await AlertAsync(app));
+                Assert.StartsWith("Error | Response status code does not indicate success: 400", await app.AlertAsync());
                 Assert.True(await app.Until(() => app.Page is CreateLinePage or CreateModulePage));
             }
             await app.Do("back", "back");
             Assert.True(await app.UntilPage<NomenclaturesPage>());
         }
-        foreach (var col in new[] { "factories", "plants", "lines", "modules" }) Assert.Empty(Names(backend, col));
+        foreach (var col in new[] { "factories", "plants", "lines", "modules" }) Assert.Empty(backend.Names(col));
     }
 
     [Fact]
@@ -191,7 +152,7 @@ public class MasterDataTests
         var sup = Seed(backend, "MDS", "users", "Sam", ("username", "sam"), ("role", "Supervisor"));
         lock (backend.Store.Gate) backend.Store.SetPassword(sup, "Secret123!");
         Seed(backend, "MDS", "factories", "North");
-        using (var app = await OpenSectionAsync(backend, "MDS", "ButtonFactories", "Android", "sam"))
+        using (var app = await Setup.OpenNomenclatureAsync(backend, "MDS", "ButtonFactories", "Android", "sam"))
             foreach (var next in new[] { "ButtonPlants", "ButtonLines", "ButtonModules", "" })
             {
                 Assert.Contains("#DesktopContent (hidden)", await app.UntilShown("#NonDesktopContent", "mobile"));
@@ -199,7 +160,7 @@ public class MasterDataTests
                 Assert.True(await app.UntilPage<NomenclaturesPage>());
                 if (next != "") await app.Do("tap " + next);
             }
-        using var admin = await OpenSectionAsync(backend, "MDS", "ButtonFactories", "Android");
+        using var admin = await Setup.OpenNomenclatureAsync(backend, "MDS", "ButtonFactories", "Android");
         await admin.UntilShown("\"North\"", "#NonDesktopContent (hidden)");
     }
 }

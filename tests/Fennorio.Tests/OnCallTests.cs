@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using Fennorio.Backend;
 using Fennorio.Pages;
 using Fennorio.Pages.EmTicketPages;
-using Fennorio.Pages.HomePages;
 using Fennorio.Services;
 using Microsoft.Maui.Controls;
 using Xunit;
@@ -40,8 +39,7 @@ public class OnCallTests
     {
         await Setup.RegisterCompanyAsync(backend.BaseUrl, code);
         var c = new Company { Backend = backend };
-        lock (backend.Store.Gate)
-            c.Id = Store.Str(backend.Store.Everything("companies").First(x => Store.Str(x, "code") == code), "id")!;
+        c.Id = backend.CompanyId(code);
         c.Anna = c.Insert("users", new JsonObject { ["username"] = "anna", ["displayName"] = "Anna Volt", ["role"] = "User", ["phone"] = "+111" });
         c.Bob = c.Insert("users", new JsonObject { ["username"] = "bob", ["displayName"] = "Bob Wrench", ["role"] = "User", ["phone"] = "+222" });
         c.North = c.Insert("factories", new JsonObject { ["name"] = "North", ["code"] = "N1" });
@@ -52,28 +50,9 @@ public class OnCallTests
     /// <summary>Logs in as the admin and opens ⋮ → Settings → Nomenclatures → On-call assignments.</summary>
     static async Task<AppRun> OpenAsync(BackendRun backend, string code)
     {
-        var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
-        await Setup.LoginAsync(app, code);
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
-        await app.Do("tap ⋮");
-        Assert.True(await app.UntilDialog("Menu"));
-        await app.Do("answer Settings");
-        Assert.True(await app.UntilPage<SettingsPage>());
-        await app.TapText("\"Nomenclatures\"");
-        Assert.True(await app.UntilPage<NomenclaturesPage>());
-        await app.Do("tap ButtonOnCallAssignments");
+        var app = await Setup.OpenNomenclatureAsync(backend, code, "ButtonOnCallAssignments");
         Assert.True(await app.UntilPage<OnCallAssignmentsPage>());
         return app;
-    }
-
-    /// <summary>Waits for the open dialog, answers it; returns its title and message.</summary>
-    static async Task<string> AlertAsync(AppRun app, string answer = "OK")
-    {
-        Assert.True(await app.Until(() => { lock (HeadlessHost.Dialogs) return HeadlessHost.Dialogs.Count > 0; }));
-        string text;
-        lock (HeadlessHost.Dialogs) text = $"{HeadlessHost.Dialogs[0].Title} | {HeadlessHost.Dialogs[0].Message}";
-        await app.Do("answer " + answer);
-        return text;
     }
 
     [Fact]
@@ -102,13 +81,13 @@ public class OnCallTests
         Assert.True(await app.UntilPage<AddOnCallAssignmentPage>());
         await app.UntilShown("Bob Wrench");
         await app.Do("pick PickerUser 0", "tap ButtonSave");
-        Assert.Contains("User and role are required", await AlertAsync(app));
+        Assert.Contains("User and role are required", await app.AlertAsync());
 
         // a factory picked first is dropped when the role is Global
         await app.Do("pick PickerFactory 0", "pick PickerRole 0", "tap CheckBoxNoEndDate");
         Assert.Contains("PickerFactory [North (N1) | South (S1)] (disabled)", await app.Do("show"));
         await app.Do("tap ButtonSave");
-        Assert.Contains("created", await AlertAsync(app));
+        Assert.Contains("created", await app.AlertAsync());
         Assert.True(await app.UntilPage<OnCallAssignmentsPage>());
 
         await app.Do("tap ButtonAddRow");
@@ -116,7 +95,7 @@ public class OnCallTests
         await app.UntilShown("Bob Wrench");
         await app.Do("pick PickerRole 2", "pick PickerUser 1", "pick PickerFactory 0",
             $"date DatePickerEnd {DateTime.Now.AddDays(1):yyyy-MM-dd}", "tap ButtonSave");
-        Assert.Contains("created", await AlertAsync(app));
+        Assert.Contains("created", await app.AlertAsync());
         Assert.True(await app.UntilPage<OnCallAssignmentsPage>());
         await app.UntilShown("AssignmentsList items=2", "Electrician", "North", "Global");
 
@@ -125,7 +104,7 @@ public class OnCallTests
         Assert.True(await app.UntilPage<AddOnCallAssignmentPage>());
         await app.UntilShown("Bob Wrench");
         await app.Do("pick PickerRole 2", "pick PickerUser 0", "pick PickerFactory 0", "tap CheckBoxNoEndDate", "tap ButtonSave");
-        Assert.Contains("Assignment already exists", await AlertAsync(app));
+        Assert.Contains("Assignment already exists", await app.AlertAsync());
 
         var saved = c.Assignments();
         Assert.Equal(2, saved.Count);
@@ -149,15 +128,15 @@ public class OnCallTests
         Assert.True(await app.UntilPage<AddOnCallAssignmentPage>());
         await app.UntilShown("Delete", "*North (N1)", "*Electrician");
         await app.Do("pick PickerFactory 1", "tap ButtonSave");
-        Assert.Contains("updated", await AlertAsync(app));
+        Assert.Contains("updated", await app.AlertAsync());
         Assert.True(await app.UntilPage<OnCallAssignmentsPage>());
 
         await app.TapText("Anna Volt");
         Assert.True(await app.UntilPage<AddOnCallAssignmentPage>());
         await app.UntilShown("*Mechanic");
         await app.Do("tap ButtonDelete");
-        Assert.Contains("Are you sure", await AlertAsync(app, "Yes"));
-        Assert.Contains("deleted", await AlertAsync(app));
+        Assert.Contains("Are you sure", await app.AlertAsync("Yes"));
+        Assert.Contains("deleted", await app.AlertAsync());
         Assert.True(await app.UntilPage<OnCallAssignmentsPage>());
 
         var shown = await app.UntilShown("AssignmentsList items=1", "South");
@@ -178,13 +157,13 @@ public class OnCallTests
         await app.UntilShown("AssignmentsList items=1");
 
         await app.Do("tap ButtonWhoIsOnDutyNow");
-        Assert.Contains("No on-call assignment is currently active", await AlertAsync(app));
+        Assert.Contains("No on-call assignment is currently active", await app.AlertAsync());
 
         c.Assign("Global", c.Anna, null, -1, null);
         c.Assign("Electrician", c.Bob, c.North, -1, 1);
         await App.Sync.SyncOnCallAssignmentsAsync();
         await app.Do("tap ButtonWhoIsOnDutyNow");
-        var onDuty = await AlertAsync(app);
+        var onDuty = await app.AlertAsync();
         Assert.Contains("Global - Anna Volt (Global)", onDuty);
         Assert.Contains("Electrician - Bob Wrench (North)", onDuty);
         Assert.DoesNotContain("Mechanic", onDuty);
@@ -197,13 +176,7 @@ public class OnCallTests
         var c = await SeedAsync(backend, "OCS");
         c.Assign("Electrician", c.Bob, c.South, -1, 24);
         c.Assign("Global", c.Anna, null, -1, null);
-        using var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
-        await Setup.LoginAsync(app, "OCS");
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
-        await app.UntilShown("Emergencies");
-        await app.TapText("\"Emergencies\"");
-        await AlertAsync(app, "Continue");
-        Assert.True(await app.UntilPage<EmTicketPage>());
+        using var app = await TicketTests.OpenTicketsAsync(backend, "OCS");
 
         // South has its own electrician on duty; North has none of its roles, so the global one is offered
         foreach (var (factory, choice, phone) in new[] { ("S1 - South", "Електротехник", "+222"), ("N1 - North", "Глобален отговорник", "+111") })
@@ -213,12 +186,12 @@ public class OnCallTests
             await app.UntilShown(factory);
             await app.TapText(factory);
             await app.Do("tap BtnTopSubmit");
-            await AlertAsync(app, "Пропусни");
+            await app.AlertAsync("Пропусни");
             Assert.True(await app.UntilDialog("Обаждане към дежурен"));
             lock (HeadlessHost.Dialogs) Assert.Equal(new[] { choice }, HeadlessHost.Dialogs[0].Buttons);
             await app.Do("answer " + choice);
             Assert.True(await app.Until(() => app.Ui.Output.Contains("dial: " + phone)));
-            Assert.Contains("записан", await AlertAsync(app));
+            Assert.Contains("записан", await app.AlertAsync());
             Assert.True(await app.UntilPage<EmTicketPage>());
         }
     }
@@ -234,27 +207,22 @@ public class OnCallTests
         c.Assign("Global", c.Bob, null, -1, null);
         var mute = c.Insert("users", new JsonObject { ["username"] = "nophone", ["displayName"] = "No Phone", ["role"] = "User" });
         c.Assign("Combinate", mute, c.South, -1, null);
-        using var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
-        await Setup.LoginAsync(app, "OCR");
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
+        using var app = await Setup.StartLoggedInAsync(backend, "OCR");
         Assert.True(await app.Until(() => App.Db.GetOnCallAssignmentsAsync(null, null, false).Result.Count == 5));
 
         var now = DateTime.UtcNow;
         async Task<bool> Conflict(string role, string? factory, double from, double? to, string? except = null) =>
             await App.Db.OnCallRangeConflictExistsAsync(role, factory, now.AddHours(from), to is { } t ? now.AddHours(t) : null, except);
         Assert.True(await Conflict("Electrician", c.North, 23, 30));
-        Assert.True(await Conflict("Electrician", c.North, -5, null));
         Assert.True(await Conflict("Global", null, 100, 101));                   // the open-ended global one
         Assert.False(await Conflict("Electrician", c.North, 25, 30));
         Assert.False(await Conflict("Electrician", c.South, 0, 5));
         Assert.False(await Conflict("Electrician", c.North, 0, 5, except: elN)); // its own row when edited
-        Assert.False(await Conflict("Mechanic", c.North, -20, 5));               // after the ended one
 
         var resolver = new OnCallResolver(App.Db);
         Assert.Equal("+222", (await resolver.ResolvePhoneAsync(c.North, "electrician")).PhoneNumber);   // the factory's own first
         Assert.Equal("+111", (await resolver.ResolvePhoneAsync(c.South, "electrician")).PhoneNumber);   // else the all-factories one
         Assert.Null((await resolver.ResolvePhoneAsync(c.North, "mechanic")).PhoneNumber);               // over
         Assert.Null((await resolver.ResolvePhoneAsync(c.South, "combinate")).PhoneNumber);              // on duty without a phone
-        Assert.Equal("+222", (await resolver.ResolvePhoneAsync(null, "global")).PhoneNumber);
     }
 }

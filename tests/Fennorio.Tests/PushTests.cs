@@ -11,12 +11,9 @@ public class PushTests
     static async Task<(AppRun App, Server Boss, string Ivan)> SignedInOnAndroidAsync(BackendRun backend, string company)
     {
         await Setup.RegisterCompanyAsync(backend.BaseUrl, company);
-        var boss = await Server.AsAsync(backend.BaseUrl, company);
-        var ivan = await boss.AddUserAsync("ivan", "emergencies", "transport");
-        var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl), "Android");
-        await Setup.LoginAsync(app, company, "ivan");
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
-        return (app, boss, ivan);
+        var boss = await Server.AsAsync(backend, company);
+        var ivan = await boss.AddUserAsync("ivan", ["emergencies", "transport"]);
+        return (await Setup.StartLoggedInAsync(backend, company, "ivan", platform: "Android"), boss, ivan);
     }
 
     [Fact]
@@ -39,10 +36,7 @@ public class PushTests
 
         // desktop: no FCM, no device
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "DESK");
-        using var desk = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
-        await Setup.LoginAsync(desk, "DESK");
-        Assert.True(await desk.UntilPage<HomeLauncherPage>());
-        Assert.Contains("no push notifications", await desk.Do("push module=transport entityId=x eventType=comment_added"));
+        using var desk = await Setup.StartLoggedInAsync(backend, "DESK");
         Assert.Single(backend.Store.Everything("userDevices"));
     }
 

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using ClosedXML.Excel;
-using Fennorio.Pages.HomePages;
 using Fennorio.Pages.Transport;
 using Xunit;
 
@@ -11,8 +10,6 @@ public class ReportTests : IAsyncLifetime
     public Task InitializeAsync() => Task.CompletedTask;
 
     public Task DisposeAsync() => TransportTests.SyncIdleAsync();
-
-    static int Items(string shown) => int.Parse(Regex.Match(shown, @"#ReportResultsCollection items=(\d+)").Groups[1].Value);
 
     [Fact]
     public async Task ReportFiltersSearchesCommentsAndExportsTheSameRowsToExcel()
@@ -41,13 +38,13 @@ public class ReportTests : IAsyncLifetime
         await app.Do("answer Transport reports");
         Assert.True(await app.UntilPage<TransportReportsPage>());
         var shown = await app.UntilShown("\"Acme Steel\"", "\"Beta Foods\"", "\"FastTrucks\"", "\"The Boss\"");
-        Assert.Equal(2, Items(shown));
+        Assert.Equal(2, TransportTests.Items(shown, "#ReportResultsCollection"));
         Assert.DoesNotContain("Foreign Co", shown);
 
         await app.Do("pick FilterValuePicker 2", "tap Generate");
-        Assert.Equal(1, Items(await app.UntilShown("\"Beta Foods\"")));
+        Assert.Equal(1, TransportTests.Items(await app.UntilShown("\"Beta Foods\""), "#ReportResultsCollection"));
         await app.Do("pick FilterValuePicker 0", "type SearchEntry fragile", "tap SearchButton");
-        Assert.Equal(1, Items(await app.UntilShown("\"Beta Foods\"")));
+        Assert.Equal(1, TransportTests.Items(await app.UntilShown("\"Beta Foods\""), "#ReportResultsCollection"));
 
         await app.Do($"date EndDatePicker {DateTime.Today.AddDays(-10):yyyy-MM-dd}", "tap SearchButton");
         Assert.True(await app.UntilDialog("Invalid period"));
@@ -70,9 +67,7 @@ public class ReportTests : IAsyncLifetime
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "RPM");
-        using var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl), "Android");
-        await Setup.LoginAsync(app, "RPM");
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
+        using var app = await Setup.StartLoggedInAsync(backend, "RPM", platform: "Android");
         await app.UntilShown("Transport –");
         await app.TapText("\"Transport\"");
         Assert.True(await app.UntilPage<TransportRequestsPage>());

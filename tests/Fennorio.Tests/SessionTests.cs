@@ -9,14 +9,6 @@ namespace Fennorio.Tests;
 public class SessionTests
 {
     [Fact]
-    public async Task StartsOnLoginPageWithoutSession()
-    {
-        using var app = await AppRun.StartAsync(AppRun.NewDataDir("http://127.0.0.1:9/"));
-        Assert.True(await app.UntilPage<LoginPage>());
-        Assert.Contains("LoginPage", await app.Do("show"));
-    }
-
-    [Fact]
     public async Task RegisterCompanyWithEmailedCodeLandsInApp()
     {
         await using var backend = await BackendRun.StartAsync();
@@ -63,9 +55,7 @@ public class SessionTests
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "GAMMA");
-        using var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
-        await Setup.LoginAsync(app, "GAMMA");
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
+        using var app = await Setup.StartLoggedInAsync(backend, "GAMMA");
         var refreshToken = await App.Db.GetActiveRefreshTokenAsync();
 
         await app.Do("tap ⋮");

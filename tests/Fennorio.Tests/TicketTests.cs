@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using Fennorio.Backend;
 using Fennorio.Pages;
 using Fennorio.Pages.EmTicketPages;
-using Fennorio.Pages.HomePages;
 using static Fennorio.Services.ApiClient;
 using Microsoft.Maui.Controls;
 using Xunit;
@@ -11,47 +10,13 @@ namespace Fennorio.Tests;
 
 public class TicketTests
 {
-    /// <summary>A small PNG on disk: what the user types when the host's photo picker asks for a file.</summary>
-    internal static string PhotoFile()
-    {
-        var path = Path.Combine(Path.GetTempPath(), "fennorio-tests", Guid.NewGuid().ToString("N") + ".png");
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using var bmp = new SkiaSharp.SKBitmap(64, 48);
-        bmp.Erase(SkiaSharp.SKColors.CornflowerBlue);
-        using var data = bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 90);
-        File.WriteAllBytes(path, data.ToArray());
-        return path;
-    }
-
-    /// <summary>Starts the app; SyncBootstrapper's queue workers are static and hold the App.Db of the first app in this process, so they are dropped first.</summary>
-    internal static Task<AppRun> StartAppAsync(BackendRun backend)
-    {
-        foreach (var name in new[] { "_worker", "_transportWorker" })
-            typeof(Fennorio.Services.Sync.SyncBootstrapper).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
-        return AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
-    }
-
-    internal static string CompanyId(BackendRun backend, string code)
-    {
-        lock (backend.Store.Gate)
-            return Store.Str(backend.Store.Everything("companies").First(c => Store.Str(c, "code") == code), "id")!;
-    }
-
-    internal static List<JsonObject> Docs(BackendRun backend, string col)
-    {
-        lock (backend.Store.Gate) return backend.Store.Everything(col).Where(d => !Store.IsDeleted(d)).Select(d => (JsonObject)d.DeepClone()).ToList();
-    }
-
     /// <summary>Logs in and opens the emergencies tile (past its warning) to the ticket list.</summary>
-    private static async Task<AppRun> OpenTicketsAsync(BackendRun backend, string company)
+    internal static async Task<AppRun> OpenTicketsAsync(BackendRun backend, string company)
     {
-        var app = await StartAppAsync(backend);
-        await Setup.LoginAsync(app, company);
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
+        var app = await Setup.StartLoggedInAsync(backend, company);
         await app.UntilShown("\"Emergencies\"");
         await app.TapText("Label \"Emergencies\"");
-        Assert.True(await app.Until(() => { lock (HeadlessHost.Dialogs) return HeadlessHost.Dialogs.Count > 0; }));
-        await app.Do("answer " + HeadlessHost.Dialogs[0].Accept);
+        await app.AlertAsync("Continue");
         Assert.True(await app.UntilPage<EmTicketPage>());
         return app;
     }
@@ -61,7 +26,7 @@ public class TicketTests
     {
         await using var backend = await BackendRun.StartAsync();
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "TCK1");
-        var company = CompanyId(backend, "TCK1");
+        var company = backend.CompanyId("TCK1");
         lock (backend.Store.Gate)
         {
             var factory = Store.Str(backend.Store.Insert("factories", company, new JsonObject { ["name"] = "North", ["code"] = "N" }), "id");
@@ -86,7 +51,7 @@ public class TicketTests
         await app.UntilShown("#AfterModuleCard", "Robot");
         await app.Do("tap BtnPhoto");
         Assert.True(await app.UntilDialog("Pick photos"));
-        await app.Do("answer " + PhotoFile());
+        await app.Do("answer " + Setup.PhotoFile());
         Assert.True(await app.UntilDialog("Избрана е снимка"));
         await app.Do("answer OK", "type DescriptionEditor Oil leak", "tap BtnSubmit");
         Assert.True(await app.UntilDialog("Обаждане към дежурен"));
@@ -96,10 +61,10 @@ public class TicketTests
 
         Assert.True(await app.UntilPage<EmTicketPage>());
         await app.UntilShown("TicketsCollection items=1", "\"АВАРИЯ\"");
-        Assert.True(await app.Until(() => Docs(backend, "tickets").Count == 1 && Docs(backend, "attachments").Count == 1));
-        var ticket = Docs(backend, "tickets")[0];
+        Assert.True(await app.Until(() => backend.Docs("tickets").Count == 1 && backend.Docs("attachments").Count == 1));
+        var ticket = backend.Docs("tickets")[0];
         Assert.Equal("Oil leak", Store.Str(ticket, "description"));
-        Assert.Equal(Store.Str(ticket, "id"), Store.Str(Docs(backend, "attachments")[0], "ticketId"));
+        Assert.Equal(Store.Str(ticket, "id"), Store.Str(backend.Docs("attachments")[0], "ticketId"));
     }
 
     private static async Task OpenTicketAsync(AppRun app, string title)
@@ -148,7 +113,7 @@ public class TicketTests
         await App.Api.CreateTicketAsync(new CreateTicketRequest { ClientLocalId = Guid.NewGuid().ToString(), Title = "Ticket B", Description = "b" }, CancellationToken.None);
         await app.Do("tap ActiveRefreshView");
         await OpenTicketAsync(app, "Ticket B");
-        var ticketId = Store.Str(Docs(backend, "tickets").First(t => Store.Str(t, "title") == "Ticket B"), "id");
+        var ticketId = Store.Str(backend.Docs("tickets").First(t => Store.Str(t, "title") == "Ticket B"), "id");
 
         await app.Do("tap " + await app.Find("Button \">>\""));
         await app.Do("type CommentEditor Motor replaced", "tap " + await app.Find("Button \">>\""));
@@ -157,7 +122,7 @@ public class TicketTests
         Assert.True(await app.UntilDialog("Добавяне на снимка"));
         await app.Do("answer Избери снимка");
         Assert.True(await app.UntilDialog("Pick photos"));
-        await app.Do("answer " + PhotoFile());
+        await app.Do("answer " + Setup.PhotoFile());
         await app.UntilShown("#TimelineCollection items=2", "Image src=/");
 
         await app.TapText("Button \"Поеми\"");
@@ -172,14 +137,14 @@ public class TicketTests
 
         Assert.True(await app.Until(() =>
         {
-            var t = Docs(backend, "tickets").First(x => Store.Str(x, "id") == ticketId);
-            return t["status"]?.ToString() == "4" && Docs(backend, "ticketActivity").Count == 3;
+            var t = backend.Docs("tickets").First(x => Store.Str(x, "id") == ticketId);
+            return t["status"]?.ToString() == "4" && backend.Docs("ticketActivity").Count == 3;
         }));
-        var ticket = Docs(backend, "tickets").First(x => Store.Str(x, "id") == ticketId);
-        Assert.Equal(Store.Str(Docs(backend, "users").First(), "id"), Store.Str(ticket, "assignedToUserId"));
-        var note = Assert.Single(Docs(backend, "notes"));
+        var ticket = backend.Docs("tickets").First(x => Store.Str(x, "id") == ticketId);
+        Assert.Equal(Store.Str(backend.Docs("users").First(), "id"), Store.Str(ticket, "assignedToUserId"));
+        var note = Assert.Single(backend.Docs("notes"));
         Assert.Equal(("Motor replaced", ticketId), (Store.Str(note, "content"), Store.Str(note, "entityId")));
-        Assert.Equal(ticketId, Store.Str(Assert.Single(Docs(backend, "attachments")), "ticketId"));
+        Assert.Equal(ticketId, Store.Str(Assert.Single(backend.Docs("attachments")), "ticketId"));
     }
 
     [Fact]
@@ -189,7 +154,7 @@ public class TicketTests
         await Setup.RegisterCompanyAsync(backend.BaseUrl, "TCK4");
         using var app = await OpenTicketsAsync(backend, "TCK4");
         var other = await App.Api.CreateTicketAsync(new CreateTicketRequest { ClientLocalId = Guid.NewGuid().ToString(), Title = "Ticket A", Description = "a" }, CancellationToken.None);
-        await App.Api.UploadAttachmentAsync(other.Id, PhotoFile(), Guid.NewGuid().ToString(), "pump.png", "image/png", null, CancellationToken.None);
+        await App.Api.UploadAttachmentAsync(other.Id, Setup.PhotoFile(), Guid.NewGuid().ToString(), "pump.png", "image/png", null, CancellationToken.None);
         await App.Api.CreateTicketAsync(new CreateTicketRequest { ClientLocalId = Guid.NewGuid().ToString(), Title = "Ticket B", Description = "b" }, CancellationToken.None);
 
         await using (var conn = App.Db.OpenConnection())

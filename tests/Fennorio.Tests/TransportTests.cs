@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Fennorio.Backend;
-using Fennorio.Pages.HomePages;
 using Fennorio.Pages.Transport;
 using Fennorio.Services.Sync;
 using Microsoft.Maui.Controls;
@@ -28,9 +27,7 @@ public class TransportTests : IAsyncLifetime
         await Setup.RegisterCompanyAsync(backend.BaseUrl, company);
         lock (backend.Store.Gate)
             foreach (var tu in backend.Store.Everything("transportUsers")) tu["role"] = role;
-        var app = await TicketTests.StartAppAsync(backend);
-        await Setup.LoginAsync(app, company);
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
+        var app = await Setup.StartLoggedInAsync(backend, company);
         await app.UntilShown("Transport –");
         await app.TapText("\"Transport\"");
         Assert.True(await app.UntilPage<TransportRequestsPage>());
@@ -58,13 +55,6 @@ public class TransportTests : IAsyncLifetime
     static string Status(BackendRun backend, string requestNo) =>
         Store.Str(Requests(backend).First(r => Store.Str(r, "requestNo") == requestNo), "status")!;
 
-    /// <summary>The number `show` gives the n-th (0-based) element whose line holds <paramref name="text"/>.</summary>
-    static async Task<int> FindNth(AppRun app, string text, int n)
-    {
-        var line = (await app.Do("show")).Split('\n').Where(l => l.Contains(text)).ElementAt(n);
-        return int.Parse(Regex.Match(line, @"^\s*(\d+)").Groups[1].Value);
-    }
-
     static async Task OpenDetailsAsync(AppRun app, string requestNo)
     {
         await app.UntilShown($"\"{requestNo}  •");
@@ -72,7 +62,7 @@ public class TransportTests : IAsyncLifetime
         Assert.True(await app.UntilPage<TransportRequestDetailsPage>());
     }
 
-    static int Items(string shown) => int.Parse(Regex.Match(shown, @"CollectionView items=(\d+)").Groups[1].Value);
+    internal static int Items(string shown, string of = "CollectionView") => int.Parse(Regex.Match(shown, of + @" items=(\d+)").Groups[1].Value);
 
     [Fact]
     public async Task CreateBatchChecksFieldsAndPushesConsecutiveNumbers()
@@ -111,7 +101,7 @@ public class TransportTests : IAsyncLifetime
         await CreateAsync(app, backend, "Beta Foods");
         Assert.Equal(2, Items(await app.UntilShown("\"2  •  Beta Foods\"", "\"1  •  Acme Steel\"")));
 
-        await app.Do($"type {await Find(app, "SearchBar")} beta");
+        await app.Do($"type {await app.Find("SearchBar")} beta");
         Assert.Equal(1, Items(await app.UntilShown("\"2  •  Beta Foods\"")));
 
         await OpenDetailsAsync(app, "2");
@@ -129,12 +119,12 @@ public class TransportTests : IAsyncLifetime
         await app.TapText("\"Completed\"");
         await app.TapText("\"🔍\"");
         var today = DateTime.Today.ToString("yyyy-MM-dd");
-        await app.Do($"date {await FindNth(app, "DatePicker", 0)} {today}", $"tap {await FindNth(app, "\"🔍\"", 1)}");
+        await app.Do($"date {await app.Find("DatePicker")} {today}", $"tap {await app.Find("\"🔍\"", 1)}");
         Assert.Equal(1, Items(await app.UntilShown("\"2  •  Beta Foods\"")));
-        await app.Do($"date {await FindNth(app, "DatePicker", 0)} {DateTime.Today.AddDays(1):yyyy-MM-dd}", $"tap {await FindNth(app, "\"🔍\"", 1)}");
+        await app.Do($"date {await app.Find("DatePicker")} {DateTime.Today.AddDays(1):yyyy-MM-dd}", $"tap {await app.Find("\"🔍\"", 1)}");
         Assert.True(await app.UntilDialog("Invalid period"));
-        await app.Do("answer OK", $"date {await FindNth(app, "DatePicker", 0)} {today}",
-            $"type {await Find(app, "Search in local")} acme", $"tap {await FindNth(app, "\"🔍\"", 1)}");
+        await app.Do("answer OK", $"date {await app.Find("DatePicker")} {today}",
+            $"type {await app.Find("Search in local")} acme", $"tap {await app.Find("\"🔍\"", 1)}");
         Assert.Equal(0, Items(await app.Do("show")));
 
         // More → cancelled / deleted views
@@ -149,41 +139,10 @@ public class TransportTests : IAsyncLifetime
         Assert.Equal(1, Items(await app.UntilShown("\"1  •  Acme Steel\"")));
 
         // the manual refresh keeps its cooldown: a second refresh pulls nothing
-        await CreateOnServerAsync(backend, "9", "Gamma Oil");
+        await (await Server.AsAsync(backend, "TRL")).Id("POST", "api/TransportRequests", new { requestNo = "9", client = "Gamma Oil", material = "Oil", loadingAtUtc = DateTime.UtcNow });
         await app.TapText("\"New\"");
         await app.TapText("\"Refresh\"");
         Assert.DoesNotContain("Gamma Oil", await app.Do("show"));
-    }
-
-    static async Task<int> Find(AppRun app, string text) => await FindNth(app, text, 0);
-
-    /// <summary>Another device: an HTTP client logged in as the company's admin.</summary>
-    static async Task<HttpClient> OtherDeviceAsync(BackendRun backend)
-    {
-        var http = new HttpClient { BaseAddress = new Uri(backend.BaseUrl) };
-        var login = await http.PostAsync("api/auth/login", new StringContent(
-            $"{{\"companyId\":\"{CompanyOf(backend)}\",\"username\":\"boss\",\"password\":\"Secret123!\"}}", System.Text.Encoding.UTF8, "application/json"));
-        http.DefaultRequestHeaders.Authorization = new("Bearer", JsonNode.Parse(await login.Content.ReadAsStringAsync())!["token"]!.GetValue<string>());
-        return http;
-    }
-
-    static async Task<string> PostAsync(HttpClient http, string url, string json)
-    {
-        var answer = await http.PostAsync(url, new StringContent(json, System.Text.Encoding.UTF8, "application/json"));
-        answer.EnsureSuccessStatusCode();
-        return JsonNode.Parse(await answer.Content.ReadAsStringAsync())!["id"]!.GetValue<string>();
-    }
-
-    static async Task<string> CreateOnServerAsync(BackendRun backend, string requestNo, string client)
-    {
-        using var http = await OtherDeviceAsync(backend);
-        return await PostAsync(http, "api/TransportRequests",
-            $"{{\"requestNo\":\"{requestNo}\",\"client\":\"{client}\",\"material\":\"Oil\",\"loadingAtUtc\":\"{DateTime.UtcNow:o}\"}}");
-    }
-
-    static string CompanyOf(BackendRun backend)
-    {
-        lock (backend.Store.Gate) return Store.Str(backend.Store.Everything("companies").First(), "code")!;
     }
 
     [Fact]
@@ -253,16 +212,13 @@ public class TransportTests : IAsyncLifetime
         Assert.Contains("#EditButton \"Edit\"", shown);
     }
 
-    const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
-
     [Fact]
     public async Task CommentsWithPhotosAreStoredUploadedAndViewed()
     {
         await using var backend = await BackendRun.StartAsync();
         using var app = await OpenTransportAsync(backend, "TRP");
         await CreateAsync(app, backend, "Acme Steel");
-        var photo = Path.Combine(app.DataDir, "load.png");
-        File.WriteAllBytes(photo, Convert.FromBase64String(Png));
+        var photo = Setup.PhotoFile();
 
         await OpenDetailsAsync(app, "1");
         await app.UntilShown("No comments yet.");
@@ -359,9 +315,7 @@ public class TransportTests : IAsyncLifetime
 
         lock (backend.Store.Gate)
             foreach (var tu in backend.Store.Everything("transportUsers")) tu["role"] = "dispatcher";
-        using var second = await TicketTests.StartAppAsync(backend);
-        await Setup.LoginAsync(second, "TRR");
-        Assert.True(await second.UntilPage<HomeLauncherPage>());
+        using var second = await Setup.StartLoggedInAsync(backend, "TRR");
         await second.UntilShown("Transport –");
         await second.TapText("\"Transport\"");
         await OpenDetailsAsync(second, "1");
@@ -390,12 +344,17 @@ public class TransportTests : IAsyncLifetime
         await using var backend = await BackendRun.StartAsync();
         using var app = await OpenTransportAsync(backend, "TRS");
 
-        // made while the push could not run: request, then its status change and comment, all queued
+        // a request queued until pushed; a status change and comment need its server id
         var localId = await App.Db.CreateTransportRequestLocalAsync("1", "Offline Ltd", null, "Sofia", DateTime.Today, null, "Ruse", "Coils", null, null);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => App.Db.ChangeTransportRequestStatusLocalAsync(localId, "ordered"));
+        Assert.Empty(Requests(backend));
+        await SyncBootstrapper.RunTransportPushAsync(CancellationToken.None);
+
+        // made while the push could not run: status change, comment and seen, queued in order
         await App.Db.ChangeTransportRequestStatusLocalAsync(localId, "ordered");
         await App.Db.CreateTransportCommentLocalAsync(localId, "queued comment");
         await App.Db.AcknowledgeTransportRequestSeenAsync(localId);
-        Assert.Empty(Requests(backend));
+        lock (backend.Store.Gate) Assert.Empty(backend.Store.Everything("transportComments"));
 
         await SyncBootstrapper.RunTransportPushAsync(CancellationToken.None);
         Assert.Equal("ordered", Status(backend, "1"));
@@ -406,13 +365,10 @@ public class TransportTests : IAsyncLifetime
         }
 
         // another device's request, comment and photo arrive with the pull (the file downloaded); cursors are kept per company
-        var remoteId = await CreateOnServerAsync(backend, "2", "Remote Co");
-        using (var http = await OtherDeviceAsync(backend))
-        {
-            var commentId = await PostAsync(http, "api/TransportComments", $"{{\"transportRequestId\":\"{remoteId}\",\"content\":\"remote note\"}}");
-            var form = new MultipartFormDataContent { { new ByteArrayContent(Convert.FromBase64String(Png)), "files", "remote.png" }, { new StringContent("remote-photo"), "clientLocalIds" } };
-            (await http.PostAsync($"api/transport-comments/{commentId}/attachments", form)).EnsureSuccessStatusCode();
-        }
+        var other = await Server.AsAsync(backend, "TRS");
+        var remoteId = await other.Id("POST", "api/TransportRequests", new { requestNo = "2", client = "Remote Co", material = "Oil", loadingAtUtc = DateTime.UtcNow });
+        var commentId = await other.Id("POST", "api/TransportComments", new { transportRequestId = remoteId, content = "remote note" });
+        await other.UploadAsync($"api/transport-comments/{commentId}/attachments", "remote.png");
         await app.TapText("\"Refresh\"");
         await app.TapText("\"New\"");
         await OpenDetailsAsync(app, "2");

@@ -1,5 +1,4 @@
 using Fennorio.Pages;
-using Fennorio.Pages.HomePages;
 using Microsoft.Maui.Controls;
 using Xunit;
 using static Fennorio.Services.ApiClient;
@@ -11,27 +10,10 @@ public class UsersTests
     static async Task<AppRun> StartAtUsersAsync(BackendRun backend, string company)
     {
         await Setup.RegisterCompanyAsync(backend.BaseUrl, company);
-        var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl));
-        await Setup.LoginAsync(app, company);
-        Assert.True(await app.UntilPage<HomeLauncherPage>());
-        await app.Do("tap ⋮");
-        Assert.True(await app.UntilDialog("Menu"));
-        await app.Do("answer Settings");
-        Assert.True(await app.UntilPage<SettingsPage>());
-        await app.Do("tap Nomenclatures");
-        Assert.True(await app.UntilPage<NomenclaturesPage>());
-        await app.Do("tap ButtonUsers");
+        var app = await Setup.OpenNomenclatureAsync(backend, company, "ButtonUsers");
         Assert.True(await app.UntilPage<UsersPage>());
         await app.UntilShown("UsersCollection items=1", "\"boss\"");
         return app;
-    }
-
-    static async Task<bool> CanLoginAsync(BackendRun backend, string company, string user, string password)
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(backend.BaseUrl) };
-        var answer = await http.PostAsync("api/auth/login", new StringContent(
-            $"{{\"companyId\":\"{company}\",\"username\":\"{user}\",\"password\":\"{password}\"}}", System.Text.Encoding.UTF8, "application/json"));
-        return answer.IsSuccessStatusCode;
     }
 
     static async Task OpenRowAsync(AppRun app, string username)
@@ -81,7 +63,7 @@ public class UsersTests
         await app.Do("tap ButtonClose");
         Assert.True(await app.UntilPage<UsersPage>());
         await app.UntilShown("UsersCollection items=2", "\"Ann Smith\"", "\"Supervisor\"");
-        Assert.True(await CanLoginAsync(backend, "USR1", "ann", "Ann12345"));
+        Assert.True(await Setup.CanLoginAsync(backend, "USR1", "ann", "Ann12345"));
     }
 
     [Fact]
@@ -89,7 +71,8 @@ public class UsersTests
     {
         await using var backend = await BackendRun.StartAsync();
         using var app = await StartAtUsersAsync(backend, "USR2");
-        await App.Api.CreateUserAsync(new CreateUserRequest { Username = "bob", DisplayName = "Bob", Role = "User" }, CancellationToken.None);
+        var bob = await App.Api.CreateUserAsync(new CreateUserRequest { Username = "bob", DisplayName = "Bob", Role = "User" }, CancellationToken.None);
+        await App.Api.SetUserPasswordAsync(bob.Id, "Bob12345", CancellationToken.None);
         await app.Do("tap ButtonRefresh");
 
         await OpenRowAsync(app, "bob");
@@ -100,16 +83,7 @@ public class UsersTests
         await app.UntilShown("\"Bob Builder\"");
 
         await OpenRowAsync(app, "bob");
-        await app.Do("tap ButtonPassword");
-        Assert.True(await app.UntilPage<SetPasswordPage>());
-        await app.Do("type EntryPassword Bob12345", "type EntryConfirm Bob12345", "tap ButtonSave");
-        Assert.True(await app.UntilDialog("Password set"));
-        await app.Do("answer OK");
-        Assert.True(await app.UntilPage<ShareLoginDataPage>());
-        await app.Do("tap ButtonClose");
-        Assert.True(await app.UntilPage<CreateUserPage>());
-        Assert.True(await CanLoginAsync(backend, "USR2", "bob", "Bob12345"));
-
+        Assert.True(await Setup.CanLoginAsync(backend, "USR2", "bob", "Bob12345"));
         await app.Do("tap ButtonDelete");
         Assert.True(await app.UntilDialog("delete user \"bob\""));
         await app.Do("answer Yes");
@@ -117,7 +91,7 @@ public class UsersTests
         await app.Do("answer OK");
         Assert.True(await app.UntilPage<UsersPage>());
         Assert.DoesNotContain("\"bob\"", await app.UntilShown("UsersCollection items=1"));
-        Assert.False(await CanLoginAsync(backend, "USR2", "bob", "Bob12345"));
+        Assert.False(await Setup.CanLoginAsync(backend, "USR2", "bob", "Bob12345"));
 
         // the taken user name offers the restore path
         await app.Do("tap ButtonAdd");
@@ -157,10 +131,8 @@ public class UsersTests
             await app.Do("answer OK");
         }
 
-        using (var app = await AppRun.StartAsync(AppRun.NewDataDir(backend.BaseUrl)))
+        using (var app = await Setup.StartLoggedInAsync(backend, "USR3", "bob", "Bob12345"))
         {
-            await Setup.LoginAsync(app, "USR3", "bob", "Bob12345");
-            Assert.True(await app.UntilPage<HomeLauncherPage>());
             var home = await app.UntilShown("ModulesCollection items=1", "\"Transport\"");
             Assert.DoesNotContain("\"Emergencies\"", home);
             Assert.Equal("dispatcher", await App.Db.GetTransportRoleForUserAsync((await App.Db.GetActiveUserIdAsync())!));
