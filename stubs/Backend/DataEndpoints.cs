@@ -5,10 +5,11 @@ using static Fennorio.Backend.BackendHost;
 namespace Fennorio.Backend;
 
 /// <summary>A collection: its writable fields ("name!" required, "name=json default", "name=@caller"), the sync markers its
-/// writes bump, an optional natural key (POST upserts on it), the fields a PUT may change and a hook after each write.</summary>
+/// writes bump, an optional natural key (POST upserts on it), the fields a PUT may change, a hook after each write and a
+/// check of the body that answers 400 with its message.</summary>
 public sealed record Spec(
     string Col, string[] Fields, string? Markers = null, string[]? Key = null, string[]? UpdateFields = null,
-    bool MergeNonNull = false, Action<Store, Caller, JsonObject>? OnWrite = null)
+    bool MergeNonNull = false, Action<Store, Caller, JsonObject>? OnWrite = null, Func<JsonObject, string?>? Check = null)
 {
     public bool HasClientLocalId => Fields.Contains("clientLocalId");
 }
@@ -25,7 +26,8 @@ public static class DataEndpoints
         MapCrud(app, s, "IssueTypes", new Spec("issueTypes", new[] { "name!", "code", "description", "severity=0" }), "LCUD");
         MapCrud(app, s, "Teams", new Spec("teams", new[] { "factoryId", "name!", "code", "description" }), "LCUD");
         MapCrud(app, s, "OnCallAssignments", new Spec("onCallAssignments", new[]
-            { "clientLocalId", "factoryId", "userId!", "role!", "startAtUtc!", "endAtUtc", "createdByUserId=@caller", "updatedByUserId=@caller" }), "LCUD");
+            { "clientLocalId", "factoryId", "userId!", "role!", "startAtUtc!", "endAtUtc", "createdByUserId=@caller", "updatedByUserId=@caller" },
+            Check: b => Store.ParseUtc(Store.Str(b, "endAtUtc")) <= Store.ParseUtc(Store.Str(b, "startAtUtc")) ? "EndAtUtc must be greater than StartAtUtc." : null), "LCUD");
         MapCrud(app, s, "TeamMembers", new Spec("teamMembers", new[] { "teamId!", "userId!" }, Key: new[] { "teamId", "userId" }), "LCQ");
         MapCrud(app, s, "UserFactories", new Spec("userFactories", Array.Empty<string>()), "L");
         MapCrud(app, s, "AppModules", new Spec("appModules", Array.Empty<string>()), "L");
@@ -83,6 +85,8 @@ public static class DataEndpoints
     {
         if (Store.Missing(body, spec.Fields) is { } missing)
             return Error(400, $"{missing} is required.");
+        if (spec.Check?.Invoke(body) is { } invalid)
+            return Error(400, invalid);
         lock (s.Gate)
         {
             var clid = Store.Str(body, "clientLocalId");
@@ -125,6 +129,8 @@ public static class DataEndpoints
         var fields = spec.UpdateFields ?? spec.Fields.Where(f => !f.StartsWith("clientLocalId") && !f.StartsWith("createdByUserId")).ToArray();
         if (!spec.MergeNonNull && Store.Missing(body, fields) is { } missing)
             return Error(400, $"{missing} is required.");
+        if (spec.Check?.Invoke(body) is { } invalid)
+            return Error(400, invalid);
         lock (s.Gate)
         {
             if (s.Active(spec.Col, c.CompanyId, id) is not { } doc)

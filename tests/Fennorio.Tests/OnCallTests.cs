@@ -106,6 +106,12 @@ public class OnCallTests
         await app.Do("pick PickerRole 2", "pick PickerUser 0", "pick PickerFactory 0", "tap CheckBoxNoEndDate", "tap ButtonSave");
         Assert.Contains("Assignment already exists", await app.AlertAsync());
 
+        // an end before the start: the backend refuses it, nothing is stored
+        await app.Do("pick PickerRole 3", "pick PickerFactory 1", "tap CheckBoxNoEndDate",
+            $"date DatePickerEnd {DateTime.Now.AddDays(-1):yyyy-MM-dd}", "tap ButtonSave");
+        Assert.Contains("End date must be the same as or later", await app.AlertAsync());
+        Assert.Equal(2, (await App.Db.GetOnCallAssignmentsAsync(null, null, false)).Count);
+
         var saved = c.Assignments();
         Assert.Equal(2, saved.Count);
         var global = saved.Single(a => Store.Str(a, "role") == "Global");
@@ -127,7 +133,10 @@ public class OnCallTests
         await app.TapText("Bob Wrench");
         Assert.True(await app.UntilPage<AddOnCallAssignmentPage>());
         await app.UntilShown("Delete", "*North (N1)", "*Electrician");
-        await app.Do("pick PickerFactory 1", "tap ButtonSave");
+        await app.Do($"date DatePickerEnd {DateTime.Now.AddDays(-1):yyyy-MM-dd}", "tap ButtonSave");
+        Assert.Contains("End date must be the same as or later", await app.AlertAsync());
+        Assert.Equal(c.North, Store.Str(c.Assignments().Single(a => Store.Str(a, "id") == bobs), "factoryId"));
+        await app.Do($"date DatePickerEnd {DateTime.Now.AddDays(2):yyyy-MM-dd}", "pick PickerFactory 1", "tap ButtonSave");
         Assert.Contains("updated", await app.AlertAsync());
         Assert.True(await app.UntilPage<OnCallAssignmentsPage>());
 
