@@ -108,8 +108,27 @@ public partial class App : Microsoft.Maui.Controls.Application
     {
         _window = new FennorioWindow(new ContentPage());
         _window.Resumed += OnWindowResumed;
-        _ = InitializeAndRouteAsync();
+        _ = InitializeAndRouteLoggedAsync();
         return _window;
+    }
+
+    private async Task InitializeAndRouteLoggedAsync()
+    {
+        try
+        {
+            await InitializeAndRouteAsync();
+        }
+        catch (Exception ex)
+        {
+            await Log.ErrorAsync(ex, "App: startup initialisation failed.");
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                if (_window?.Page is ContentPage)
+                {
+                    _window.Page = new NavigationPage(new LoginPage());
+                }
+            });
+        }
     }
 
     private async void OnWindowResumed(object? sender, EventArgs e)
