@@ -225,6 +225,8 @@ public class OnCallTests
         Assert.True(await Conflict("Electrician", c.North, 23, 30));
         Assert.True(await Conflict("Global", null, 100, 101));                   // the open-ended global one
         Assert.False(await Conflict("Electrician", c.North, 25, 30));
+        var elEnd = Store.ParseUtc(Store.Str(c.Assignments().Single(a => Store.Str(a, "id") == elN), "endAtUtc"))!.Value;
+        Assert.False(await App.Db.OnCallRangeConflictExistsAsync("Electrician", c.North, elEnd, null, null));   // starts as the other ends: a handover
         Assert.False(await Conflict("Electrician", c.South, 0, 5));
         Assert.False(await Conflict("Electrician", c.North, 0, 5, except: elN)); // its own row when edited
 

@@ -31,8 +31,8 @@ WHERE a.company_id = @company_id
         (@factory_id IS NOT NULL AND a.factory_id = @factory_id)
       )
   AND (@exclude_id IS NULL OR a.id <> @exclude_id)
-  AND a.start_at_utc <= @new_end_utc
-  AND COALESCE(a.end_at_utc, '9999-12-31T23:59:59.9999999Z') >= @new_start_utc;";
+  AND a.start_at_utc < @new_end_utc
+  AND COALESCE(a.end_at_utc, '9999-12-31T23:59:59.9999999Z') > @new_start_utc;";
 
 
             // company_id (jako v ostatních repo)
