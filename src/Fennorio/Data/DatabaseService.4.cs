@@ -314,7 +314,13 @@ WHERE key IN
         r.unloading_address LIKE @search OR
         r.freight_price LIKE @search OR
         r.note LIKE @search OR
-        c.text LIKE @search
+        EXISTS (
+            SELECT 1
+            FROM transport_comments AS sc
+            WHERE sc.transport_request_id = r.id
+              AND sc.deleted_at_utc IS NULL
+              AND sc.content LIKE @search
+        )
     )";
 
             string deletedStatusField =
