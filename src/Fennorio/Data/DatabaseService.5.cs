@@ -1086,7 +1086,14 @@ VALUES (
     NULL,
 
     1
-);";
+)
+ON CONFLICT(company_id, transport_request_id, user_id) DO UPDATE SET
+    seen_at_utc = excluded.seen_at_utc,
+    updated_at_utc = excluded.updated_at_utc,
+    deleted_at_utc = NULL,
+    sync_state = 1,
+    version = version + 1
+RETURNING id;";
 
             insert.Parameters.AddWithValue("@id", seenId);
             insert.Parameters.AddWithValue("@company_id", companyId);
@@ -1097,7 +1104,7 @@ VALUES (
             insert.Parameters.AddWithValue("@created_at_utc", nowUtc);
             insert.Parameters.AddWithValue("@updated_at_utc", nowUtc);
 
-            await insert.ExecuteNonQueryAsync();
+            seenId = (await insert.ExecuteScalarAsync())?.ToString() ?? seenId;
         }
 
         return seenId;
