@@ -21,7 +21,7 @@ public class ReportTests : IAsyncLifetime
         await app.UntilShown("\"2  •  Beta Foods\"");
         await app.TapText("\"2  •");
         Assert.True(await app.UntilPage<TransportRequestDetailsPage>());
-        await app.Do("type NewCommentEntry fragile cargo", "tap SendCommentButton", "tap MarkOrderedButton");
+        await app.Do("type NewCommentEntry fragile cargo, Стъкло", "tap SendCommentButton", "tap MarkOrderedButton");
         Assert.True(await app.UntilPage<TransportRequestsPage>());
 
         // a row of another company in the same local database stays out of the report
@@ -44,6 +44,8 @@ public class ReportTests : IAsyncLifetime
         await app.Do("pick FilterValuePicker 2", "tap Generate");
         Assert.Equal(1, TransportTests.Items(await app.UntilShown("\"Beta Foods\""), "#ReportResultsCollection"));
         await app.Do("pick FilterValuePicker 0", "type SearchEntry fragile", "tap SearchButton");
+        Assert.Equal(1, TransportTests.Items(await app.UntilShown("\"Beta Foods\""), "#ReportResultsCollection"));
+        await app.Do("type SearchEntry стъкло", "tap SearchButton");   // Cyrillic in another case
         Assert.Equal(1, TransportTests.Items(await app.UntilShown("\"Beta Foods\""), "#ReportResultsCollection"));
 
         await app.Do($"date EndDatePicker {DateTime.Today.AddDays(-10):yyyy-MM-dd}", "tap SearchButton");

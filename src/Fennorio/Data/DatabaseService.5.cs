@@ -843,6 +843,7 @@ CREATE TABLE IF NOT EXISTS transport_seen (
 
         await using var conn = new SqliteConnection($"Data Source={DbPath}");
         await conn.OpenAsync();
+        conn.CreateFunction("LOWER", (string? value) => value?.ToLowerInvariant(), isDeterministic: true);
 
         var filter = searchText?.Trim() ?? "";
         var hasFilter = !string.IsNullOrWhiteSpace(filter);
@@ -872,15 +873,15 @@ WHERE deleted_at_utc IS NULL
   AND completed_at_utc < @toUtc
   AND (
         @hasFilter = 0
-        OR IFNULL(loading_address, '') LIKE @like ESCAPE '\'
-      OR IFNULL(unloading_address, '') LIKE @like ESCAPE '\'
-        OR IFNULL(material, '') LIKE @like ESCAPE '\'
-        OR IFNULL(client, '') LIKE @like ESCAPE '\'
-        OR IFNULL(carrier_name, '') LIKE @like ESCAPE '\'
-        OR IFNULL(driver_name, '') LIKE @like ESCAPE '\'
-        OR IFNULL(truck_text, '') LIKE @like ESCAPE '\'
-        OR IFNULL(note, '') LIKE @like ESCAPE '\'
-        OR IFNULL(request_no, '') LIKE @like ESCAPE '\'
+        OR LOWER(IFNULL(loading_address, '')) LIKE LOWER(@like) ESCAPE '\'
+      OR LOWER(IFNULL(unloading_address, '')) LIKE LOWER(@like) ESCAPE '\'
+        OR LOWER(IFNULL(material, '')) LIKE LOWER(@like) ESCAPE '\'
+        OR LOWER(IFNULL(client, '')) LIKE LOWER(@like) ESCAPE '\'
+        OR LOWER(IFNULL(carrier_name, '')) LIKE LOWER(@like) ESCAPE '\'
+        OR LOWER(IFNULL(driver_name, '')) LIKE LOWER(@like) ESCAPE '\'
+        OR LOWER(IFNULL(truck_text, '')) LIKE LOWER(@like) ESCAPE '\'
+        OR LOWER(IFNULL(note, '')) LIKE LOWER(@like) ESCAPE '\'
+        OR LOWER(IFNULL(request_no, '')) LIKE LOWER(@like) ESCAPE '\'
       )
 ORDER BY
     completed_at_utc DESC,

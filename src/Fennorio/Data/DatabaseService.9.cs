@@ -21,6 +21,7 @@ public partial class DatabaseService
 
         await using var conn = new SqliteConnection($"Data Source={DbPath}");
         await conn.OpenAsync();
+        conn.CreateFunction("LOWER", (string? value) => value?.ToLowerInvariant(), isDeterministic: true);
 
         string companyId;
         await using (var cmd = conn.CreateCommand())
