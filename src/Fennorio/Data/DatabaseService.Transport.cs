@@ -614,7 +614,7 @@ ON CONFLICT(id) DO UPDATE SET
     server_id = excluded.server_id,
     client_local_id = excluded.client_local_id,
 
-    transport_request_id = excluded.transport_request_id,
+    transport_request_id = transport_comments.transport_request_id,
     author_user_id = excluded.author_user_id,
     content = excluded.content,
 
