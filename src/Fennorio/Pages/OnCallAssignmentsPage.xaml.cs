@@ -43,7 +43,7 @@ public partial class OnCallAssignmentsPage : ContentPage
 
     private async void OnWhoIsOnDutyNowClicked(object? sender, EventArgs e)
     {
-        var assignments = await App.Db.GetOnCallAssignmentsAsync(null, null, false).ConfigureAwait(false);
+        var assignments = await App.Db.GetOnCallAssignmentsAsync(null, null, false);
         var nowUtc = DateTime.UtcNow;
 
         var active = assignments
