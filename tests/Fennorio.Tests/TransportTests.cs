@@ -89,7 +89,7 @@ public class TransportTests : IAsyncLifetime
         await app.UntilShown("\"3  •  Acme Steel\"", "\"1  •  Acme Steel\"");
 
         await CreateAsync(app, backend, "Beta Foods");
-        Assert.Equal("4", Store.Str(Requests(backend)[3], "requestNo"));
+        Assert.Equal("4", Store.Str(Requests(backend).Last(), "requestNo"));
     }
 
     [Fact]
@@ -279,6 +279,15 @@ public class TransportTests : IAsyncLifetime
         Assert.True(await app.UntilDialog("Cancel this transport request?"));
         await app.Do("answer Delete");
         Assert.True(await app.Until(() => Requests(backend, deleted: true).Count == 1));
+
+        // a request made elsewhere without a required-by date keeps it empty when edited here
+        await (await Server.AsAsync(backend, "TRE")).Id("POST", "api/TransportRequests", new { requestNo = "4", client = "Gamma Oil", material = "Oil", loadingAtUtc = DateTime.UtcNow });
+        await app.TapText("\"Refresh\"");
+        await app.TapText("\"New\"");
+        await OpenDetailsAsync(app, "4");
+        await app.Do("tap EditButton", "type DriverNameEntry Ivan", "tap SaveButton");
+        Assert.True(await app.Until(() => Store.Str(Requests(backend).Last(), "driverName") == "Ivan"));
+        Assert.Null(Store.Str(Requests(backend).Last(), "requiredByUtc"));
 
         // someone else changes request 1 on the server: the app's edit gets 409 and the list shows the conflict
         lock (backend.Store.Gate)

@@ -17,6 +17,8 @@ public partial class EditTransportRequestPage : ContentPage
     private bool _suppressStatusWarning;
     private bool _isSaveRunning = false;
     private bool _isDeleteRunning = false;
+    private bool _loadingDateSet;
+    private bool _requiredByDateSet;
 
     public string LocalId
     {
@@ -27,6 +29,8 @@ public partial class EditTransportRequestPage : ContentPage
     public EditTransportRequestPage()
     {
         InitializeComponent();
+        LoadingDatePicker.DateSelected += (_, _) => _loadingDateSet = true;
+        RequiredByDatePicker.DateSelected += (_, _) => _requiredByDateSet = true;
     }
 
     protected override async void OnAppearing()
@@ -55,6 +59,9 @@ public partial class EditTransportRequestPage : ContentPage
         ClientEntry.Text = row.Client;
         CarrierNameEntry.Text = row.CarrierName;
         LoadingAddressEntry.Text = row.LoadingAddress;
+
+        _loadingDateSet = row.LoadingAtUtc.HasValue;
+        _requiredByDateSet = row.RequiredByUtc.HasValue;
 
         if (row.LoadingAtUtc.HasValue)
             LoadingDatePicker.Date = row.LoadingAtUtc.Value.Date;
@@ -267,8 +274,8 @@ public partial class EditTransportRequestPage : ContentPage
                     client: client,
                     carrierName: CarrierNameEntry.Text?.Trim(),
                     loadingAddress: LoadingAddressEntry.Text?.Trim(),
-                    loadingAtUtc: LoadingDatePicker.Date,
-                    requiredByUtc: RequiredByDatePicker.Date,
+                    loadingAtUtc: _loadingDateSet ? LoadingDatePicker.Date : null,
+                    requiredByUtc: _requiredByDateSet ? RequiredByDatePicker.Date : null,
                     unloadingAddress: UnloadingAddressEntry.Text?.Trim(),
                     material: MaterialEntry.Text?.Trim(),
                     quantityKg: quantityKg,
