@@ -239,8 +239,6 @@ public sealed partial class ApiClient
     RefreshRequest req,
     CancellationToken ct)
     {
-        SetBearerToken(null);
-
         var resp = await _http.PostAsJsonAsync("api/auth/refresh", req, ct);
         resp.EnsureSuccessStatusCode();
 
