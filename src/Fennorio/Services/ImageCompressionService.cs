@@ -48,11 +48,14 @@ public sealed class ImageCompressionService
             return (rawPath, "application/octet-stream");
         }
 
-        var scale = Math.Min(1.0, (double)MaxSide / Math.Max(bitmap.Width, bitmap.Height));
+        using var oriented = ApplyOrigin(bitmap, codec!.EncodedOrigin);
+        var upright = oriented ?? bitmap;
+
+        var scale = Math.Min(1.0, (double)MaxSide / Math.Max(upright.Width, upright.Height));
         using var scaled = scale < 1.0
-            ? bitmap.Resize(new SKImageInfo((int)(bitmap.Width * scale), (int)(bitmap.Height * scale)), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear))
+            ? upright.Resize(new SKImageInfo((int)(upright.Width * scale), (int)(upright.Height * scale)), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear))
             : null;
-        using var image = SKImage.FromBitmap(scaled ?? bitmap);
+        using var image = SKImage.FromBitmap(scaled ?? upright);
         using var data = image.Encode(SKEncodedImageFormat.Jpeg, JpegQuality);
 
         var path = Path.Combine(folder, $"{Guid.NewGuid():N}.jpg");
@@ -60,5 +63,30 @@ public sealed class ImageCompressionService
             data.SaveTo(output);
 
         return (path, "image/jpeg");
+    }
+
+    private static SKBitmap? ApplyOrigin(SKBitmap bitmap, SKEncodedOrigin origin)
+    {
+        float w = bitmap.Width, h = bitmap.Height;
+        SKMatrix? matrix = origin switch
+        {
+            SKEncodedOrigin.TopRight => new SKMatrix(-1, 0, w, 0, 1, 0, 0, 0, 1),
+            SKEncodedOrigin.BottomRight => new SKMatrix(-1, 0, w, 0, -1, h, 0, 0, 1),
+            SKEncodedOrigin.BottomLeft => new SKMatrix(1, 0, 0, 0, -1, h, 0, 0, 1),
+            SKEncodedOrigin.LeftTop => new SKMatrix(0, 1, 0, 1, 0, 0, 0, 0, 1),
+            SKEncodedOrigin.RightTop => new SKMatrix(0, -1, h, 1, 0, 0, 0, 0, 1),
+            SKEncodedOrigin.RightBottom => new SKMatrix(0, -1, h, -1, 0, w, 0, 0, 1),
+            SKEncodedOrigin.LeftBottom => new SKMatrix(0, 1, 0, -1, 0, w, 0, 0, 1),
+            _ => null
+        };
+        if (matrix is null)
+            return null;
+
+        var swap = origin is SKEncodedOrigin.LeftTop or SKEncodedOrigin.RightTop or SKEncodedOrigin.RightBottom or SKEncodedOrigin.LeftBottom;
+        var result = new SKBitmap(swap ? bitmap.Height : bitmap.Width, swap ? bitmap.Width : bitmap.Height, bitmap.ColorType, bitmap.AlphaType);
+        using var canvas = new SKCanvas(result);
+        canvas.SetMatrix(matrix.Value);
+        canvas.DrawBitmap(bitmap, 0, 0);
+        return result;
     }
 }
