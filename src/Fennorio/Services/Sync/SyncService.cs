@@ -29,6 +29,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteUsers =
             await _api.GetUsersAsync(
                 includeDeleted:
@@ -40,10 +44,6 @@ public sealed class SyncService
 
         await _db.UpsertUsersAsync(
                 remoteUsers);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -96,6 +96,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteFactories =
             await _api.GetFactoriesAsync(
                 includeDeleted:
@@ -107,10 +111,6 @@ public sealed class SyncService
 
         await _db.UpsertFactoriesAsync(
                 remoteFactories);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -143,6 +143,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteUserFactories =
             await _api.GetUserFactoriesAsync(
                 includeDeleted:
@@ -154,10 +158,6 @@ public sealed class SyncService
 
         await _db.UpsertUserFactoriesAsync(
                 remoteUserFactories);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -190,6 +190,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteAppModules =
             await _api.GetAppModulesAsync(
                 includeDeleted:
@@ -201,10 +205,6 @@ public sealed class SyncService
 
         await _db.UpsertAppModulesAsync(
                 remoteAppModules);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -237,6 +237,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteUserAppModules =
             await _api.GetUserAppModulesAsync(
                 includeDeleted:
@@ -248,10 +252,6 @@ public sealed class SyncService
 
         await _db.UpsertUserAppModulesAsync(
                 remoteUserAppModules);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -284,6 +284,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteAssignments =
             await _api.GetOnCallAssignmentsAsync(
                 includeDeleted:
@@ -295,10 +299,6 @@ public sealed class SyncService
 
         await _db.UpsertOnCallAssignmentsAsync(
                 remoteAssignments);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -331,6 +331,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remotePlants =
             await _api.GetPlantsAsync(
                 includeDeleted:
@@ -342,10 +346,6 @@ public sealed class SyncService
 
         await _db.UpsertPlantsAsync(
                 remotePlants);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -378,6 +378,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteLines =
             await _api.GetLinesAsync(
                 includeDeleted:
@@ -390,10 +394,6 @@ public sealed class SyncService
         await _db.UpsertLinesAsync(
             lines:
                 remoteLines);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -426,6 +426,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteModules =
             await _api.GetModulesAsync(
                 includeDeleted:
@@ -438,10 +442,6 @@ public sealed class SyncService
         await _db.UpsertModulesAsync(
             modules:
                 remoteModules);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -474,6 +474,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteStatuses =
             await _api.GetStatusesAsync(
                 includeDeleted:
@@ -486,10 +490,6 @@ public sealed class SyncService
         await _db.UpsertStatusesAsync(
             statuses:
                 remoteStatuses);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -522,6 +522,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteIssueTypes =
             await _api.GetIssueTypesAsync(
                 includeDeleted:
@@ -534,10 +538,6 @@ public sealed class SyncService
         await _db.UpsertIssueTypesAsync(
             issueTypes:
                 remoteIssueTypes);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -570,6 +570,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteTeams =
             await _api.GetTeamsAsync(
                 includeDeleted:
@@ -582,10 +586,6 @@ public sealed class SyncService
         await _db.UpsertTeamsAsync(
             teams:
                 remoteTeams);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -618,6 +618,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteTeamMembers =
             await _api.GetTeamMembersAsync(
                 includeDeleted:
@@ -630,10 +634,6 @@ public sealed class SyncService
         await _db.UpsertTeamMembersAsync(
             teamMembers:
                 remoteTeamMembers);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -666,6 +666,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteTransportUsers =
             await _api.GetTransportUsersAsync(
                 includeDeleted:
@@ -677,10 +681,6 @@ public sealed class SyncService
 
         await _db.UpsertTransportUsersAsync(
                 remoteTransportUsers);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -721,6 +721,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var remoteNotes =
             await _api.GetNotesAsync(
                 includeDeleted:
@@ -733,10 +737,6 @@ public sealed class SyncService
         await _db.UpsertNotesAsync(
             notes:
                 remoteNotes);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -769,6 +769,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var tickets =
             await _api.GetTicketsAsync(
                 includeDeleted:
@@ -781,10 +785,6 @@ public sealed class SyncService
         await _db.UpsertTicketsAsync(
             tickets:
                 tickets);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -817,6 +817,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var ticketActivities =
             await _api.GetTicketActivityAsync(
                 includeDeleted:
@@ -828,10 +832,6 @@ public sealed class SyncService
 
         await _db.UpsertTicketActivityAsync(
                 ticketActivities);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -864,6 +864,10 @@ public sealed class SyncService
                 parsedLastSyncUtc;
         }
 
+        var newLastSyncUtc =
+            DateTime.UtcNow
+                .ToString("o");
+
         var attachments =
             await _api.GetAttachmentsAsync(
                 includeDeleted:
@@ -876,10 +880,6 @@ public sealed class SyncService
         await _db.UpsertAttachmentsAsync(
             attachments:
                 attachments);
-
-        var newLastSyncUtc =
-            DateTime.UtcNow
-                .ToString("o");
 
         await _db.SetSyncMetaValueAsync(
             syncName:
@@ -1098,7 +1098,7 @@ public sealed class SyncService
         var remoteAttachments =
             await _api.GetTransportAttachmentsAsync(
                 includeDeleted:
-                    false,
+                    true,
                 sinceUtc:
                     updatedAfterUtc,
                 ct:
