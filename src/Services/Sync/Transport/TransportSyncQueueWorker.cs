@@ -197,7 +197,7 @@ public sealed class TransportSyncQueueWorker
             }
             catch (Exception ex)
             {
-                await HandleJobFailureAsync(job, ex.Message, ct, ex)
+                await HandleJobFailureAsync(job, ex.Message, CancellationToken.None, ex)
                     .ConfigureAwait(false);
             }
         }

@@ -166,7 +166,7 @@ public sealed class SyncQueueWorker
                 }
                 catch (Exception ex)
                 {
-                    await HandleJobFailureAsync(job, ex.Message, ct, ex).ConfigureAwait(false);
+                    await HandleJobFailureAsync(job, ex.Message, CancellationToken.None, ex).ConfigureAwait(false);
                 }
             }
         }
