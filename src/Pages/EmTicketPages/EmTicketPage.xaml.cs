@@ -115,7 +115,7 @@ public partial class EmTicketPage
                 title: "TEST OFFLINE TICKET",
                 description: "Created from Test Button",
                 status: 0,
-                priority: 0).ConfigureAwait(false);
+                priority: 0);
 
             await DisplayAlertAsync("OK", $"Local ticket created:\n{localId}", "OK")
                 .ConfigureAwait(false);
@@ -137,7 +137,8 @@ public partial class EmTicketPage
             await App.Log.ErrorAsync(ex, "CreateTicketLocalAsync failed (Test Button).")
                 .ConfigureAwait(false);
 
-            await DisplayAlertAsync("ERROR", ex.Message, "OK")
+            await MainThread.InvokeOnMainThreadAsync(() =>
+                DisplayAlertAsync("ERROR", ex.Message, "OK"))
                 .ConfigureAwait(false);
         }
     }
@@ -151,7 +152,7 @@ public partial class EmTicketPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "Navigation to SubmitTicketPage failed.").ConfigureAwait(false);
-            await DisplayAlertAsync("Error", "Не мога да отворя екрана за подаване.", "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("Error", "Не мога да отворя екрана за подаване.", "OK")).ConfigureAwait(false);
         }
     }
 
@@ -164,7 +165,7 @@ public partial class EmTicketPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "OnSubmitIssueClicked failed.").ConfigureAwait(false);
-            await DisplayAlertAsync("Error", "Възникна грешка.", "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("Error", "Възникна грешка.", "OK")).ConfigureAwait(false);
         }
     }
 
@@ -177,7 +178,7 @@ public partial class EmTicketPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "OnOpenDashboardClicked failed.").ConfigureAwait(false);
-            await DisplayAlertAsync("Error", "Възникна грешка.", "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("Error", "Възникна грешка.", "OK")).ConfigureAwait(false);
         }
     }
     private async void OnActiveItemSelectionChanged(object? sender, SelectionChangedEventArgs e)
@@ -194,7 +195,7 @@ public partial class EmTicketPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "Navigation to TicketDetailsPage failed.").ConfigureAwait(false);
-            await DisplayAlertAsync("Error", "Не мога да отворя тикета.", "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("Error", "Не мога да отворя тикета.", "OK")).ConfigureAwait(false);
         }
         finally
         {
