@@ -128,7 +128,7 @@ public partial class MainPage : ContentPage
                 assignedToUserId: null
             ).ConfigureAwait(false);
 
-            await DisplayAlertAsync("OK", $"Local ticket created:\n{id}", "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("OK", $"Local ticket created:\n{id}", "OK")).ConfigureAwait(false);
 
             try
             {
@@ -146,7 +146,7 @@ public partial class MainPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "CreateTicketLocalAsync failed (Test Button).").ConfigureAwait(false);
-            await DisplayAlertAsync("ERROR", ex.Message, "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("ERROR", ex.Message, "OK")).ConfigureAwait(false);
         }
     }
 
@@ -159,7 +159,7 @@ public partial class MainPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "Navigation to SubmitTicketPage failed.").ConfigureAwait(false);
-            await DisplayAlertAsync("Error", "Не мога да отворя екрана за подаване.", "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("Error", "Не мога да отворя екрана за подаване.", "OK")).ConfigureAwait(false);
         }
     }
 
@@ -172,7 +172,7 @@ public partial class MainPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "OnSubmitIssueClicked failed.").ConfigureAwait(false);
-            await DisplayAlertAsync("Error", "Възникна грешка.", "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("Error", "Възникна грешка.", "OK")).ConfigureAwait(false);
         }
     }
 
@@ -185,7 +185,7 @@ public partial class MainPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "OnOpenDashboardClicked failed.").ConfigureAwait(false);
-            await DisplayAlertAsync("Error", "Възникна грешка.", "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("Error", "Възникна грешка.", "OK")).ConfigureAwait(false);
         }
     }
 
@@ -202,7 +202,7 @@ public partial class MainPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "Navigation to TicketDetailsPage failed.").ConfigureAwait(false);
-            await DisplayAlertAsync("Error", "Не мога да отворя тикета.", "OK").ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync("Error", "Не мога да отворя тикета.", "OK")).ConfigureAwait(false);
         }
         finally
         {
