@@ -21,12 +21,18 @@ public partial class SetPasswordPage : ContentPage
         ButtonSave.Clicked += OnSaveClicked;
     }
 
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        _tcs.TrySetResult(null);
+    }
+
     private async void OnCancelClicked(object? sender, EventArgs e)
     {
         try
         {
-            await Navigation.PopModalAsync();
             _tcs.TrySetResult(null);
+            await Navigation.PopModalAsync();
         }
         catch (Exception ex)
         {
@@ -53,8 +59,8 @@ public partial class SetPasswordPage : ContentPage
                 return;
             }
 
-            await Navigation.PopModalAsync();
             _tcs.TrySetResult(password);
+            await Navigation.PopModalAsync();
         }
         catch (Exception ex)
         {
