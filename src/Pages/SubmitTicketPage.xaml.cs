@@ -29,6 +29,7 @@ public partial class SubmitTicketPage : ContentPage
     private long _selectedPhotoSizeBytes;
 
     private bool _loadedOnce;
+    private bool _isSubmitting;
     private readonly ImageCompressionService _imageCompressionService = new();
     private readonly OnCallResolver _onCallResolver = new(App.Db);
     private readonly CallService _callService = new();
@@ -55,7 +56,8 @@ public partial class SubmitTicketPage : ContentPage
         {
             await App.Log.ErrorAsync(ex, "SubmitTicketPage.LoadFactoriesAsync failed.").ConfigureAwait(false);
 
-            await DisplayAlertAsync("Грешка", "Не мога да заредя фабрики. Виж лог.", "OK")
+            await MainThread.InvokeOnMainThreadAsync(() =>
+                DisplayAlertAsync("Грешка", "Не мога да заредя фабрики. Виж лог.", "OK"))
                 .ConfigureAwait(false);
         }
     }
@@ -147,7 +149,8 @@ public partial class SubmitTicketPage : ContentPage
         {
             await App.Log.ErrorAsync(ex, "SubmitTicketPage.OnFactorySelectedAsync failed.").ConfigureAwait(false);
 
-            await DisplayAlertAsync("Грешка", "Грешка при избор на фабрика. Виж лог.", "OK")
+            await MainThread.InvokeOnMainThreadAsync(() =>
+                DisplayAlertAsync("Грешка", "Грешка при избор на фабрика. Виж лог.", "OK"))
                 .ConfigureAwait(false);
         }
     }
@@ -202,7 +205,8 @@ public partial class SubmitTicketPage : ContentPage
         {
             await App.Log.ErrorAsync(ex, "SubmitTicketPage.OnPlantSelectedAsync failed.").ConfigureAwait(false);
 
-            await DisplayAlertAsync("Грешка", "Грешка при избор на хале. Виж лог.", "OK")
+            await MainThread.InvokeOnMainThreadAsync(() =>
+                DisplayAlertAsync("Грешка", "Грешка при избор на хале. Виж лог.", "OK"))
                 .ConfigureAwait(false);
         }
     }
@@ -252,7 +256,8 @@ public partial class SubmitTicketPage : ContentPage
         {
             await App.Log.ErrorAsync(ex, "SubmitTicketPage.OnLineSelectedAsync failed.").ConfigureAwait(false);
 
-            await DisplayAlertAsync("Грешка", "Грешка при избор на линия. Виж лог.", "OK")
+            await MainThread.InvokeOnMainThreadAsync(() =>
+                DisplayAlertAsync("Грешка", "Грешка при избор на линия. Виж лог.", "OK"))
                 .ConfigureAwait(false);
         }
     }
@@ -283,7 +288,8 @@ public partial class SubmitTicketPage : ContentPage
         {
             await App.Log.ErrorAsync(ex, "SubmitTicketPage.OnModuleSelectedAsync failed.").ConfigureAwait(false);
 
-            await DisplayAlertAsync("Грешка", "Грешка при избор на модул. Виж лог.", "OK")
+            await MainThread.InvokeOnMainThreadAsync(() =>
+                DisplayAlertAsync("Грешка", "Грешка при избор на модул. Виж лог.", "OK"))
                 .ConfigureAwait(false);
         }
     }
@@ -396,13 +402,19 @@ public partial class SubmitTicketPage : ContentPage
 			await App.Log.ErrorAsync(ex, "SubmitTicketPage.OnTopSubmitClicked failed.")
 				.ConfigureAwait(false);
 
-			await DisplayAlertAsync("Грешка", "Не успях да обработя избора. Виж лог.", "OK")
+			await MainThread.InvokeOnMainThreadAsync(() =>
+			    DisplayAlertAsync("Грешка", "Не успях да обработя избора. Виж лог.", "OK"))
 				.ConfigureAwait(false);
 		}
     }
 
     private async void OnSubmitClicked(object? sender, EventArgs e)
     {
+        if (_isSubmitting)
+            return;
+
+        _isSubmitting = true;
+
         try
         {
             var description = (DescriptionEditor.Text ?? string.Empty).Trim();
@@ -414,7 +426,7 @@ public partial class SubmitTicketPage : ContentPage
                 return;
             }
 
-            var userId = await App.Db.GetActiveUserIdAsync().ConfigureAwait(false);
+            var userId = await App.Db.GetActiveUserIdAsync();
             if (string.IsNullOrWhiteSpace(userId))
             {
                 await DisplayAlertAsync("Няма активна сесия", "Няма активна сесия. Моля влез отново.", "OK");
@@ -433,13 +445,13 @@ public partial class SubmitTicketPage : ContentPage
                 status: 0,
                 priority: 0,
                 createdByUserId: userId,
-                assignedToUserId: null).ConfigureAwait(false);
+                assignedToUserId: null);
 
             if (_photoRequired && !string.IsNullOrWhiteSpace(_selectedPhotoPath))
             {
                 var attachmentGlobalId = Guid.NewGuid().ToString();
 
-                var companyId = await App.Db.GetActiveCompanyIdAsync().ConfigureAwait(false);
+                var companyId = await App.Db.GetActiveCompanyIdAsync();
                 if (string.IsNullOrWhiteSpace(companyId))
                     throw new InvalidOperationException("Active company is required for Ticket attachment.");
 
@@ -465,7 +477,7 @@ public partial class SubmitTicketPage : ContentPage
 						mimeType: _selectedPhotoContentType,
 						fileSize: _selectedPhotoSizeBytes,
 						uploadedByUserId: null,
-						attachmentLocalId: attachmentGlobalId).ConfigureAwait(false);
+						attachmentLocalId: attachmentGlobalId);
 				}
 				catch
 				{
@@ -476,8 +488,7 @@ public partial class SubmitTicketPage : ContentPage
 					}
 					catch (Exception cleanupEx)
 					{
-						await App.Log.ErrorAsync(cleanupEx, "SubmitTicketPage attachment orphan cleanup failed.")
-							.ConfigureAwait(false);
+						await App.Log.ErrorAsync(cleanupEx, "SubmitTicketPage attachment orphan cleanup failed.");
 					}
 
 					throw;
@@ -550,8 +561,7 @@ public partial class SubmitTicketPage : ContentPage
 
 			EmTicketPage.RequestReloadOnNextAppearing();
 
-			await DisplayAlertAsync("OK", "Тикетът е записан локално.\nID: " + localId, "OK")
-				.ConfigureAwait(false);
+			await DisplayAlertAsync("OK", "Тикетът е записан локално.\nID: " + localId, "OK");
 
 			_ = Task.Run(async () =>
 			{
@@ -576,11 +586,13 @@ public partial class SubmitTicketPage : ContentPage
 		}
 		catch (Exception ex)
 		{
-			await App.Log.ErrorAsync(ex, "SubmitTicketPage.OnSubmitClicked failed.")
-				.ConfigureAwait(false);
+			await App.Log.ErrorAsync(ex, "SubmitTicketPage.OnSubmitClicked failed.");
 
-			await DisplayAlertAsync("Грешка", "Не успях да запиша тикета. Виж лог.", "OK")
-				.ConfigureAwait(false);
+			await DisplayAlertAsync("Грешка", "Не успях да запиша тикета. Виж лог.", "OK");
+		}
+		finally
+		{
+			_isSubmitting = false;
 		}
     }
 
@@ -682,7 +694,8 @@ public partial class SubmitTicketPage : ContentPage
         {
             await App.Log.ErrorAsync(ex, "SubmitTicketPage.OnChangeSelectionClicked failed.").ConfigureAwait(false);
 
-            await DisplayAlertAsync("Грешка", "Не успях да върна избора в начално състояние. Виж лог.", "OK")
+            await MainThread.InvokeOnMainThreadAsync(() =>
+                DisplayAlertAsync("Грешка", "Не успях да върна избора в начално състояние. Виж лог.", "OK"))
                 .ConfigureAwait(false);
         }
     }

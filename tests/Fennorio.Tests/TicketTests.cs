@@ -53,7 +53,7 @@ public class TicketTests
         Assert.True(await app.UntilDialog("Pick photos"));
         await app.Do("answer " + Setup.PhotoFile());
         Assert.True(await app.UntilDialog("Избрана е снимка"));
-        await app.Do("answer OK", "type DescriptionEditor Oil leak", "tap BtnSubmit");
+        await app.Do("answer OK", "type DescriptionEditor Oil leak", "tap BtnSubmit 2");   // a quick double press submits once
         Assert.True(await app.UntilDialog("Обаждане към дежурен"));
         Assert.Contains("dial: +359888000111", await app.Do("answer Електротехник"));
         Assert.True(await app.UntilDialog("записан локално"));
