@@ -25,8 +25,17 @@ public partial class TeamMembersPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await EnsureTeamMembersSyncedAsync();
-        await RefreshAsync();
+        try
+        {
+            await EnsureTeamMembersSyncedAsync();
+            await RefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            LabelStatus.Text = AppResources.TeamMembersFailed;
+            await App.Log.ErrorAsync(ex, "TeamMembersPage.OnAppearing failed.");
+            await DisplayAlertAsync(AppResources.TeamsTeamMembers, ex.Message, AppResources.OK);
+        }
     }
 
     private async Task EnsureTeamMembersSyncedAsync()
