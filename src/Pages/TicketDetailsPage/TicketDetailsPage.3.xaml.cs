@@ -9,7 +9,9 @@ using System.Text.Json;
 using ClosedXML.Excel;
 using SkiaSharp;
 using static Fennorio.Resources.Languages.Resources;
+#if WINDOWS
 using WinRT.Interop;
+#endif
 
 #if ANDROID
 using Android.Content;
