@@ -145,6 +145,7 @@ public class TicketTests
         var note = Assert.Single(backend.Docs("notes"));
         Assert.Equal(("Motor replaced", ticketId), (Store.Str(note, "content"), Store.Str(note, "entityId")));
         Assert.Equal(ticketId, Store.Str(Assert.Single(backend.Docs("attachments")), "ticketId"));
+        Assert.Contains(backend.Docs("ticketActivity"), a => Store.Str(a, "message") == "Поето от The Boss");
     }
 
     [Fact]

@@ -86,7 +86,8 @@ public partial class TicketDetailsPage : ContentPage
                 return;
             }
 
-            string assignedToUserName = currentHeader?.AssignedToUserName;
+            TicketDetailHeaderRow updatedHeader = await App.Db.GetTicketDetailHeaderAsync(this.TicketId).ConfigureAwait(false);
+            string assignedToUserName = updatedHeader?.AssignedToUserName;
 
             if (string.IsNullOrWhiteSpace(assignedToUserName))
             {
@@ -230,7 +231,10 @@ public partial class TicketDetailsPage : ContentPage
         catch (Exception ex)
         {
             await App.Log.ErrorAsync(ex, "AddTicketNoteAsync failed.").ConfigureAwait(false);
-            await DisplayAlertAsync("Грешка", "Коментарът не можа да бъде записан.", "OK");
+            await MainThread.InvokeOnMainThreadAsync(async () =>
+            {
+                await DisplayAlertAsync("Грешка", "Коментарът не можа да бъде записан.", "OK");
+            });
         }
     }
 
@@ -495,8 +499,15 @@ public partial class TicketDetailsPage : ContentPage
                 if (ct.IsCancellationRequested)
                     break;
 
-                await this.RefreshPageAsync().ConfigureAwait(false);
-                await this.LoadPageAsync().ConfigureAwait(false);
+                try
+                {
+                    await this.RefreshPageAsync().ConfigureAwait(false);
+                    await this.LoadPageAsync().ConfigureAwait(false);
+                }
+                catch (Exception tickEx)
+                {
+                    await App.Log.ErrorAsync(tickEx, "TicketDetailsPage periodic refresh failed.").ConfigureAwait(false);
+                }
             }
         }
         catch (TaskCanceledException)
