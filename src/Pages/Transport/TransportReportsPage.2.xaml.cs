@@ -55,7 +55,7 @@ public partial class TransportReportsPage : ContentPage
             }
 
             var filter = FilterValuePicker.SelectedItem as FilterOption ?? new FilterOption(AppResources.FilterAll, TransportReportFilterMode.All);
-            var orders = await _api.GetTransportRequestReportAsync(StartDatePicker.Date, EndDatePicker.Date, filter.Mode, filter.Mode == TransportReportFilterMode.Status ? filter.Value : null);
+            var orders = await _api.GetTransportRequestReportAsync(StartDatePicker.Date, EndDatePicker.Date, filter.Mode, filter.Value);
 
             _generatedReport = BuildGeneratedReport(orders);
             SaveReportToDownloads(_generatedReport);
