@@ -7,7 +7,7 @@ namespace Fennorio.Data;
 public partial class DatabaseService
 {
     // joined: the bodies are UpsertTicketsFromServerAsync (src/SynapsLocal), ImportRemoteAttachmentsAsync (.15)
-    // and EnsureTransportAttachmentExistsLocallyAsync (src/Data/DatabaseService.3.cs, works on ticket attachments)
+    // and EnsureTransportAttachmentExistsLocallyAsync (src/Data/DatabaseService.TransportAttachmentFiles.cs, works on ticket attachments)
     public Task UpsertTicketsAsync(IEnumerable<TicketApiDto> tickets) => UpsertTicketsFromServerAsync(tickets);
 
     public Task UpsertAttachmentsAsync(IEnumerable<AttachmentApiDto> attachments) => ImportRemoteAttachmentsAsync(attachments);

@@ -1,7 +1,0 @@
-using Microsoft.Maui.Controls;
-
-namespace Fennorio.Pages;
-
-public partial class TicketDetailsPage : ContentPage
-{
-}
