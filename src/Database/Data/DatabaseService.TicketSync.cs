@@ -6,14 +6,14 @@ namespace Fennorio.Data;
 
 public partial class DatabaseService
 {
-    // joined: the bodies are UpsertTicketsFromServerAsync (src/SynapsLocal), ImportRemoteAttachmentsAsync (.15)
-    // and EnsureTransportAttachmentExistsLocallyAsync (src/Data/DatabaseService.TransportAttachmentFiles.cs, works on ticket attachments)
+    // joined: the bodies are UpsertTicketsFromServerAsync (DatabaseService.ServerTickets.cs), ImportRemoteAttachmentsAsync
+    // (DatabaseService.AttachmentImport.cs) and EnsureAttachmentExistsLocallyAsync (DatabaseService.AttachmentFiles.cs)
     public Task UpsertTicketsAsync(IEnumerable<TicketApiDto> tickets) => UpsertTicketsFromServerAsync(tickets);
 
     public Task UpsertAttachmentsAsync(IEnumerable<AttachmentApiDto> attachments) => ImportRemoteAttachmentsAsync(attachments);
 
     public Task EnsureAttachmentFileDownloadedAsync(ApiClient api, string attachmentId, string fileName)
-        => EnsureTransportAttachmentExistsLocallyAsync(api, attachmentId, fileName);
+        => EnsureAttachmentExistsLocallyAsync(api, attachmentId, fileName);
 
     //--------------------------------------------
     // Notes pulled from the server; a local note (same client_local_id) is confirmed in place

@@ -12,7 +12,7 @@ namespace Fennorio.Data;
 
 public partial class DatabaseService
 {
-    public async Task<bool> EnsureTransportAttachmentExistsLocallyAsync(
+    public async Task<bool> EnsureAttachmentExistsLocallyAsync(
     ApiClient api,
     string attachmentId,
     string fileName,
