@@ -8,7 +8,6 @@ using Fennorio.Models;
 using Fennorio.Pages;
 using Fennorio.Services;
 using Fennorio.Services.Sync;
-using FennorioWindow = Microsoft.Maui.Controls.Window;
 using System.IO;
 using System.Text.Json;
 using System.Net.Http;
@@ -31,7 +30,7 @@ public partial class App : Microsoft.Maui.Controls.Application
 
     private const string LatestAndroidVersionUrl = "https://updates.example/downloads/android/latest.json";
 
-    private FennorioWindow? _window;
+    private Window? _window;
 
     public App()
     {
@@ -104,9 +103,9 @@ public partial class App : Microsoft.Maui.Controls.Application
         InitializeComponent();
     }
 
-    protected override FennorioWindow CreateWindow(IActivationState? activationState)
+    protected override Window CreateWindow(IActivationState? activationState)
     {
-        _window = new FennorioWindow(new ContentPage());
+        _window = new Window(new ContentPage());
         _window.Resumed += OnWindowResumed;
         _ = InitializeAndRouteLoggedAsync();
         return _window;
@@ -348,11 +347,11 @@ public partial class App : Microsoft.Maui.Controls.Application
                 {
                     try
                     {
-                        var bkt = await Db.GetActiveAccessTokenAsync();
+                        var accessToken = await Db.GetActiveAccessTokenAsync();
 
                         await SyncBootstrapper.TryRunOnceOnAppStartAsync(
                             hasSession: true,
-                            token: bkt,
+                            token: accessToken,
                             ct: CancellationToken.None);
                     }
                     catch (Exception ex)

@@ -5,7 +5,6 @@ using Fennorio.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
-using Network = Fennorio.Services.ApiClient;
 
 namespace Fennorio.Pages;
 
@@ -205,7 +204,7 @@ public partial class AddOnCallAssignmentPage : ContentPage
         {
             if (_editRow is null)
             {
-                await App.Api.CreateOnCallAssignmentAsync(new Network.CreateOnCallAssignmentRequest
+                await App.Api.CreateOnCallAssignmentAsync(new ApiClient.CreateOnCallAssignmentRequest
                 {
                     ClientLocalId = Guid.NewGuid().ToString(),
                     FactoryId = selectedFactory?.Item1,
@@ -219,7 +218,7 @@ public partial class AddOnCallAssignmentPage : ContentPage
             }
             else
             {
-                await App.Api.UpdateOnCallAssignmentAsync(_editRow.AssignmentId, new Network.UpdateOnCallAssignmentRequest
+                await App.Api.UpdateOnCallAssignmentAsync(_editRow.AssignmentId, new ApiClient.UpdateOnCallAssignmentRequest
                 {
                     FactoryId = selectedFactory?.Item1,
                     UserId = selectedUser.Id,
