@@ -267,8 +267,8 @@ public partial class SettingsPage : ContentPage
 
         _lastDeleteLocalDataClickUtc = DateTime.MinValue;
         buttonDeleteLocalData.Text = AppResources.DeleteLocalData;
-        var adminRole = await App.Db.GetActiveUserRoleAsync();
-        if (!string.Equals(adminRole?.Trim(), "Admin", StringComparison.OrdinalIgnoreCase))
+        var role = await App.Db.GetActiveUserRoleAsync();
+        if (!string.Equals(role?.Trim(), "Admin", StringComparison.OrdinalIgnoreCase))
         {
             await DisplayAlert(
                 AppResources.Denied,

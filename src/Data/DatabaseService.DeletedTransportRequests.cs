@@ -15,9 +15,9 @@ public partial class DatabaseService
         string companyId = "";
         string userId = "";
 
-        await using (var session = connection.CreateCommand())
+        await using (var sessionCmd = connection.CreateCommand())
         {
-            session.CommandText = @"
+            sessionCmd.CommandText = @"
                             SELECT
                                 company_id,
                                 user_id
@@ -26,7 +26,7 @@ public partial class DatabaseService
                             ORDER BY updated_at_utc DESC
                             LIMIT 1;";
 
-            await using var sessionReader = await session.ExecuteReaderAsync();
+            await using var sessionReader = await sessionCmd.ExecuteReaderAsync();
             if (await sessionReader.ReadAsync())
             {
                 companyId = sessionReader.IsDBNull(sessionReader.GetOrdinal("company_id"))

@@ -21,9 +21,9 @@ namespace Fennorio.Data
             string companyId = "";
             string userId = "";
 
-            await using (var session = con.CreateCommand())
+            await using (var sessionCmd = con.CreateCommand())
             {
-                session.CommandText = @"
+                sessionCmd.CommandText = @"
                             SELECT
                                 company_id,
                                 user_id
@@ -32,7 +32,7 @@ namespace Fennorio.Data
                             ORDER BY updated_at_utc DESC
                             LIMIT 1;";
 
-                await using var sr = await session.ExecuteReaderAsync();
+                await using var sr = await sessionCmd.ExecuteReaderAsync();
                 if (await sr.ReadAsync())
                 {
                     companyId = sr.IsDBNull(sr.GetOrdinal("company_id")) ? "" : sr.GetString(sr.GetOrdinal("company_id"));

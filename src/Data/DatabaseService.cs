@@ -179,10 +179,10 @@ namespace Fennorio.Data
                 }
 
                 // 2) Upsert user identity from API (authoritative)
-                using (var del = conn.CreateCommand())
+                using (var upsertUserCmd = conn.CreateCommand())
                 {
-                    del.Transaction = tx;
-                    del.CommandText = @"
+                    upsertUserCmd.Transaction = tx;
+                    upsertUserCmd.CommandText = @"
                     INSERT INTO users
                     (
                         id, username, display_name, role, password_hash,
@@ -202,19 +202,19 @@ namespace Fennorio.Data
                         updated_at_utc = excluded.updated_at_utc,
                         deleted_at_utc = NULL;
                 ";
-                    del.Parameters.AddWithValue("$id", userId);
-                    del.Parameters.AddWithValue("$username", username);
-                    del.Parameters.AddWithValue("$display_name", (object?)displayName ?? DBNull.Value);
-                    del.Parameters.AddWithValue("$role", role);
-                    del.Parameters.AddWithValue("$now", nowUtc);
-                    await del.ExecuteNonQueryAsync().ConfigureAwait(false);
+                    upsertUserCmd.Parameters.AddWithValue("$id", userId);
+                    upsertUserCmd.Parameters.AddWithValue("$username", username);
+                    upsertUserCmd.Parameters.AddWithValue("$display_name", (object?)displayName ?? DBNull.Value);
+                    upsertUserCmd.Parameters.AddWithValue("$role", role);
+                    upsertUserCmd.Parameters.AddWithValue("$now", nowUtc);
+                    await upsertUserCmd.ExecuteNonQueryAsync().ConfigureAwait(false);
                 }
 
                 // 3) Insert new active session
-                using (var del = conn.CreateCommand())
+                using (var insertSessionCmd = conn.CreateCommand())
                 {
-                    del.Transaction = tx;
-                    del.CommandText = @"
+                    insertSessionCmd.Transaction = tx;
+                    insertSessionCmd.CommandText = @"
                     INSERT INTO session
                     (
                         id, company_id, user_id,
@@ -229,14 +229,14 @@ namespace Fennorio.Data
                         $now, $now, NULL,
                         0, 1
                     );";
-                    del.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
-                    del.Parameters.AddWithValue("$company_id", companyId);
-                    del.Parameters.AddWithValue("$user_id", userId);
-                    del.Parameters.AddWithValue("$access_token", accessToken);
-                    del.Parameters.AddWithValue("$refresh_token", refreshToken);
-                    del.Parameters.AddWithValue("$expires_at_utc", expiresAtUtcText);
-                    del.Parameters.AddWithValue("$now", nowUtc);
-                    await del.ExecuteNonQueryAsync().ConfigureAwait(false);
+                    insertSessionCmd.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
+                    insertSessionCmd.Parameters.AddWithValue("$company_id", companyId);
+                    insertSessionCmd.Parameters.AddWithValue("$user_id", userId);
+                    insertSessionCmd.Parameters.AddWithValue("$access_token", accessToken);
+                    insertSessionCmd.Parameters.AddWithValue("$refresh_token", refreshToken);
+                    insertSessionCmd.Parameters.AddWithValue("$expires_at_utc", expiresAtUtcText);
+                    insertSessionCmd.Parameters.AddWithValue("$now", nowUtc);
+                    await insertSessionCmd.ExecuteNonQueryAsync().ConfigureAwait(false);
                 }
 
                 tx.Commit();
@@ -336,10 +336,10 @@ namespace Fennorio.Data
                 }
 
                 // 2) guarantee the user row exists (so session.user_id can be non-null)
-                await using (var del = conn.CreateCommand())
+                await using (var insertUserCmd = conn.CreateCommand())
                 {
-                    del.Transaction = tx;
-                    del.CommandText = @"
+                    insertUserCmd.Transaction = tx;
+                    insertUserCmd.CommandText = @"
                                                     INSERT INTO users
                                                     (
                                                         id, username, display_name, role, password_hash,
@@ -354,17 +354,17 @@ namespace Fennorio.Data
                                                     )
                                                     ON CONFLICT(id) DO NOTHING;
                                                     ";
-                    del.Parameters.AddWithValue("$id", userId);
-                    del.Parameters.AddWithValue("$username", userId);
-                    del.Parameters.AddWithValue("$now", nowUtc);
-                    await del.ExecuteNonQueryAsync().ConfigureAwait(false);
+                    insertUserCmd.Parameters.AddWithValue("$id", userId);
+                    insertUserCmd.Parameters.AddWithValue("$username", userId);
+                    insertUserCmd.Parameters.AddWithValue("$now", nowUtc);
+                    await insertUserCmd.ExecuteNonQueryAsync().ConfigureAwait(false);
                 }
 
                 // 3) insert new active session
-                await using (var del = conn.CreateCommand())
+                await using (var insertSessionCmd = conn.CreateCommand())
                 {
-                    del.Transaction = tx;
-                    del.CommandText = @"
+                    insertSessionCmd.Transaction = tx;
+                    insertSessionCmd.CommandText = @"
                                             INSERT INTO session
                                             (
                                                 id, user_id,
@@ -380,10 +380,10 @@ namespace Fennorio.Data
                                                 0, 1
                                             );
                                             ";
-                    del.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
-                    del.Parameters.AddWithValue("$user_id", userId);
-                    del.Parameters.AddWithValue("$now", nowUtc);
-                    await del.ExecuteNonQueryAsync().ConfigureAwait(false);
+                    insertSessionCmd.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
+                    insertSessionCmd.Parameters.AddWithValue("$user_id", userId);
+                    insertSessionCmd.Parameters.AddWithValue("$now", nowUtc);
+                    await insertSessionCmd.ExecuteNonQueryAsync().ConfigureAwait(false);
                 }
 
                 tx.Commit();

@@ -56,10 +56,10 @@ namespace Fennorio.Pages
 
         private async Task LoadFactoriesAsync()
         {
-            var apiFactories = await App.Db.GetFactoriesAsync();
+            var factories = await App.Db.GetFactoriesAsync();
 
             _factories = [new FactoryPickerItem { Id = string.Empty, Name = AppResources.CreatePlantNoFactory }];
-            _factories.AddRange(apiFactories.Select(f => new FactoryPickerItem
+            _factories.AddRange(factories.Select(f => new FactoryPickerItem
             {
                 Id = f.Id,
                 Name = string.IsNullOrWhiteSpace(f.Code) ? f.Name : $"{f.Name} ({f.Code})"

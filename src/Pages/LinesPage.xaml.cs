@@ -54,12 +54,12 @@ public partial class LinesPage : ContentPage
             var isAdmin = string.Equals(role, "Admin", StringComparison.OrdinalIgnoreCase);
             var isDesktopPlatform = Microsoft.Maui.Devices.DeviceInfo.Current.Platform == Microsoft.Maui.Devices.DevicePlatform.WinUI
                 || Microsoft.Maui.Devices.DeviceInfo.Current.Platform == Microsoft.Maui.Devices.DevicePlatform.MacCatalyst;
-            var isDesktop = isDesktopPlatform || isAdmin;
+            var useDesktopLayout = isDesktopPlatform || isAdmin;
 
-            DesktopContent.IsVisible = isDesktop;
-            NonDesktopContent.IsVisible = !isDesktop;
+            DesktopContent.IsVisible = useDesktopLayout;
+            NonDesktopContent.IsVisible = !useDesktopLayout;
 
-            if (isDesktop)
+            if (useDesktopLayout)
             {
                 await RefreshAsync();
             }
@@ -113,10 +113,8 @@ public partial class LinesPage : ContentPage
             ButtonClearPlantFilter.IsEnabled = false;
             SetStatus(Fennorio.Resources.Strings.AppResources.LinesSyncing);
 
-            var cancellationToken = CancellationToken.None;
-
-            var rows = await _sync.SyncLinesAsync(cancellationToken);
-            SetStatus(string.Format(Fennorio.Resources.Strings.AppResources.LinesSyncedLoadingFormat, rows));
+            var linesCount = await _sync.SyncLinesAsync(CancellationToken.None);
+            SetStatus(string.Format(Fennorio.Resources.Strings.AppResources.LinesSyncedLoadingFormat, linesCount));
 
             await LoadLinesAsync();
         }

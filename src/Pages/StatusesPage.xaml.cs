@@ -83,10 +83,9 @@ public partial class StatusesPage : ContentPage
             ButtonRefresh.IsEnabled = false;
             SetStatus(Fennorio.Resources.Strings.AppResources.StatusesSyncing);
 
-            var ct = CancellationToken.None;
-            var syncItems = await _sync.SyncStatusesAsync(ct);
+            var syncedCount = await _sync.SyncStatusesAsync(CancellationToken.None);
 
-            SetStatus(string.Format(Fennorio.Resources.Strings.AppResources.StatusesSyncedLoadingFormat, syncItems));
+            SetStatus(string.Format(Fennorio.Resources.Strings.AppResources.StatusesSyncedLoadingFormat, syncedCount));
 
             var companyId = await GetCompanyIdAsync();
             var rows = (await App.Db.GetStatusesAsync(companyId)).Select(x => new StatusRow

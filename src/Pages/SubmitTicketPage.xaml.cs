@@ -418,7 +418,7 @@ public partial class SubmitTicketPage : ContentPage
         try
         {
             var description = (DescriptionEditor.Text ?? string.Empty).Trim();
-			var contractType = "АВАРИЯ";
+			var ticketTitle = "АВАРИЯ";
 
             if (_photoRequired && string.IsNullOrWhiteSpace(_selectedPhotoPath))
             {
@@ -440,7 +440,7 @@ public partial class SubmitTicketPage : ContentPage
                 lineId: _selectedLineId,
                 moduleId: _selectedModuleId,
                 issueTypeId: null,
-                title: contractType,
+                title: ticketTitle,
                 description: description,
                 status: 0,
                 priority: 0,
@@ -449,7 +449,7 @@ public partial class SubmitTicketPage : ContentPage
 
             if (_photoRequired && !string.IsNullOrWhiteSpace(_selectedPhotoPath))
             {
-                var attachmentGlobalId = Guid.NewGuid().ToString();
+                var attachmentLocalId = Guid.NewGuid().ToString();
 
                 var companyId = await App.Db.GetActiveCompanyIdAsync();
                 if (string.IsNullOrWhiteSpace(companyId))
@@ -459,7 +459,7 @@ public partial class SubmitTicketPage : ContentPage
 				var pendingPhysicalFilePath = AttachmentStoragePath.GetFilePath(
 					companyId,
 					"tickets",
-					attachmentGlobalId,
+					attachmentLocalId,
 					fileName);
 
 				var pendingPhysicalDir = Path.GetDirectoryName(pendingPhysicalFilePath);
@@ -471,13 +471,13 @@ public partial class SubmitTicketPage : ContentPage
 				try
 				{
 					await App.Db.CreateAttachmentLocalAsync(
-						recordId: localId,
+						ticketId: localId,
 						localPath: pendingPhysicalFilePath,
 						fileName: fileName,
 						mimeType: _selectedPhotoContentType,
 						fileSize: _selectedPhotoSizeBytes,
 						uploadedByUserId: null,
-						attachmentLocalId: attachmentGlobalId);
+						attachmentLocalId: attachmentLocalId);
 				}
 				catch
 				{

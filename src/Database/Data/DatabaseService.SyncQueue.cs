@@ -11,7 +11,7 @@ public partial class DatabaseService
     //--------------------------------------------
     private async Task EnqueueSyncOperationAsync(
         string entityType,
-        string entityServerId,
+        string entityId,
         string operationType,
         object request)
     {
@@ -34,7 +34,7 @@ VALUES (
         cmd.Parameters.AddWithValue("@id", Guid.NewGuid().ToString());
         cmd.Parameters.AddWithValue("@company_id", (object?)companyId ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@entity_type", entityType);
-        cmd.Parameters.AddWithValue("@entity_id", entityServerId ?? "");
+        cmd.Parameters.AddWithValue("@entity_id", entityId ?? "");
         cmd.Parameters.AddWithValue("@operation", operationType);
         cmd.Parameters.AddWithValue("@payload_json", JsonSerializer.Serialize(request, request?.GetType() ?? typeof(object), SyncPayloadJsonOptions));
         cmd.Parameters.AddWithValue("@now", nowUtc);

@@ -76,7 +76,7 @@ ON CONFLICT(id) DO UPDATE SET
     // Ticket photo taken on this device: local row (Pending) + sync_queue attachments/create
     //--------------------------------------------
     public async Task<string> CreateAttachmentLocalAsync(
-        string recordId,
+        string ticketId,
         string localPath,
         string fileName,
         string? mimeType,
@@ -84,8 +84,8 @@ ON CONFLICT(id) DO UPDATE SET
         string? uploadedByUserId,
         string attachmentLocalId)
     {
-        if (string.IsNullOrWhiteSpace(recordId))
-            throw new ArgumentException("recordId is required.", nameof(recordId));
+        if (string.IsNullOrWhiteSpace(ticketId))
+            throw new ArgumentException("ticketId is required.", nameof(ticketId));
         if (string.IsNullOrWhiteSpace(localPath))
             throw new ArgumentException("localPath is required.", nameof(localPath));
 
@@ -112,7 +112,7 @@ VALUES (
 );";
             cmd.Parameters.AddWithValue("@id", id);
             cmd.Parameters.AddWithValue("@company_id", (object?)companyId ?? DBNull.Value);
-            cmd.Parameters.AddWithValue("@ticket_id", recordId);
+            cmd.Parameters.AddWithValue("@ticket_id", ticketId);
             cmd.Parameters.AddWithValue("@created_by_user_id", (object?)userId ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@file_name", (object?)fileName ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@content_type", (object?)mimeType ?? DBNull.Value);
@@ -132,7 +132,7 @@ VALUES (
             new
             {
                 AttachmentId = id,
-                TicketId = recordId,
+                TicketId = ticketId,
                 ClientLocalId = id,
                 LocalPath = localPath,
                 FileName = fileName,

@@ -479,7 +479,7 @@ VALUES (
 
         await EnqueueSyncOperationAsync(
             entityType: "ticket",
-            entityServerId: id,
+            entityId: id,
             operationType: "create",
             request: payload);
 

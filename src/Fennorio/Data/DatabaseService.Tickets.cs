@@ -35,10 +35,10 @@ LIMIT 1;";
 
             var rows = new List<TicketRow>();
 
-            await using (var cmdSession = conn.CreateCommand())
+            await using (var cmd = conn.CreateCommand())
             {
                 // Извличаме display имената през JOIN с factories/plants/lines/modules
-                cmdSession.CommandText = @"
+                cmd.CommandText = @"
 SELECT
     t.id,
     t.title,
@@ -71,10 +71,10 @@ WHERE t.company_id = @company_id
 ORDER BY t.updated_at_utc DESC, t.id DESC
 LIMIT @limit;
 ";
-                cmdSession.Parameters.AddWithValue("@company_id", companyId);
-                cmdSession.Parameters.AddWithValue("@limit", limit);
+                cmd.Parameters.AddWithValue("@company_id", companyId);
+                cmd.Parameters.AddWithValue("@limit", limit);
 
-                await using var r = await cmdSession.ExecuteReaderAsync();
+                await using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync())
                 {
                     var createdStr = r.IsDBNull(r.GetOrdinal("created_at_utc")) ? null : r.GetString(r.GetOrdinal("created_at_utc"));
@@ -481,9 +481,9 @@ LIMIT 1;";
             var noteId = Guid.NewGuid().ToString();
             var nowUtc = DateTime.UtcNow.ToString("o");
 
-            await using (var cmdSession = conn.CreateCommand())
+            await using (var insertNoteCmd = conn.CreateCommand())
             {
-                cmdSession.CommandText = @"
+                insertNoteCmd.CommandText = @"
 INSERT INTO notes
 (
     id,
@@ -511,22 +511,22 @@ VALUES
     NULL
 );";
 
-                cmdSession.Parameters.AddWithValue("@id", noteId);
-                cmdSession.Parameters.AddWithValue("@client_local_id", noteId);
-                cmdSession.Parameters.AddWithValue("@company_id", companyId);
-                cmdSession.Parameters.AddWithValue("@ticket_id", ticketId);
-                cmdSession.Parameters.AddWithValue("@content", text);
-                cmdSession.Parameters.AddWithValue("@user_id", userId);
-                cmdSession.Parameters.AddWithValue("@created_at", nowUtc);
-                cmdSession.Parameters.AddWithValue("@updated_at", nowUtc);
+                insertNoteCmd.Parameters.AddWithValue("@id", noteId);
+                insertNoteCmd.Parameters.AddWithValue("@client_local_id", noteId);
+                insertNoteCmd.Parameters.AddWithValue("@company_id", companyId);
+                insertNoteCmd.Parameters.AddWithValue("@ticket_id", ticketId);
+                insertNoteCmd.Parameters.AddWithValue("@content", text);
+                insertNoteCmd.Parameters.AddWithValue("@user_id", userId);
+                insertNoteCmd.Parameters.AddWithValue("@created_at", nowUtc);
+                insertNoteCmd.Parameters.AddWithValue("@updated_at", nowUtc);
 
-                await cmdSession.ExecuteNonQueryAsync();
+                await insertNoteCmd.ExecuteNonQueryAsync();
             }
 
             // Enqueue sync operation
-            await using (var cmdSession = conn.CreateCommand())
+            await using (var enqueueCmd = conn.CreateCommand())
             {
-                cmdSession.CommandText = @"
+                enqueueCmd.CommandText = @"
             INSERT INTO sync_queue
             (
                 id,
@@ -565,14 +565,14 @@ VALUES
 
                 var payloadJson = System.Text.Json.JsonSerializer.Serialize(payloadObj);
 
-                cmdSession.Parameters.AddWithValue("@queue_id", queueId);
-                cmdSession.Parameters.AddWithValue("@company_id", companyId);
-                cmdSession.Parameters.AddWithValue("@entity_id", noteId);
-                cmdSession.Parameters.AddWithValue("@payload", payloadJson);
-                cmdSession.Parameters.AddWithValue("@created_at", nowUtc);
-                cmdSession.Parameters.AddWithValue("@updated_at", nowUtc);
+                enqueueCmd.Parameters.AddWithValue("@queue_id", queueId);
+                enqueueCmd.Parameters.AddWithValue("@company_id", companyId);
+                enqueueCmd.Parameters.AddWithValue("@entity_id", noteId);
+                enqueueCmd.Parameters.AddWithValue("@payload", payloadJson);
+                enqueueCmd.Parameters.AddWithValue("@created_at", nowUtc);
+                enqueueCmd.Parameters.AddWithValue("@updated_at", nowUtc);
 
-                await cmdSession.ExecuteNonQueryAsync();
+                await enqueueCmd.ExecuteNonQueryAsync();
             }
 
             return new TicketTimelineItem

@@ -467,9 +467,9 @@ LIMIT 1;";
         if (string.IsNullOrWhiteSpace(userId))
             throw new InvalidOperationException("No active session or UserId.");
 
-        await using (var cmdSession = conn.CreateCommand())
+        await using (var serverIdCmd = conn.CreateCommand())
         {
-            cmdSession.CommandText = @"
+            serverIdCmd.CommandText = @"
 SELECT server_id
 FROM transport_requests
 WHERE company_id = @company_id
@@ -477,10 +477,10 @@ WHERE company_id = @company_id
   AND deleted_at_utc IS NULL
 LIMIT 1;";
 
-            cmdSession.Parameters.AddWithValue("@company_id", companyId);
-            cmdSession.Parameters.AddWithValue("@transport_request_id", transportRequestId);
+            serverIdCmd.Parameters.AddWithValue("@company_id", companyId);
+            serverIdCmd.Parameters.AddWithValue("@transport_request_id", transportRequestId);
 
-            var value = await cmdSession.ExecuteScalarAsync();
+            var value = await serverIdCmd.ExecuteScalarAsync();
             serverTransportRequestId = value?.ToString() ?? "";
         }
 
@@ -490,9 +490,9 @@ LIMIT 1;";
         var id = Guid.NewGuid().ToString();
         var nowUtc = DateTime.UtcNow.ToString("o");
 
-        await using (var cmdSession = conn.CreateCommand())
+        await using (var insertCmd = conn.CreateCommand())
         {
-            cmdSession.CommandText = @"
+            insertCmd.CommandText = @"
 INSERT INTO transport_comments
 (
     id,
@@ -530,18 +530,18 @@ VALUES
     1
 );";
 
-            cmdSession.Parameters.AddWithValue("@id", id);
-            cmdSession.Parameters.AddWithValue("@company_id", companyId);
-            cmdSession.Parameters.AddWithValue("@client_local_id", id);
+            insertCmd.Parameters.AddWithValue("@id", id);
+            insertCmd.Parameters.AddWithValue("@company_id", companyId);
+            insertCmd.Parameters.AddWithValue("@client_local_id", id);
 
-            cmdSession.Parameters.AddWithValue("@transport_request_id", transportRequestId);
-            cmdSession.Parameters.AddWithValue("@author_user_id", userId);
-            cmdSession.Parameters.AddWithValue("@content", content);
+            insertCmd.Parameters.AddWithValue("@transport_request_id", transportRequestId);
+            insertCmd.Parameters.AddWithValue("@author_user_id", userId);
+            insertCmd.Parameters.AddWithValue("@content", content);
 
-            cmdSession.Parameters.AddWithValue("@created_at_utc", nowUtc);
-            cmdSession.Parameters.AddWithValue("@updated_at_utc", nowUtc);
+            insertCmd.Parameters.AddWithValue("@created_at_utc", nowUtc);
+            insertCmd.Parameters.AddWithValue("@updated_at_utc", nowUtc);
 
-            await cmdSession.ExecuteNonQueryAsync();
+            await insertCmd.ExecuteNonQueryAsync();
         }
 
         var payload = new

@@ -177,7 +177,7 @@ VALUES
 
             await EnqueueSyncOperationAsync(
                 entityType: "transport_attachment",
-                entityServerId: id,
+                entityId: id,
                 operationType: "create",
                 request: payload);
 

@@ -157,7 +157,7 @@ CarrierName = carrierName,
 
         await EnqueueSyncOperationAsync(
             entityType: "transport_request",
-            entityServerId: serverId,
+            entityId: serverId,
             operationType: "update",
             request: request
         );
@@ -235,7 +235,7 @@ WHERE company_id = @company_id
 
         await EnqueueSyncOperationAsync(
             entityType: "transport_request",
-            entityServerId: serverId,
+            entityId: serverId,
             operationType: "delete",
             request: new { }
         );
@@ -325,7 +325,7 @@ WHERE company_id = @company_id
 
         await EnqueueSyncOperationAsync(
             entityType: "transport_request",
-            entityServerId: serverId,
+            entityId: serverId,
             operationType: "status",
             request: new ChangeTransportRequestStatusRequest
             {

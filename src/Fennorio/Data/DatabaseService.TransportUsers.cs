@@ -89,11 +89,11 @@ LIMIT 1;";
     cmd.Parameters.AddWithValue("@company_id", companyId);
     cmd.Parameters.AddWithValue("@user_id", userId);
 
-    var v = await cmd.ExecuteScalarAsync().ConfigureAwait(false);
-    if (v is null || v is DBNull)
+    var role = await cmd.ExecuteScalarAsync().ConfigureAwait(false);
+    if (role is null || role is DBNull)
         return null;
 
-    return v.ToString();
+    return role.ToString();
 }
 
 internal static DateTime ToUtcDateTimeOrMin(string? s)

@@ -40,15 +40,15 @@ public partial class UsersPage : ContentPage
 
             bool IsAdmin = string.Equals(Role, "Admin", StringComparison.OrdinalIgnoreCase);
 
-            bool IsDesktop =
+            bool useDesktopLayout =
                 DeviceInfo.Current.Platform == DevicePlatform.WinUI ||
                 DeviceInfo.Current.Platform == DevicePlatform.MacCatalyst ||
                 IsAdmin;
 
-            DesktopContent.IsVisible = IsDesktop;
-            NonDesktopContent.IsVisible = !IsDesktop;
+            DesktopContent.IsVisible = useDesktopLayout;
+            NonDesktopContent.IsVisible = !useDesktopLayout;
 
-            if (IsDesktop)
+            if (useDesktopLayout)
             {
                 await RefreshUsersAsync();
             }

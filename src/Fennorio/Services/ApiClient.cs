@@ -2345,8 +2345,8 @@ public sealed partial class ApiClient
 
             if (!resp.IsSuccessStatusCode)
             {
-                var b = await resp.Content.ReadAsStringAsync(ct);
-                throw new Exception("SetPassword failed: " + b);
+                var responseBody = await resp.Content.ReadAsStringAsync(ct);
+                throw new Exception("SetPassword failed: " + responseBody);
             }
         }
         catch (Exception ex)

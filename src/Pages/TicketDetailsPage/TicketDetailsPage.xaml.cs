@@ -382,7 +382,7 @@ public partial class TicketDetailsPage : ContentPage
             try
             {
                 await App.Db.CreateAttachmentLocalAsync(
-                    recordId: this.TicketId,
+                    ticketId: this.TicketId,
                     localPath: localPath,
                     fileName: fileName,
                     mimeType: mimeType,

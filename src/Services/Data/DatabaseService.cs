@@ -67,7 +67,7 @@ public partial class DatabaseService
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
 
-        const string updateSql = @"
+        const string upsertSql = @"
 INSERT INTO plants (
     id, company_id, factory_id, code, name, description, is_template, status_id,
     created_at_utc, updated_at_utc, deleted_at_utc,
@@ -95,7 +95,7 @@ ON CONFLICT(id) DO UPDATE SET
         foreach (var p in remotePlants)
         {
             var cmd = conn.CreateCommand();
-            cmd.CommandText = updateSql;
+            cmd.CommandText = upsertSql;
             cmd.Parameters.AddWithValue("@id", p.Id);
             cmd.Parameters.AddWithValue("@company_id", (object?)p.CompanyId ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@factory_id", (object?)p.FactoryId ?? DBNull.Value);

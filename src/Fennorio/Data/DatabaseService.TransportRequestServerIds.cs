@@ -10,7 +10,7 @@ namespace Fennorio.Data;
 
 public partial class DatabaseService
 {
-    public async Task<string[]> GetProjectionEmployeeIdsAsync()
+    public async Task<string[]> GetCompanyTransportRequestServerIdsAsync()
     {
         await using var connection = new SqliteConnection($"Data Source={DbPath}");
         await connection.OpenAsync();
