@@ -197,7 +197,7 @@ if (!rd.IsDBNull(rd.GetOrdinal("required_by_utc")) &&
                     Material = rd.IsDBNull(rd.GetOrdinal("material")) ? null : rd.GetString(rd.GetOrdinal("material")),
 
                     QuantityKg = rd.IsDBNull(rd.GetOrdinal("quantity_kg"))
-                        ? (decimal?)null
+                        ? null
                         : rd.GetDecimal(rd.GetOrdinal("quantity_kg")),
 
                     RequestedByName = rd.IsDBNull(rd.GetOrdinal("requested_by_name")) ? null : rd.GetString(rd.GetOrdinal("requested_by_name")),

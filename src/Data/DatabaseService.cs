@@ -259,8 +259,7 @@ namespace Fennorio.Data
             if (result == null || result == DBNull.Value)
                 return false;
 
-            var count = Convert.ToInt32(result);
-            return count > 0;
+            return Convert.ToInt32(result) > 0;
         }
 
         public async Task<bool> HasActiveSessionAsync()

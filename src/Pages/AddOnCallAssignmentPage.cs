@@ -87,11 +87,9 @@ public partial class AddOnCallAssignmentPage : ContentPage
         PageHeaderLabel.Text = AppResources.AddOnCallAssignmentEditTitle;
         FormModeLabel.Text = AppResources.AddOnCallAssignmentEditTitle;
 
-        var roleIndex = PickerRole.Items.IndexOf(_editRow.Role);
-        PickerRole.SelectedIndex = roleIndex;
+        PickerRole.SelectedIndex = PickerRole.Items.IndexOf(_editRow.Role);
 
-        var userIndex = _users.FindIndex(x => x.Id == _editRow.UserId);
-        PickerUser.SelectedIndex = userIndex;
+        PickerUser.SelectedIndex = _users.FindIndex(x => x.Id == _editRow.UserId);
 
         if (string.Equals(_editRow.Role, "Global", StringComparison.OrdinalIgnoreCase))
         {
@@ -100,8 +98,7 @@ public partial class AddOnCallAssignmentPage : ContentPage
         }
         else
         {
-            var factoryIndex = _factories.FindIndex(x => x.Id == _editRow.FactoryId);
-            PickerFactory.SelectedIndex = factoryIndex;
+            PickerFactory.SelectedIndex = _factories.FindIndex(x => x.Id == _editRow.FactoryId);
         }
 
         var localStart = _editRow.StartAtUtc.ToLocalTime();

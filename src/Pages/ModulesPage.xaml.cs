@@ -121,8 +121,7 @@ public partial class ModulesPage : ContentPage
 
             SetStatus(AppResources.ModulesSyncing);
 
-            var cancellationToken = CancellationToken.None;
-            var modulesCount = await _sync.SyncModulesAsync(cancellationToken);
+            var modulesCount = await _sync.SyncModulesAsync(CancellationToken.None);
 
             SetStatus(string.Format(AppResources.ModulesSyncedLoadingFormat, modulesCount));
 

@@ -49,8 +49,7 @@ public partial class TeamMembersPage : ContentPage
         try
         {
             LabelStatus.Text = AppResources.TeamMembersSyncingFromServer;
-            var ct = CancellationToken.None;
-            var syncedMemberCount = await _sync.SyncTeamMembersAsync(ct);
+            var syncedMemberCount = await _sync.SyncTeamMembersAsync(CancellationToken.None);
             LabelStatus.Text = string.Format(AppResources.TeamMembersSyncedLoadingFormat, syncedMemberCount);
             var local = await App.Db.GetTeamMembersByTeamIdAsync(_teamId);
             var users = await App.Db.GetUsersForPickerAsync();

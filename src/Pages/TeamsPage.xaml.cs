@@ -109,8 +109,7 @@ public partial class TeamsPage : ContentPage
             ButtonClearFactoryFilter.IsEnabled = false;
             SetStatus(AppResources.TeamsSyncing);
 
-            var ct = CancellationToken.None;
-            var rows = await _sync.SyncTeamsAsync(ct);
+            var rows = await _sync.SyncTeamsAsync(CancellationToken.None);
             SetStatus(string.Format(AppResources.TeamsSyncedLoadingFormat, rows));
 
             await LoadTeamsAsync();
@@ -344,8 +343,7 @@ public partial class TeamsPage : ContentPage
             PickerFactoryFilter.IsEnabled = false;
             ButtonClearFactoryFilter.IsEnabled = false;
 
-            var ct = CancellationToken.None;
-            await App.Api.DeleteTeamAsync(team.Id, ct);
+            await App.Api.DeleteTeamAsync(team.Id, CancellationToken.None);
             await RefreshAsync();
 
             SetStatus(AppResources.TeamsDeleted);

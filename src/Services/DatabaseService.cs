@@ -220,7 +220,6 @@ LIMIT 1;";
         q.Parameters.AddWithValue("@company_id", activeCompany);
         q.Parameters.AddWithValue("@server_id", transportRequestServerId.Trim());
 
-        var idResult = await q.ExecuteScalarAsync();
-        return idResult?.ToString();
+        return (await q.ExecuteScalarAsync())?.ToString();
     }
 }

@@ -65,8 +65,7 @@ LIMIT 1;";
             cmd.Parameters.AddWithValue("@new_end_utc", endUtc.ToString("o"));
 
             var result = await cmd.ExecuteScalarAsync().ConfigureAwait(false);
-            var count = Convert.ToInt32(result, CultureInfo.InvariantCulture);
-            return count > 0;
+            return Convert.ToInt32(result, CultureInfo.InvariantCulture) > 0;
         }
 
     }

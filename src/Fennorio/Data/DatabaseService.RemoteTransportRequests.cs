@@ -222,7 +222,7 @@ WHERE company_id = @company_id
 
                     updateCommand.Parameters.AddWithValue(
                         "@requested_at_utc",
-                        requestedAtUtc ?? (object)DBNull.Value);
+                        requestedAtUtc);
 
                     updateCommand.Parameters.AddWithValue(
                         "@accepted_at_utc",
@@ -495,7 +495,7 @@ required_by_utc = excluded.required_by_utc,
 
                     insertCommand.Parameters.AddWithValue(
                         "@requested_at_utc",
-                        requestedAtUtc ?? (object)DBNull.Value);
+                        requestedAtUtc);
 
                     insertCommand.Parameters.AddWithValue(
                         "@accepted_at_utc",

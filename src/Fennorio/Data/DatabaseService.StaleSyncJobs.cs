@@ -56,9 +56,7 @@ WHERE company_id = @company_id
 
         try
         {
-            var affected = await markCmd.ExecuteNonQueryAsync();
-
-            return affected;
+            return await markCmd.ExecuteNonQueryAsync();
         }
         catch (Exception ex)
         {

@@ -103,7 +103,7 @@ WHERE id = @existing_local_id;";
                 cmd.Parameters.AddWithValue("@created_at_utc", x.CreatedAtUtc.ToString("o"));
                 cmd.Parameters.AddWithValue("@updated_at_utc", x.UpdatedAtUtc.ToString("o"));
                 cmd.Parameters.AddWithValue("@deleted_at_utc", (object?)(x.DeletedAtUtc?.ToString("o")) ?? DBNull.Value);
-                cmd.Parameters.AddWithValue("@sync_state", (int)x.SyncState);
+                cmd.Parameters.AddWithValue("@sync_state", x.SyncState);
                 cmd.Parameters.AddWithValue("@version", x.Version);
                 cmd.Parameters.AddWithValue("@existing_local_id", existingLocalId);
 
@@ -169,7 +169,7 @@ ON CONFLICT(id) DO UPDATE SET
                 cmd.Parameters.AddWithValue("@created_at_utc", x.CreatedAtUtc.ToString("o"));
                 cmd.Parameters.AddWithValue("@updated_at_utc", x.UpdatedAtUtc.ToString("o"));
                 cmd.Parameters.AddWithValue("@deleted_at_utc", (object?)(x.DeletedAtUtc?.ToString("o")) ?? DBNull.Value);
-                cmd.Parameters.AddWithValue("@sync_state", (int)x.SyncState);
+                cmd.Parameters.AddWithValue("@sync_state", x.SyncState);
                 cmd.Parameters.AddWithValue("@version", x.Version);
 
                 await cmd.ExecuteNonQueryAsync();

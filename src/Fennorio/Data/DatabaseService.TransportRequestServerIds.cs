@@ -100,7 +100,6 @@ LIMIT 1;
         cmd.Parameters.AddWithValue("@company_id", companyId);
         cmd.Parameters.AddWithValue("@transport_request_id", transportRequestLocalId);
 
-        var value = (await cmd.ExecuteScalarAsync())?.ToString();
-        return value ?? "";
+        return (await cmd.ExecuteScalarAsync())?.ToString() ?? "";
     }
 }

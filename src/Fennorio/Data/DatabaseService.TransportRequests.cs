@@ -615,11 +615,8 @@ LIMIT 1;";
             string id =
                 Guid.NewGuid().ToString();
 
-            DateTime nowUtc =
-                DateTime.UtcNow;
-
             string now =
-                nowUtc.ToString("o");
+                DateTime.UtcNow.ToString("o");
 
             var cmd =
                 conn.CreateCommand();

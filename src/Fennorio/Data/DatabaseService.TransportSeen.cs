@@ -118,10 +118,8 @@ LIMIT 1;";
             existingSeen.Parameters.AddWithValue(
                 "@user_id", userId);
 
-            object? existingId =
-                await existingSeen.ExecuteScalarAsync();
-
-            string? existingSeenId = existingId?.ToString();
+            string? existingSeenId =
+                (await existingSeen.ExecuteScalarAsync())?.ToString();
 
             if (!string.IsNullOrWhiteSpace(existingSeenId))
             {

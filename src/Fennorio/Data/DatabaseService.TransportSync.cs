@@ -252,7 +252,7 @@ DO UPDATE SET
                 cmdSession.Parameters.AddWithValue(
                     "@deleted_at_utc",
                     x.DeletedAtUtc.HasValue
-                        ? (object)x.DeletedAtUtc.Value.ToUniversalTime().ToString("o")
+                        ? x.DeletedAtUtc.Value.ToUniversalTime().ToString("o")
                         : DBNull.Value);
 
                 cmdSession.Parameters.AddWithValue(
@@ -432,7 +432,7 @@ DO UPDATE SET
                 cmdSession.Parameters.AddWithValue(
                     "@deleted_at_utc",
                     x.DeletedAtUtc.HasValue
-                        ? (object)x.DeletedAtUtc
+                        ? x.DeletedAtUtc
                             .Value
                             .ToUniversalTime()
                             .ToString("o")

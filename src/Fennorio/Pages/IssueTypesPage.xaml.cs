@@ -103,8 +103,7 @@ public partial class IssueTypesPage : ContentPage
             ButtonSortName.IsEnabled = false;
             SetStatus(AppResources.IssueTypesSyncing);
 
-            var ct = CancellationToken.None;
-            var synced = await _sync.SyncIssueTypesAsync(ct);
+            var synced = await _sync.SyncIssueTypesAsync(CancellationToken.None);
 
             SetStatus(string.Format(AppResources.IssueTypesSyncedLoadingFormat, synced));
             await LoadIssueTypesAsync();

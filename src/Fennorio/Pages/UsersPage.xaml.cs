@@ -84,8 +84,7 @@ public partial class UsersPage : ContentPage
     {
         try
         {
-            List<UserListItem> Users = await App.Db.ReadUsersAsync();
-            UsersCollection.ItemsSource = Users;
+            UsersCollection.ItemsSource = await App.Db.ReadUsersAsync();
         }
         catch (Exception ex)
         {

@@ -133,8 +133,7 @@ public sealed partial class ApiClient
 
         if (sinceUtc is not null)
         {
-            var since = Uri.EscapeDataString(sinceUtc.Value.ToString("o"));
-            url += $"&sinceUtc={since}";
+            url += "&sinceUtc=" + Uri.EscapeDataString(sinceUtc.Value.ToString("o"));
         }
 
         var items = await _http.GetFromJsonAsync<List<AttachmentApiDto>>(url, ct);
@@ -1842,8 +1841,7 @@ public sealed partial class ApiClient
 
         if (sinceUtc is not null)
         {
-            var since = Uri.EscapeDataString(sinceUtc.Value.ToString("o"));
-            url += "&sinceUtc=" + since;
+            url += "&sinceUtc=" + Uri.EscapeDataString(sinceUtc.Value.ToString("o"));
         }
 
         var items = await _http.GetFromJsonAsync<List<TicketApiDto>>(url, ct);
@@ -2594,8 +2592,7 @@ public sealed partial class ApiClient
 
         if (sinceUtc is not null)
         {
-            var since = Uri.EscapeDataString(sinceUtc.Value.ToString("o"));
-            url += "&sinceUtc=" + since;
+            url += "&sinceUtc=" + Uri.EscapeDataString(sinceUtc.Value.ToString("o"));
         }
 
         var items = await _http.GetFromJsonAsync<List<TransportCommentApiDto>>(url, ct);
@@ -2802,8 +2799,7 @@ public sealed partial class ApiClient
 
         if (sinceUtc is not null)
         {
-            var since = Uri.EscapeDataString(sinceUtc.Value.ToString("o"));
-            url += "&sinceUtc=" + since;
+            url += "&sinceUtc=" + Uri.EscapeDataString(sinceUtc.Value.ToString("o"));
         }
 
         var items = await _http.GetFromJsonAsync<List<TransportRequestApiDto>>(url, ct);

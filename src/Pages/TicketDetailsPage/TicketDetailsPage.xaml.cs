@@ -40,8 +40,7 @@ public partial class TicketDetailsPage : ContentPage
                                 ORDER BY updated_at_utc DESC
                                 LIMIT 1;";
 
-        var value = await cmd.ExecuteScalarAsync();
-        return value?.ToString();
+        return (await cmd.ExecuteScalarAsync())?.ToString();
     }
 
     private async void OnTakeTicketClicked(object sender, EventArgs e)

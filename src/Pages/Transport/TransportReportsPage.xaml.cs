@@ -223,8 +223,7 @@ public partial class TransportReportsPage : ContentPage
 
 	private async void OnSearchClicked(object sender, EventArgs e)
 	{
-		var term = SearchEntry.Text?.Trim();
-		await LoadReportAsync(term);
+		await LoadReportAsync(SearchEntry.Text?.Trim());
 	}
 
 	private async Task LoadReportAsync(string? searchText)

@@ -101,8 +101,7 @@ public sealed class TicketsListLoader
             if (row == null || string.IsNullOrWhiteSpace(row.Id))
                 continue;
 
-            var localMarker = await App.Db.GetTicketConversationMarkerAsync(row.Id).ConfigureAwait(false);
-            map[row.Id] = localMarker;
+            map[row.Id] = await App.Db.GetTicketConversationMarkerAsync(row.Id).ConfigureAwait(false);
         }
 
         return map;
