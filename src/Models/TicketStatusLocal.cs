@@ -1,6 +1,6 @@
 namespace Fennorio.Models;
 
-// Ticket status ints as stored in tickets.status (0 New, 1 In Progress, 2 Waiting, 3 Resolved; see the status picker in TicketDetailsPage)
+// Ticket status ints as stored in tickets.status (0 New, 1 In Progress, 2 Waiting, 3 Resolved, as in the status picker in TicketDetailsPage; 4 Closed)
 public enum TicketStatusLocal
 {
     New = 0,

@@ -122,7 +122,7 @@ public partial class MainPage : ContentPage
                 moduleId: null,
                 title: "TEST OFFLINE TICKET",
                 description: "Created from Test Button",
-                status: 0,
+                status: (int)TicketStatusLocal.New,
                 priority: 0,
                 createdByUserId: null,
                 assignedToUserId: null

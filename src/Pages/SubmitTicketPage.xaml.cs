@@ -442,7 +442,7 @@ public partial class SubmitTicketPage : ContentPage
                 issueTypeId: null,
                 title: ticketTitle,
                 description: description,
-                status: 0,
+                status: (int)TicketStatusLocal.New,
                 priority: 0,
                 createdByUserId: userId,
                 assignedToUserId: null);

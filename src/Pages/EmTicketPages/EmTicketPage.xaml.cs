@@ -114,7 +114,7 @@ public partial class EmTicketPage
                 issueTypeId: null,
                 title: "TEST OFFLINE TICKET",
                 description: "Created from Test Button",
-                status: 0,
+                status: (int)Models.TicketStatusLocal.New,
                 priority: 0);
 
             await DisplayAlertAsync("OK", $"Local ticket created:\n{localId}", "OK")

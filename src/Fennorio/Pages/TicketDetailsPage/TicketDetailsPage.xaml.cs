@@ -45,10 +45,10 @@ public partial class TicketDetailsPage : ContentPage
 
             int? status = selected switch
             {
-                "New" => 0,
-                "In Progress" => 1,
-                "Waiting" => 2,
-                "Resolved" => 3,
+                "New" => (int)TicketStatusLocal.New,
+                "In Progress" => (int)TicketStatusLocal.Assigned,
+                "Waiting" => (int)TicketStatusLocal.Waiting,
+                "Resolved" => (int)TicketStatusLocal.Resolved,
                 _ => null
             };
 
