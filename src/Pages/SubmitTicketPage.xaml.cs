@@ -30,6 +30,7 @@ public partial class SubmitTicketPage : ContentPage
 
     private bool _loadedOnce;
     private bool _isSubmitting;
+    private string? _savedTicketLocalId; // stored by a submit whose photo step failed; the retry completes it
     private readonly ImageCompressionService _imageCompressionService = new();
     private readonly OnCallResolver _onCallResolver = new(App.Db);
     private readonly CallService _callService = new();
@@ -433,7 +434,7 @@ public partial class SubmitTicketPage : ContentPage
                 return;
             }
 
-            var localId = await App.Db.CreateTicketLocalAsync(
+            var localId = _savedTicketLocalId ??= await App.Db.CreateTicketLocalAsync(
                 factoryId: _selectedFactoryId,
                 teamId: null,
                 plantId: _selectedPlantId,
@@ -484,7 +485,7 @@ public partial class SubmitTicketPage : ContentPage
 					try
 					{
 						if (File.Exists(pendingPhysicalFilePath))
-							File.Delete(pendingPhysicalFilePath);
+							File.Move(pendingPhysicalFilePath, _selectedPhotoPath);
 					}
 					catch (Exception cleanupEx)
 					{
@@ -494,6 +495,8 @@ public partial class SubmitTicketPage : ContentPage
 					throw;
 				}
 			}
+
+			_savedTicketLocalId = null;
 
 			try
 			{
